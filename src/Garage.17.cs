@@ -1,0 +1,77 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Threading.Tasks;
+using System.Timers;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Interop;
+using System.Windows.Media.Animation;
+using Microsoft.Win32;
+
+public partial class Garage:Window{
+async Task OpenSettings(){
+await Navigate("Settings presets");
+}
+async Task ImportSettings(StackPanel parent){
+string file=OpenFile("JSON settings|*.json",false);
+if(file!=null&&MessageBox.Show(this,"Apply this settings bundle? Existing game values will be backed up. Saved Garage edits are kept separately.","Import settings",MessageBoxButton.YesNo)==MessageBoxResult.Yes){
+// Drafts are flushed before the bundle is applied, so pending edits are not mixed into the import.
+await FlushSettingsDrafts();
+var bundle=json.Deserialize<Dictionary<string,object>>(File.ReadAllText(file));
+// Device entries in the bundle are never applied here.
+await Act("settings/import",D("bundle",bundle,"include_devices",false),"Settings imported");
+// Rebuild the section so it shows the imported values.
+await GameSettings(parent);
+}
+}
+async Task ExportSettings(){
+string file=OpenFile("JSON settings|*.json",true);
+if(file==null)return;
+var bundle=await Call("settings/export",null);
+File.WriteAllText(file,json.Serialize(bundle),Encoding.UTF8);
+status.Text="Game files exported; use Presets to include saved Garage edits";
+}
+async Task GameSettings(StackPanel parent){
+int mine=generation,section=settingsRequest;
+var d=await Call("settings",null);
+// The page may have changed during the await, so drop this result if the user left Settings,
+// navigated again, or a newer settings request started.
+if(current!="Settings"||mine!=generation||section!=settingsRequest)return;
+parent.Children.Clear();var c=Card(parent,null);
+var intro=Text("Edits stay in Garage until you apply them. Game files are backed up automatically.",14,false);intro.TextWrapping=TextWrapping.Wrap;c.Children.Add(intro);
+var files=Select("Settings file",Rows(d,"files").Where(IsSettingsFile).Select(SettingsFileChoice),"video.videosettings");c.Children.Add(files);
+var boardBar=Bar(c);
+boardBar.Children.Add(Btn("Save a preset",OpenSettings));
+boardBar.Children.Add(Btn("Refresh game status",async()=>{await GameSettings(parent);}));
+var assist=(StackPanel)Section(parent,"Performance and HUD tools").Content;
+await WrongWayCard(assist);await MemorySaverCard(assist,parent);
+var body=new StackPanel();parent.Children.Add(body);int loading=0;Func<Task> load=Catalog;
+// Choosing another file re-navigates to the current page, which rebuilds it from scratch.
+files.SelectionChanged+=async delegate{if(loading>0)return;await Navigate(current);};
+var io=(StackPanel)Section(c,"Import / export settings files").Content;var ch=Bar(io);
+ch.Children.Add(Btn("Export game files",ExportSettings));ch.Children.Add(Btn("Import settings bundle",()=>ImportSettings(parent)));
+await load();
+}
+async Task Diagnostics(int mine){
+var d=await Call("diagnostics",null);
+// Discard the result if another navigation started while waiting.
+if(mine!=generation)return;
+PageTitle("Diagnostics",null);
+var c=Card(page,"Native Garage");
+c.Children.Add(Text("Windows WPF controls · private process pipes · no browser engine or UI web server.",14,true));
+var info=Input("Diagnostics",json.Serialize(d),true);info.IsReadOnly=true;info.Height=250;c.Children.Add(info);
+var bar=Bar(c);
+bar.Children.Add(Btn("Refresh",async()=>{await Navigate(current);}));
+bar.Children.Add(Btn("Open data folder",()=>{OpenPath(S(d,"data",""));return Task.FromResult(0);}));
+bar.Children.Add(Btn("Restore official lobby URL",async()=>{await Act("backend/restore",null,"Official lobby URL restored");}));
+var log=await Call("log",null);
+// Check again because the log call is a second await.
+if(mine!=generation)return;
+var text=Input("Backend log",S(log,"text",""),true);text.IsReadOnly=true;text.Height=220;page.Children.Add(text);
+}
+}

@@ -1,0 +1,4 @@
+using System.Windows;
+
+public partial class Garage : Window {
+}

@@ -1,0 +1,291 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+
+public partial class Garage : Window
+{
+    private sealed partial class kw
+    {
+        public async Task Authenticate(string action)
+        {
+            kx request = new kx();
+            request.clq = this;
+            request.clr = clm;
+            request.action = action;
+            // The confirm box is compared only when registering; a login ignores it.
+            if (request.action == "register" && password.Password != confirm.Password)
+            {
+                throw new InvalidOperationException("The passwords do not match.");
+            }
+
+            // The password boxes are cleared whether the request succeeds or throws, so a failed
+            // attempt never leaves the typed password in the form.
+            try
+            {
+                await clm.clf.BackupOperation(request.cls);
+            }
+            finally
+            {
+                password.Clear();
+                confirm.Clear();
+            }
+
+            // Refreshing the button and navigating run only after success; on failure the
+            // exception reaches the caller with the form still shown and the password boxes
+            // already emptied.
+            await clm.clf.UpdateAccountButton();
+            await clm.clf.Navigate("Account");
+            clm.clf.status.Text = request.action == "register" ? "Account created" : "Signed in";
+        }
+
+        public async Task SignInClicked()
+        {
+            await signIn.Invoke("login");
+        }
+
+        public async Task CreateAccountClicked()
+        {
+            await signIn.Invoke("register");
+        }
+    }
+
+    private async Task CheckConnection()
+    {
+        await Call("account/verify", null);
+        status.Text = "Account connection confirmed";
+    }
+
+    /// <summary>
+    /// Logout failure is held back until the button and page are refreshed, so the UI shows the
+    /// signed-out state even when the server call fails, and the error is raised afterwards.
+    /// </summary>
+    private async Task SignOut()
+    {
+        Exception failure = null;
+        try
+        {
+            await Call("account/logout", null);
+        }
+        catch (Exception ex)
+        {
+            failure = ex;
+        }
+
+        await UpdateAccountButton();
+        await Navigate("Account");
+        if (failure != null)
+        {
+            throw failure;
+        }
+    }
+
+    private async Task ForgetDevice()
+    {
+        await Call("account/forget", null);
+        await UpdateAccountButton();
+        await Navigate("Account");
+    }
+
+    private async Task RentServer()
+    {
+        await Navigate("Host");
+    }
+
+    /// <summary>
+    /// mine is the generation this build belongs to; every await below is followed by a check
+    /// against the current generation.
+    /// </summary>
+    private async Task AccountPage(int mine)
+    {
+        kt context = new kt();
+        context.mine = mine;
+        context.clf = this;
+        Dictionary<string, object> account = await Call("account", null);
+        // Call is awaited before anything is drawn, so a newer page build may have started
+        // meanwhile; if generation moved on, this stale result must not add controls to the page.
+        if (context.mine != generation)
+        {
+            return;
+        }
+
+        page.Children.Add(Text("EVO Garage account", 28.0, true));
+        TextBlock intro = Text("Your account keeps private copies of your settings presets on the Garage server. Upload and download when you choose. Local features work without signing in.", 14.0, false);
+        intro.TextWrapping = TextWrapping.Wrap;
+        page.Children.Add(intro);
+        if (B(account, "signed_in"))
+        {
+            ku presets = new ku();
+            presets.clh = context;
+            StackPanel signedIn = Card(page, "Signed in as " + S(account, "username", ""));
+            signedIn.Children.Add(Text("Server: " + S(account, "url", ""), 14.0, false));
+            WrapPanel bar = Bar(signedIn);
+            bar.Children.Add(Btn("Check connection", CheckConnection, true));
+            bar.Children.Add(Btn("Sign out", SignOut, false));
+            bar.Children.Add(Btn("Forget this device", ForgetDevice, false));
+            StackPanel credits = Card(page, "EVO credits");
+            Dictionary<string, object> wallet = await Call("account/wallet", null);
+            // The wallet request is a second await, so the generation check is repeated; the
+            // signed-in card above is already on the page by then.
+            if (context.mine != generation)
+            {
+                return;
+            }
+
+            if (B(wallet, "available"))
+            {
+                credits.Children.Add(Text(S(wallet, "balance", "") + " EVO credits available", 24.0, true));
+                credits.Children.Add(Text(S(wallet, "funding", ""), 13.0, false));
+                Bar(credits).Children.Add(Btn("Rent a server", RentServer, true));
+                StackPanel history = (StackPanel)Section(credits, "Credit history").Content;
+                List<Dictionary<string, object>> entries = Rows(wallet, "entries");
+                foreach (Dictionary<string, object> entry in entries)
+                {
+                    // Positive deltas get an explicit plus sign; negative ones already carry their
+                    // minus from the text form, and zero shows with no sign.
+                    entry["change"] = (N(entry, "delta", 0.0) > 0.0 ? "+" : "") + S(entry, "delta", "");
+                    // created is read as Unix seconds in UTC and shown in local time, e.g. 86400
+                    // becomes 2 January 1970 00:00 UTC before conversion; a missing value falls
+                    // back to the epoch itself.
+                    DateTime localTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(N(entry, "created", 0.0)).ToLocalTime();
+                    entry["date"] = localTime.ToString("g");
+                }
+
+                Table(history, entries, new string[]
+                {
+                    "change",
+                    "reason",
+                    "date"
+                });
+            }
+            else
+            {
+                credits.Children.Add(Text(S(wallet, "message", ""), 14.0, false));
+            }
+
+            StackPanel cloud = Card(page, "Cloud presets");
+            cloud.Children.Add(Text("Download saves a local copy. Use Presets at the bottom right to choose which categories to apply.", 13.0, false));
+            presets.body = new StackPanel();
+            cloud.Children.Add(presets.body);
+            Bar(cloud).Children.Add(Btn("Load my cloud presets", presets.cli, true));
+        }
+        else
+        {
+            kw form = new kw();
+            form.clm = context;
+            StackPanel stackPanel = Card(page, "Sign in or create an account");
+            form.username = Input("Username", "", false);
+            Field(stackPanel, "Username · 3–24 letters, numbers or underscores", form.username, 420.0);
+            form.password = new PasswordBox();
+            Field(stackPanel, "Password · at least 12 characters", form.password, 420.0);
+            form.confirm = new PasswordBox();
+            Field(stackPanel, "Confirm password · when creating an account", form.confirm, 420.0);
+            form.remember = Check("Remember me on this Windows account", false);
+            stackPanel.Children.Add(form.remember);
+            TextBlock textBlock = Text("Passwords are sent through HTTPS and are never saved by Garage. Remember me protects the session with Windows encryption.", 13.0, false);
+            textBlock.TextWrapping = TextWrapping.Wrap;
+            stackPanel.Children.Add(textBlock);
+            // Both buttons go through signIn, which is wired to Authenticate here, so they differ
+            // only in the action string they pass.
+            form.signIn = form.Authenticate;
+            WrapPanel wrapPanel = Bar(stackPanel);
+            Button button = Btn("Sign in", form.SignInClicked, true);
+            Button button2 = Btn("Create account", form.CreateAccountClicked, false);
+            // Both buttons stay disabled while no server address is known, because sign-in and
+            // registration would have nowhere to go.
+            button.IsEnabled = button2.IsEnabled = S(account, "url", "") != "";
+            wrapPanel.Children.Add(button);
+            wrapPanel.Children.Add(button2);
+            if (S(account, "url", "") == "")
+            {
+                stackPanel.Children.Add(Text("The Oracle backend has not been connected yet. Set the server address below once it is deployed.", 13.0, false));
+            }
+        }
+
+        StackPanel server = (StackPanel)Section(page, "Server connection").Content;
+        // The server section is built on both the signed-in and signed-out paths and starts from
+        // the address the account call returned.
+        context.url = Input("EVO Garage HTTPS server address", S(account, "url", ""), false);
+        Field(server, "Server address", context.url, 560.0);
+        Bar(server).Children.Add(Btn("Save server address", context.clg, false));
+    }
+
+    private sealed partial class lk
+    {
+        public bool signedIn;
+
+        public Dictionary<string, object> wallet;
+
+        public TextBlock serverStatus;
+
+        public StackPanel hosted;
+
+        public int maximumPlayers;
+
+        public TextBox name;
+
+        public ComboBox tracks;
+
+        public TextBox players;
+
+        public TextBox duration;
+
+        public int planHours;
+
+        public TextBox hour;
+
+        public TextBox minute;
+
+        public TextBox multiplier;
+
+        public Dictionary<string, ComboBox> combos;
+
+        public CheckBox privateLobby;
+
+        public CheckBox cycle;
+
+        public CheckBox penalties;
+
+        public PasswordBox driverPassword;
+
+        public PasswordBox adminPassword;
+
+        public HashSet<string> selectedCars;
+
+        public HashSet<string> stockIds;
+
+        public CheckBox allCars;
+
+        public StackPanel carList;
+
+        public Func<Dictionary<string, object>> values;
+
+        public Button start;
+
+        public Button rent;
+
+        public Button stop;
+
+        public Dictionary<string, object> ownRental;
+
+        public TextBlock price;
+
+        public Func<Task> refresh;
+
+        public string purchaseId;
+
+        public Garage cpa;
+
+        public int mine;
+
+        public void cpb(object s, RoutedEventArgs e)
+        {
+            StackPanel stackPanel = this.carList;
+            bool? isChecked = this.allCars.IsChecked;
+            // The car list is disabled only when all cars is definitely checked; an unchecked or
+            // indeterminate state leaves it enabled.
+            stackPanel.IsEnabled = !(isChecked.GetValueOrDefault() & isChecked != null);
+        }
+    }
+}

@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Shapes;
+
+public partial class Garage : Window {
+  async Task Live() {
+    int mine = generation;
+    Dictionary<string,object> d = await Call("designer/projects",null);
+    // Same generation check as hosting: a stale projects reply is dropped.
+    if(mine!=generation)return;PageTitle("",null);
+    StackPanel left = new StackPanel();StackPanel right = new StackPanel();page.Children.Add(Split(left,right,390));
+    StackPanel setup = Card(left,"Choose vehicle, application, and orientation");ComboBox cars=VehicleCombo((List<Dictionary<string,object>>)d["cars"]);
+    cars.Width=360;Field(setup,"Vehicle",cars,0);
+    ComboBox batches=new ComboBox();batches.Width=360;
+    Field(setup,"Body, window, interior, or wheel",batches,0);
+    ComboBox saved=new ComboBox{Width=360};Field(setup,"Saved paint",saved,0);
+    Border preview=new Border{Width=360,Height=200,Background=Brushes.White,Margin=new Thickness(0,0,0,8)};Canvas canvas=new Canvas{Width=360,Height=200};preview.Child=canvas;setup.Children.Add(preview);
+    Path guide=new Path{Stroke=Brushes.Black,StrokeThickness=1};canvas.Children.Add(guide);TextBlock info=new TextBlock{TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,8)};setup.Children.Add(info);
+    // Ignores the empty selection that clearing the list causes, and any change before a vehicle
+    // surface is loaded.
+    batches.SelectionChanged+=async(_,__)=>{if(batches.SelectedIndex<0||draftModel=="")return;try{await LiveryGuide(guide,info,draftModel,Convert.ToString(Selected(batches).Value));}catch(Exception error){Error(error);}};
+    WrapPanel actions=Bar(setup);StackPanel controls=Card(left,"Owner–only paint actions");CheckBox enable=new CheckBox{Content="Enable selected paint for my account",IsChecked=false,Margin=new Thickness(0,7,0,9)};controls.Children.Add(enable);
+    actions.Children.Add(Btn("Load vehicle surface",async()=>{
+      string model=Convert.ToString(Selected(cars).Value);
+      // Asks only when switching to another vehicle with unsaved paint; reloading the same vehicle
+      // never discards anything.
+      if(draftModel!=""&&draftModel!=model&&draftDirty&&MessageBox.Show(this,"Discard unsaved paint when changing vehicle?","Change vehicle",MessageBoxButton.YesNo)!=MessageBoxResult.Yes)return;
+      Dictionary<string,object> geometry=await Call("designer/geometry",D("model",model));
+      // Clears the saved project id, so the surface must be saved again before export.
+      draftProject="";
+      // Paint is wiped only on a vehicle change; reloading the same vehicle keeps the current
+      // drawing.
+      if(draftModel!=model){draftPaint.Fill(true);draftDirty=false;draftModel=model;draftBatch="";}
+      batches.Items.Clear();
+      foreach(object batch in Arr(geometry,"batches"))batches.Items.Add(new Choice(batch,Convert.ToString(batch),null));
+      // Reselects the previous surface if the new list still has it, otherwise the first one.
+      batches.SelectedItem=batches.Items.Cast<Choice>().FirstOrDefault(x=>Convert.ToString(x.Value)==draftBatch);
+      if(batches.SelectedIndex<0&&batches.Items.Count>0)batches.SelectedIndex=0;
+      saved.Items.Clear();
+      // Saved paints come from the vehicle's own row, not from the geometry reply.
+      foreach(Dictionary<string,object> paint in Rows(Selected(cars).Data,"saved"))saved.Items.Add(new Choice(S(paint,"id",""),S(paint,"label",""),null));
+      if(saved.Items.Count>0)saved.SelectedIndex=0;
+      // The server decides whether enabling is allowed, and the box always starts unticked after a
+      // load.
+      enable.IsEnabled=B(geometry,"can_enable");enable.IsChecked=false;
+      await LiveryGuide(guide,info,model,Convert.ToString(Selected(batches).Value));},true));
+    // Sends only the selected saved paint when the box is ticked, otherwise an empty list.
+    actions.Children.Add(Btn("Save enabled liveries",()=>Act("car/shares",D("car",Convert.ToString(Selected(cars).Value),"liveries","enable","stock",false,"paints",enable.IsChecked==true?new[]{Convert.ToString(Selected(saved).Value)}:new string[0]),"Liveries saved for this account",true),true));
+    actions.Children.Add(Btn("Reset to stock",()=>Act("car/shares",D("car",Convert.ToString(Selected(cars).Value),"liveries","enable","stock",true),"Vehicle reset to stock",true))); controls.Children.Add(Text("Everyone else keeps the stock vehicle. You can also disable one of your saved paint jobs at any time.",12,false));
+    StackPanel simple=Card(left,"Simple paint");TextBox name=Input("Name your livery","",false);name.TextChanged+=(_,__)=>draftName=name.Text;simple.Children.Add(name);
+    // A colour string that cannot be parsed puts #FFFFFF back in the box but leaves the current
+    // paint colour unchanged.
+    TextBox color=Input("Colour",draftPaint.PaintColor.ToString(),false);simple.Children.Add(color);Button useColour=Btn("Use this colour",null,false);useColour.Click+=(_,__)=>{try{draftPaint.PaintColor=(Color)ColorConverter.ConvertFromString(color.Text);}catch(FormatException){color.Text="#FFFFFF";status.Text="Use a colour such as #26DF94";}};
+    WrapPanel pen=Bar(simple);pen.Children.Add(useColour);
+    pen.Children.Add(Btn("Blank white",()=>{draftPaint.Fill(true);draftDirty=true;return Task.FromResult(0);},false));
+    // Brush size runs from 1 to 612 (18 × 34) and starts at 48.
+    Slider size=new Slider{Minimum=1,Maximum=18*34,Value=48};size.ValueChanged+=(_,__)=>draftPaint.BrushSize=size.Value;Field(left,"Brush size",size,0);
+    Slider opacity=new Slider{Minimum=0,Maximum=1,Value=1};opacity.ValueChanged+=(_,__)=>draftPaint.OpacityAmount=opacity.Value;Field(left,"Transparency",opacity,0);TextBox text=Input("Add text (for example a name or number)","",false);simple.Children.Add(text);Bar(simple).Children.Add(Btn("Add text to this vehicle",()=>{draftPaint.AddText(text.Text);draftDirty=true;return Task.FromResult(0);},false));
+    // Hidden keeps the guide's space in the canvas while it is not shown.
+    CheckBox uv=new CheckBox{Content="Show EVO's Money Highway grid",IsChecked=true};uv.Click+=(_,__)=>{guide.Visibility=uv.IsChecked==true?Visibility.Visible:Visibility.Hidden;};simple.Children.Add(uv);
+    // Checks run in order: the selected vehicle and surface must match the loaded draft, a surface
+    // must be loaded, and the livery must have a name. A successful save stores the new project id
+    // and clears the unsaved flag.
+    Func<Task<string>> saveProject=async delegate(){if(Convert.ToString(Selected(cars).Value)!=draftModel||Convert.ToString(Selected(batches).Value)!=draftBatch)throw new InvalidOperationException("Load the selected vehicle surface before saving or exporting.");if(draftModel==""||draftBatch=="")throw new InvalidOperationException("Load a vehicle surface first.");if(name.Text.Trim()=="")throw new InvalidOperationException("Name your livery first.");Dictionary<string,object> result=await Call("designer/save",D("model",draftModel,"batch",draftBatch,"name",name.Text,"png",Convert.ToBase64String(draftPaint.Png())));draftProject=S(result,"id","");draftDirty=false;return draftProject;};
+    actions.Children.Add(Btn("Save my livery",async()=>{await saveProject();status.Text="Livery snapshot saved";},true));
+    // Saves first so the export uses the current drawing.
+    actions.Children.Add(Btn("Export for players",async()=>{await saveProject();await Act("designer/export",D("project",draftProject),"Livery exported",false);}));
+    // Publishes the last saved project id as it stands; unlike export it does not save first.
+    actions.Children.Add(Btn("Publish to the garage",()=>Act("designer/publish",D("project",draftProject),null,false),true));
+    ComboBox projects=Combo(Rows(d,"projects"),"",false);Field(right,"Saved liveries",projects,0);
+    Bar(right).Children.Add(Btn("Load saved livery",async()=>{if(projects.SelectedValue==null){MessageBox.Show(this,"You do not have a saved livery for this vehicle surface yet.");return;}await Act("designer/saved",D("project",Convert.ToString(projects.SelectedValue)),null,false);},false));
+  }
+}

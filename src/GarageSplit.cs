@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+public partial class Garage
+{
+    async void SaveSettingsDrafts()
+    {
+        settingsDraftTimer.Stop();
+        try
+        {
+            await FlushSettingsDrafts();
+        }
+        catch (Exception ex)
+        {
+            status.Text = "Edits are not saved: " + ex.Message;
+        }
+    }
+
+    async Task FlushSettingsDrafts()
+    {
+        while (settingsDrafts.Count > 0)
+        {
+            var f = settingsDrafts.First();
+            await Call("settings/draft/save", D("file", f.Key, "values", json.Deserialize<Dictionary<string, object>>(f.Value)));
+            string saved;
+            // Remove the draft only if it still holds the text just sent; an edit made during the
+            // await stays queued, and the loop saves it again.
+            if (settingsDrafts.TryGetValue(f.Key, out saved) && saved == f.Value) settingsDrafts.Remove(f.Key);
+        }
+        if (DrivePreferencesDirty())
+        {
+            string h = json.Serialize(pick);
+            await Call("drive/preferences", D("pick", json.Deserialize<Dictionary<string, object>>(h)));
+            // Recorded only after the call returns, so a failed save leaves preferences dirty for
+            // the next save.
+            savedDrivePreferences = h;
+        }
+        if (settingsDraftSaved != null) settingsDraftSaved();
+    }
+}
