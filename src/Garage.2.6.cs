@@ -14,22 +14,6 @@ using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
 using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 
 public partial class Garage : Window {
-	/// <summary>
-	/// Each entry is key, display label and accent hex colour, in that order.
-	/// </summary>
-	static readonly string[][] ColourSchemes = new[] {
-		new[] { "green", "Mint (default)", "#26DF94" },
-		new[] { "blue", "Ocean blue", "#69B1FF" },
-		new[] { "purple", "Violet", "#B79AFF" },
-		new[] { "red", "Rose", "#FF758B" },
-		new[] { "amber", "Amber", "#FFD166" },
-		new[] { "teal", "Teal", "#2EE6C8" },
-		new[] { "pink", "Pink", "#F472B6" },
-		new[] { "orange", "Orange", "#FFAC65" },
-		new[] { "graphite", "Graphite", "#CAD1DB" },
-		new[] { "light", "Light", "#0068AE" }
-	};
-
 	async Task SetDrivePrimaryTab() {
 		// Marks the Drive page as opened from this tab before navigating.
 		pick["via"] = "sp";
@@ -54,7 +38,7 @@ public partial class Garage : Window {
 		await Navigate("Account");
 	}
 
-	async Task ShowSettingsPresets() {
+	async Task ShowPresets() {
 		await Navigate("Settings presets");
 	}
 
@@ -129,7 +113,7 @@ public partial class Garage : Window {
 		return response;
 	}
 
-	async Task CallChecked(string method, Dictionary<string, object> args, string message, bool refresh) {
+	async Task Act(string method, Dictionary<string, object> args, string message, bool refresh = false) {
 		await Call(method, args);
 		status.Text = message;
 		if (refresh) {

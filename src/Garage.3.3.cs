@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using System;
 
 public partial class Garage : Window {
-  async Task Nav(string name) {
+  async Task Page(string name) {
     try {
       // Pending settings are saved before leaving the page; if saving throws, navigation stops and
       // the current page stays.
@@ -35,9 +35,10 @@ public partial class Garage : Window {
       foreach (Button b in nav.Children) { bool selected = Convert.ToString(b.Tag) == group; b.Background = selected ? Brush("Field") : Brushes.Transparent; b.Foreground = Brush(selected ? "Accent" : "Fg");
         foreach (MenuItem item in b.ContextMenu.Items) { item.IsCheckable = true; item.IsChecked = Convert.ToString(item.Tag) == selectedSubpage; }
       }
+      if (IsLocked(name)) { LockedPage(selectedSubpage); status.Text = selectedSubpage + " is locked"; return; }
       status.Text = "Loading " + selectedSubpage + "…";
       // Any name not matched here falls through to the diagnostics page.
-      try { if (name == "Drive") await DrivePage(c); else if (name == "Cars" || name == "Tracks") await ContentBrowser(c, name == "Cars"); else if (name == "Session presets") await SessionLibrary(c); else if (name == "Settings") await SettingsPage(c); else if (name == "Backup & Restore") await BackupsPage(c); else if (name == "Settings presets") await SettingsPresetsPage(c); else if (name == "Account") await AccountPage(c); else if (name == "Session History") await HistoryPage(c); else if(name=="Replays") await ReplaysPage(c); else if(name=="Setups") await SetupsPage(c); else if(name=="Mods") await ModsPage(c); else if(name=="Content") await ContentPage(c, null); else if(name=="Host") await HostingPage(c); else if(name=="Online lobbies") await LobbiesPage(c); else if(name=="Time Attack Challenges") await ChallengesPage(c); else if(name=="Liveries") await LiveriesPage(c); else await DiagnosticsPage(c);
+      try { if (name == "Drive") await DrivePage(c); else if (name == "Cars" || name == "Tracks") await ContentBrowser(c, name == "Cars"); else if (name == "Session presets") await SessionLibrary(c); else if (name == "Settings") await SettingsPage(c); else if (name == "Backup & Restore") await BackupsPage(c); else if (name == "Settings presets") await SettingsPresetsPage(c); else if (name == "Account") await AccountPage(c); else if (name == "Session History") await HistoryPage(c); else if(name=="Replays") await ReplaysPage(c); else if(name=="Setups") await SetupsPage(c); else if(name=="Mods") await ModsPage(c); else if(name=="Content") await ContentPage(c, null); else if(name=="Host") await HostingPage(c); else if(name=="Online lobbies") await LobbiesPage(c); else if(name=="Time Attack Challenges") await ChallengesPage(c); else if(name=="Liveries") await LiveriesPage(c); else if(name=="Store") await StorePage(c); else if(name=="News") await NewsPage(c); else await DiagnosticsPage(c);
         if (c == generation) status.Text = "Ready";
       } catch (Exception ex) { if (c == generation) { navigationError = ex; page.Children.Add(Text(ex.Message, 14, false)); status.Text = "Could not load " + name + ". " + ex.Message; } }
   }

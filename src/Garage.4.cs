@@ -36,7 +36,7 @@ public partial class Garage : Window {
     /// <summary>
     /// The flag is set before Close, so code run during closing already sees the update as queued.
     /// </summary>
-    async Task AppUpdate() { await Call("update/apply", D("relaunch", true)); updateQueued = true; Close(); }
+    async Task RestartForUpdate() { await Call("update/apply", D("relaunch", true)); updateQueued = true; Close(); }
     /// <summary>
     /// Exceptions are caught here because this handler is async void, so an exception that escaped
     /// it would reach the dispatcher instead of a caller.

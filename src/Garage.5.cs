@@ -20,12 +20,11 @@ using WpfBrushes = System.Windows.Media.Brushes;
 using WpfButton = System.Windows.Controls.Button;
 
 public partial class Garage : Window {
-  protected override async void OnSourceInitialized(EventArgs e) {
+  async Task BootstrapPlatform() {
     try {
       bridge = new Bridge ();
       await Call ("hello");
       await RefreshEntitlement(true);
-      await Navigate("Drive");
       await UpdateAccountButton();
       PrefetchLobbies();
       if (!Environment.GetCommandLineArgs().Contains("--capture-ui")) {
@@ -73,7 +72,7 @@ public partial class Garage : Window {
           }
 
           // Layout is settled at Render priority before the window is drawn.
-          await Dispatcher.InvokeAsync(SettleLayout, DispatcherPriority.Render);
+          await Dispatcher.InvokeAsync(RefreshLayout, DispatcherPriority.Render);
 
           RenderTargetBitmap bitmap = new RenderTargetBitmap((int)ActualWidth, (int)ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
           bitmap.Render(this);
@@ -114,42 +113,8 @@ public partial class Garage : Window {
         await VerifyUI();
       }
     } catch (Exception ex) {
-      // This is an async void override, so anything not caught here is reported nowhere else.
+      // Reported here, so Drive still opens after a failed start.
       Error(ex);
-    }
-  }
-
-  protected override async void OnClosing(CancelEventArgs e) {
-    if (backupBusy) {
-      e.Cancel = true;
-
-      status.Text = "Finish saving or applying settings before closing Garage.";
-      return;
-    }
-
-    // Closing goes ahead only when no drafts are queued, the last flush has finished and drive
-    // preferences are unchanged.
-    if (settingsDrafts.Count == 0 && settingsDraftFlush.IsCompleted && !DrivePreferencesDirty()) {
-      return;
-    }
-
-    e.Cancel = true;
-    // A close requested during the flush stays cancelled. The Close() after the flush runs once
-    // the flush has finished.
-    if (savingBeforeClose) {
-      return;
-    }
-
-    savingBeforeClose = true;
-    try {
-      try {
-        await FlushSettingsDrafts();
-        Close();
-      } catch (Exception ex) {
-        Error(ex);
-      }
-    } finally {
-      savingBeforeClose = false;
     }
   }
 

@@ -153,6 +153,8 @@ public partial class Garage : Window {
             button.Content = IconLabel(s[0], s[0]);
             button.Width = 124; button.HorizontalContentAlignment = HorizontalAlignment.Left;
             button.Style = (Style)Resources["Navigation"]; button.Tag = s[0];
+            button.ContextMenu = new ContextMenu();
+            foreach (var p in s.Skip(1)) button.ContextMenu.Items.Add(MenuAction(p, async delegate { await Show(p); }, p));
             button.Margin = new Thickness(0, 0, 0, 4);
             nav.Children.Add(button);
         }
@@ -232,22 +234,4 @@ public partial class Garage : Window {
     /// </summary>
     bool IsLocked(string name) { return !entitled && name != "Drive" && name != "Account"
         && (name != "Cars" && name != "Tracks" || !pickingContent); }
-
-    async Task RefreshEntitlement(bool cached) {
-        try {
-            var r = await bridge.GetAccount(cached);
-            // Read before entitled is overwritten so a change from locked to entitled can be
-            // detected and the current page redrawn unlocked.
-            var wasLocked = !entitled && current != "Drive" && current != "Account";
-            entitled = Has(r, "entitled", true);
-            // Falls back to an empty dictionary, so subscriptionInfo is never null.
-            subscriptionInfo = Obj(r, "subscription") ?? new Dictionary<string, object>();
-            if (wasLocked && entitled) await Show(current);
-        } catch (Exception ex) {
-            // Only a not-entitled error revokes access; any other failure keeps the previous
-            // entitled value.
-            if (IsNotEntitled(ex)) entitled = false;
-            Status("Could not verify your subscription: " + UiMessage(ex));
-        }
-    }
 }

@@ -18,7 +18,7 @@ public partial class Garage
         }
     }
 
-    async Task FlushSettingsDrafts()
+    async Task PersistSettingsDrafts()
     {
         while (settingsDrafts.Count > 0)
         {

@@ -336,9 +336,4 @@ public partial class Garage : Window
 	{
 		return N(x, "index", 0) == N(pick, "track_index", 0);
 	}
-
-	private static bool IsNotEmpty(string x)
-	{
-		return x != "";
-	}
 }
