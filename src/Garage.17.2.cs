@@ -179,33 +179,4 @@ public partial class Garage : Window
         if (rows.Count == 0)
             show();
     }
-
-    async Task RunBackup(Func<Task> operation)
-    {
-        // The whole body is disabled first and re-enabled in finally, so navigation stays locked
-        // for the full operation and is unlocked even if it throws.
-        backupBusy = true;
-        // The cast assumes every child of nav is a Button; any other element type would throw
-        // here.
-        foreach (Button child in nav.Children)
-            child.IsEnabled = false;
-        page.IsEnabled = false;
-        presetsButton.IsEnabled = false;
-        accountButton.IsEnabled = false;
-        try { await operation(); }
-        finally
-        {
-            backupBusy = false;
-            // During window close the controls are left disabled, so nothing can be clicked while
-            // the window is shutting down.
-            if (!closing)
-            {
-                page.IsEnabled = true;
-                presetsButton.IsEnabled = true;
-                accountButton.IsEnabled = true;
-                foreach (Button child in nav.Children)
-                    child.IsEnabled = true;
-            }
-        }
-    }
 }

@@ -75,4 +75,114 @@ public partial class Garage : Window {
     ComboBox projects=Combo(Rows(d,"projects"),"",false);Field(right,"Saved liveries",projects,0);
     Bar(right).Children.Add(Btn("Load saved livery",async()=>{if(projects.SelectedValue==null){MessageBox.Show(this,"You do not have a saved livery for this vehicle surface yet.");return;}await Act("designer/saved",D("project",Convert.ToString(projects.SelectedValue)),null,false);},false));
   }
+    private sealed partial class DesignerScope
+    {
+        public ComboBox cars;
+        public ComboBox batches;
+        public ComboBox saved;
+        public CheckBox enable;
+        public TextBox name;
+        public System.Windows.Shapes.Path guide;
+        public TextBlock info;
+        public TextBox color;
+        public Slider size;
+        public Slider opacity;
+        public TextBox text;
+        public CheckBox uv;
+        public Func<Task<string>> saveProject;
+        public ComboBox projects;
+        public Garage owner;
+
+        public void OnNameChanged(object s, TextChangedEventArgs e)
+        {
+            this.owner.draftName = this.name.Text;
+        }
+
+        public async Task LoadVehicle()
+        {
+            string model = Convert.ToString(Selected(this.cars).Value);
+            // The discard prompt only appears when a different vehicle is chosen while unsaved
+            // paint exists; answering No leaves the current vehicle and paint untouched.
+            if (this.owner.draftModel != "" && this.owner.draftModel != model && this.owner.draftDirty && MessageBox.Show(this.owner, "Discard unsaved paint when changing vehicle?", "Change vehicle", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+            Dictionary<string, object> geometry = await this.owner.Call("designer/geometry", D(new object[] { "model", model }));
+            // The project name is cleared on every load, even when the same vehicle is reloaded
+            // and its paint is kept.
+            this.owner.draftProject = "";
+            // Paint, dirty flag and part group are reset only when the vehicle actually changes,
+            // so reloading the same model keeps the painting and the chosen part group.
+            if (this.owner.draftModel != model)
+            {
+                this.owner.draftPaint.Fill(true);
+                this.owner.draftDirty = false;
+                this.owner.draftModel = model;
+                this.owner.draftBatch = "";
+            }
+            this.batches.Items.Clear();
+            foreach (object batch in Arr(geometry, "batches"))
+                this.batches.Items.Add(new Choice(batch, Convert.ToString(batch)));
+            // Reselects the part group that was active before; when the geometry no longer lists
+            // it, the next line falls back to the first group.
+            this.batches.SelectedItem = this.batches.Items.Cast<Choice>().FirstOrDefault(delegate(Choice x) { return Convert.ToString(x.Value) == this.owner.draftBatch; });
+            if (this.batches.SelectedIndex < 0 && this.batches.Items.Count > 0) this.batches.SelectedIndex = 0;
+            this.saved.Items.Clear();
+            foreach (Dictionary<string, object> row in Rows(Selected(this.cars).Data, "saved"))
+                this.saved.Items.Add(new Choice(S(row, "id", ""), S(row, "label", "")));
+            if (this.saved.Items.Count > 0) this.saved.SelectedIndex = 0;
+            this.enable.IsEnabled = B(geometry, "can_enable");
+            // The enable box is always cleared on load and only clickable when the geometry
+            // reports can_enable.
+            this.enable.IsChecked = false;
+            await this.owner.LiveryGuide(this.guide, this.info, model, Convert.ToString(Selected(this.batches).Value));
+        }
+
+        /// <summary>
+        /// An async void handler must catch its own errors, since an exception escaping it would
+        /// not reach any caller.
+        /// </summary>
+        public async void OnBatchChanged(object s, SelectionChangedEventArgs e)
+        {
+            // Ignores changes while the list is cleared during a vehicle load or before any
+            // vehicle is loaded.
+            if (this.batches.SelectedIndex < 0 || this.owner.draftModel == "") return;
+            try { await this.owner.LiveryGuide(this.guide, this.info, this.owner.draftModel, Convert.ToString(Selected(this.batches).Value)); }
+            catch (Exception ex) { this.owner.Error(ex); }
+        }
+
+        public void OnColorApplied(object s, RoutedEventArgs e)
+        {
+            // An unparsable colour resets the box to white and shows a hint; the brush colour
+            // keeps its previous value.
+            try { this.owner.draftPaint.PaintColor = (System.Windows.Media.Color) System.Windows.Media.ColorConverter.ConvertFromString(this.color.Text); }
+            catch (FormatException)
+            {
+                this.color.Text = "#FFFFFF";
+                this.owner.status.Text = "Use a colour such as #26DF94";
+            }
+        }
+
+        public void OnSizeChanged(object s, RoutedPropertyChangedEventArgs<double> e)
+        {
+            this.owner.draftPaint.BrushSize = this.size.Value;
+        }
+
+        public void OnOpacityChanged(object s, RoutedPropertyChangedEventArgs<double> e)
+        {
+            this.owner.draftPaint.OpacityAmount = this.opacity.Value;
+        }
+
+        public Task AddText()
+        {
+            this.owner.draftPaint.AddText(this.text.Text);
+            // Text marks the draft dirty so changing vehicle will ask before discarding it.
+            this.owner.draftDirty = true;
+            return Task.FromResult(0);
+        }
+
+        public void OnGuideToggled(object s, RoutedEventArgs e)
+        {
+            // Hidden, not Collapsed, keeps the guide's layout space so the painting area does not
+            // shift when toggled.
+            this.guide.Visibility = this.uv.IsChecked == true ? Visibility.Visible : Visibility.Hidden;
+        }
+    }
 }

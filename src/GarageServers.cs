@@ -213,4 +213,51 @@ public partial class Garage
         if (list.mine != generation) return;
         await Dispatcher.InvokeAsync(list.FinishLoad);
     }
+    private sealed partial class ServerBrowser{
+        public List<Dictionary<string,object>> cars;
+        public Dictionary<string,Dictionary<string,object>> carById;
+        public List<Dictionary<string,object>> rows;
+        public TextBox search;
+        public Button refresh;
+        public TextBlock summary;
+        public TextBlock freshness;
+        public TextBlock contentStatus;
+        public WrapPanel flags;
+        public CheckBox populated;
+        public CheckBox slots;
+        public CheckBox unlocked;
+        public CheckBox lowPing;
+        public CheckBox missingOnly;
+        public CheckBox hideGarage;
+        public ComboBox track;
+        public ComboBox car;
+        public ComboBox sort;
+        public Grid split;
+        public DataGrid table;
+        public StackPanel detail;
+        public bool updatingFilters;
+        public bool loading;
+        public bool contentChecking;
+        public bool contentChecked;
+        public bool capturing;
+        public string chosenCar;
+        public HashSet<string> installedCars;
+        public Action details;
+        public Action draw;
+        public Action<Dictionary<string,object>> apply;
+        public Func<bool,bool,Task> load;
+        public TextBlock progress;
+        public Garage owner;
+        public int mine;
+        public CheckBox Flag(string label,bool on){CheckBox chip=owner.Check(label,on);chip.Style=(Style)owner.Resources["ToggleChip"];flags.Children.Add(chip);return chip;}
+        /// <summary>
+        /// The side column gets 40% of the width, capped at 280; e.g. 500 wide gives 200, 1000 wide
+        /// gives 280.
+        /// </summary>
+        public void SplitWidthChanged(object s,SizeChangedEventArgs e){split.ColumnDefinitions[1].Width=new GridLength(Math.Min(280,split.ActualWidth*0.4));}
+        /// <summary>
+        /// Table height follows the split, minus 8, never below 100.
+        /// </summary>
+        public void SplitHeightChanged(object s,SizeChangedEventArgs e){table.Height=Math.Max(100,split.ActualHeight-8);}
+    }
 }
