@@ -219,6 +219,8 @@ public partial class Garage : Window {
                     MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 if (!PersistUnlockedDraft()) e.Cancel = true;
         };
+        // Holds the close while settings drafts or drive preferences are still being saved.
+        Closing += OnClosing;
         Closed += delegate {
             closing = true;
             if (settingsDraftTimer != null) settingsDraftTimer.Stop();
