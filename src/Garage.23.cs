@@ -12,7 +12,7 @@ public partial class Garage : Window
     /// Builds the session presets page. mine is the page generation this build belongs to; every
     /// await is followed by a check against it.
     /// </summary>
-    async Task ShowSessionLibrary(int mine)
+    async Task SessionLibrary(int mine)
     {
         Dictionary<string,object> state = await Call("drive/presets", null);
         // If another navigation happened while the request was pending, stop so this stale page is

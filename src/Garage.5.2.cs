@@ -16,16 +16,6 @@ public partial class Garage : Window {
     await Navigate("Drive");
   }
 
-  async Task Cancel() {
-    await Act("drive/cancel", null, "Launch cancelled", false);
-  }
-
-  async Task BeginDrive() {
-    Keyboard.ClearFocus();
-    // A copy of pick is sent, so edits made while the request runs do not change it.
-    await Act("drive/start", new Dictionary<string, object>(pick), "Starting EVO session…", false);
-  }
-
   Panel DrivePage() {
     // Captured once so every handler below can tell whether this page is still current.
     int mine = generation;

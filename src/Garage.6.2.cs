@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Input;
 
 public partial class Garage : Window
 {
@@ -14,7 +15,7 @@ public partial class Garage : Window
     /// Builds the Drive page. mine is the generation this render started under. Each await is
     /// followed by a generation check, so a newer render makes this one stop adding controls.
     /// </summary>
-    async Task RenderDrive(int mine)
+    async Task DrivePage(int mine)
     {
         var o = await Call("drive");
         // A newer render began while the call was pending, so this result is stale and is dropped.
@@ -76,6 +77,7 @@ public partial class Garage : Window
         var tuning = new StackPanel { Visibility = System.Windows.Visibility.Collapsed };
         var assists = new StackPanel { MinHeight = 310, Visibility = System.Windows.Visibility.Collapsed };
         form.Children.Add(session); form.Children.Add(tuning); form.Children.Add(assists);
+        var context = new DriveContext { car = car, session = session, tuning = tuning, assists = assists, garage = this, mine = mine };
         var sectionButtons = new Dictionary<string, RadioButton>();
         foreach (var sec in new[] { "Session", "Tuning", "Assists" })
         {
@@ -94,12 +96,14 @@ public partial class Garage : Window
                     ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
                 page.UpdateLayout();
             };
+            // The Assists tab loads the driver's assists each time it is opened.
+            if (sec == "Assists") b.Checked += new AssistsLoader { drive = context, section = sec }.OnClick;
         }
         tuning.Children.Add(Text("Vehicle tuning", 20, true));
         var book = Section(tuning, "Paint and livery");
-        var liveryCard = (StackPanel)book.Content;
+        var liveryCard = (StackPanel)book.Content; context.liveryCard = liveryCard;
         liveryCard.Children.Add(Text("Load this car’s available paints when you want to change its livery.", 12, false));
-        liveryCard.Children.Add(Btn("Load available paints", () => LoadLiveryChoices(liveryCard, car), false));
+        liveryCard.Children.Add(Btn("Load available paints", context.LoadLivery, false));
         // --- suspension protection ---
         var rk = Section(tuning, "Suspension protection");
         var rep = (StackPanel)rk.Content;
@@ -133,7 +137,7 @@ public partial class Garage : Window
         // session controls instead.
         if (S(pick, "via", "sp") != "sp")
         {
-            await OnlineControls(session, o, mine);
+            await ChooseServerInner(session, o, mine);
         }
         else
         {
@@ -194,7 +198,7 @@ public partial class Garage : Window
                         "model", S(car, "model", ""), "ratio", ratio.Value));
                     // Clearing the draft makes the next render read the saved state back from the
                     // server.
-                    if (B(result, "ok")) { driveGearingDraft = null; Note(result); }
+                    if (B(result, "ok")) { driveGearingDraft.Clear(); Note(result); }
                 }, true);
                 save.IsEnabled = !B(drive, "running"); rt.Children.Add(save);
                 if (B(drive, "running")) rt.Children.Add(Text("Close EVO before changing gearing.", 12, false));
@@ -224,7 +228,7 @@ public partial class Garage : Window
                     ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
             };
             showDuration();
-            extended.Click += delegate { showDuration(); };
+            extended.Click += delegate { pick["no_time_limit"] = extended.IsChecked == true; showDuration(); };
 
             var env = Text("Conditions", 17, true); env.Margin = new Thickness(0, 16, 0, 4); session.Children.Add(env);
             var sarr = Bar(session); sarr.MaxWidth = 800;
@@ -254,7 +258,7 @@ public partial class Garage : Window
                         want ? "Use single-make AI only?" : "Use mixed AI grid?",
                         want ? "EVO will fill AI cars with the selected car model where available."
                              : "EVO can use varied AI car models.",
-                        "OK", delegate { single.IsChecked = want; });
+                        "OK", delegate { single.IsChecked = want; pick["single_make"] = want; });
                 };
                 BindChoice(ai, "Race length type", "race_type", new object[] { "LAPS", "TIME" }, "LAPS");
                 BindNumber(ai, "Race laps", "race_laps", 10, 1, 999);
@@ -279,22 +283,59 @@ public partial class Garage : Window
         var rp = new WrapPanel {
             HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = System.Windows.VerticalAlignment.Center };
         Grid.SetColumn(rp, 1); act.Children.Add(rp);
-        var cancel = Btn("Cancel launch", CancelAsync, false);
+        var cancel = Btn("Cancel launch", Cancel, false);
         cancel.Visibility = System.Windows.Visibility.Collapsed;
         rp.Children.Add(cancel);
         // The same button launches single player or joins online, depending on via.
-        var go = Btn(S(pick, "via", "sp") == "sp" ? "Drive" : "Join session", LaunchAsync, true);
+        var go = Btn(S(pick, "via", "sp") == "sp" ? "Drive" : "Join session", BeginDrive, true);
         go.MinWidth = 145; go.FontSize = 16; go.Margin = new Thickness(8, 0, 0, 0);
         rp.Children.Add(go);
         var state = Text("Ready when you are.", 13, false);
         state.Foreground = Brush("Dim"); state.Margin = new Thickness(0, 0, 18, 0);
         state.VerticalAlignment = System.Windows.VerticalAlignment.Center;
         act.Children.Add(state);
-        // PollEngine updates the status text and the cancel button while a launch is pending or
+        // RefreshStatus updates the status text and the cancel button while a launch is pending or
         // the game exits.
-        Poll(() => PollEngine(state, cancel), 2); // launch confirmation / exit
+        context.cancel = cancel; context.state = state;
+        Poll(context.RefreshStatus, 2); // launch confirmation / exit
         // Restore the last selected options tab.
         sectionButtons[sectionButtons.ContainsKey(driveSection) ? driveSection : "Session"].IsChecked = true;
+    }
+    async Task Cancel() {
+        await Act("drive/cancel", null, "Launch cancelled", false);
+    }
+
+    async Task BeginDrive() {
+        Keyboard.ClearFocus();
+        // A copy of pick is sent, so edits made while the request runs do not change it.
+        await Act("drive/start", new Dictionary<string, object>(pick), "Starting EVO session…", false);
+    }
+
+    /// <summary>
+    /// A car or track card: the kicker above a tile that shows the picture and the name and
+    /// opens target. LoadThumbnail fills the picture, the first child of the tile's content.
+    /// </summary>
+    StackPanel HeroCard(string kicker, Dictionary<string, object> row, string target)
+    {
+        var card = new StackPanel { Margin = new Thickness(0, 0, 0, 8) };
+        var top = Text(kicker, 12, true); top.Foreground = Brush("Accent"); card.Children.Add(top);
+        var content = new StackPanel();
+        content.Children.Add(new System.Windows.Controls.Image { MaxHeight = 140, Stretch = System.Windows.Media.Stretch.Uniform,
+            Visibility = System.Windows.Visibility.Collapsed, Margin = new Thickness(0, 0, 0, 8) });
+        content.Children.Add(Text(S(row, "label", ""), 18, true));
+        var tile = Btn(kicker + " · " + S(row, "label", ""), new NavLink { target = target, garage = this }.Open, false);
+        tile.Style = (Style)Resources["ContentTile"]; tile.Content = content;
+        card.Children.Add(tile);
+        return card;
+    }
+    /// <summary>Shows a saved change in the status line with the notes the backend sent.</summary>
+    void Note(Dictionary<string, object> result) { status.Text = "Saved" + Notes(result); }
+    /// <summary>Race and AI controls depend on the session type, so a new type rebuilds the page.</summary>
+    async void ModeChanged(object s, SelectionChangedEventArgs e) { await Navigate("Drive"); }
+    /// <summary>Asks before a change; confirmed runs only when the player presses OK.</summary>
+    void ShowYesNoDialog(string title, string message, string ok, Action confirmed)
+    {
+        if (MessageBox.Show(this, message, title, MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK) confirmed();
     }
     /// <summary>
     /// Fills a hero tile's image from the thumbnail the backend reports. It expects

@@ -8,10 +8,6 @@ public partial class Garage : Window {
 
     Task UpdateAccountButton() { throw new NotImplementedException(); }
 
-    Task DrivePage(int c) { throw new NotImplementedException(); }
-
-    Task SessionLibrary(int c) { throw new NotImplementedException(); }
-
     Task ContentBrowser(int c, bool cars) { throw new NotImplementedException(); }
 
     Task ContentPage(int c, WrapPanel tools) { throw new NotImplementedException(); }
