@@ -11,7 +11,7 @@ using System.Windows.Input;
 using System.Web.Script.Serialization;
 
 public partial class Garage : Window {
-  private sealed partial class LobbyBrowser {
+  private sealed partial class ServerBrowser {
     public void ApplyLobbies(Dictionary<string,object> result)
     {
       contentChecking = B(result,"content_checking");
@@ -36,8 +36,15 @@ public partial class Garage : Window {
         r["players_label"] = N(r,"players",0).ToString("0") + " / " + (N(r,"max_players",0)>0 ? N(r,"max_players",0).ToString("0") : "?");
         r["ping_label"] = N(r,"ping",0)>0 ? N(r,"ping",0).ToString("0")+" ms" : "—";
         r["access_label"] = B(r,"locked") ? "Password" : "Open";
+        // Ping bands: unknown, up to 60, up to 150, above. Occupancy is capped at 100 and is 0 when
+        // the max is unknown.
+        double png = N(r,"ping",0);
+        r["_pingBrush"] = garage.Brush(png<=0 ? "#454F5C" : png<=60 ? "#28633E" : png<=150 ? "#79601D" : "#963F36");
+        r["_garageBadge"] = B(r,"evo_garage") ? Visibility.Visible : Visibility.Collapsed;
+        r["_occupancy"] = N(r,"max_players",0)>0 ? Math.Min(100,100*N(r,"players",0)/N(r,"max_players",0)) : 0;
         var content = Obj(Val(r,"content",null));
         r["content_label"] = S(content,"label","Unknown");
+        r["sub_label"] = S(r,"access_label","") + " · " + S(r,"session_label","") + " · " + S(r,"content_label","");
         string carLabels = string.Join(" ", ids.Select(id=>carById.ContainsKey(id)?S(carById[id],"label",""):id).ToArray());
         // Underscores become spaces so ids match word searches, and the raw ids are appended again
         // so their underscore form still matches.
@@ -49,8 +56,8 @@ public partial class Garage : Window {
       // Repopulating the track list raises selection events; this flag marks them as internal so
       // they are not taken as a user change of the filter.
       updatingFilters = true;
-      string keep = cbx.lobbyTrackFilter;
-      track.Items.Clear(); track.Items.Add(new Choice("","Any track",null));
+      string keep = garage.lobbyTrackFilter;
+      track.ItemsSource = null; track.Items.Clear(); track.Items.Add(new Choice("","Any track",null));
       foreach(var v in rows.Select(x=>S(x,"track_label","")).Distinct().OrderBy(x=>x,StringComparer.OrdinalIgnoreCase))
         track.Items.Add(new Choice(v,v,null));
       if(keep != "" && !track.Items.Cast<Choice>().Any(x=>Convert.ToString(x.Value) == keep)) track.Items.Add(new Choice(keep,keep + " · unavailable",null));
@@ -73,11 +80,11 @@ public partial class Garage : Window {
     {
       // Only one load runs at a time, and a browser whose generation no longer matches the owner's
       // does nothing.
-      if(loading || mine != cbx.generation) return;
+      if(loading || mine != garage.generation) return;
       loading = true; if(refresh != null) refresh.IsEnabled = false;
       // The generation is checked again after the await so a result that arrives after a newer
       // generation started is not applied.
-      try { var result = await cbx.Call(cached?"drive/lobby-content":"drive/servers", D("refresh_content",recheck)); if(mine != cbx.generation) return; cbx.lobbyData = result; apply(result); }
+      try { var result = await garage.Call(cached?"drive/lobby-content":"drive/servers", D("refresh_content",recheck)); if(mine != garage.generation) return; garage.lobbyData = result; apply(result); }
       finally { loading = false; if(refresh != null) refresh.IsEnabled = true; }
     }
 
@@ -85,7 +92,7 @@ public partial class Garage : Window {
 
     public async Task CaptureList()
     {
-      await cbx.Act("drive/capture", null, "Capturing EVO’s server list…", false);
+      await garage.Act("drive/capture", null, "Capturing EVO’s server list…", false);
       capturing = true;
     }
 
@@ -93,7 +100,7 @@ public partial class Garage : Window {
     {
       if(capturing)
       {
-        var result = await cbx.Call("drive/status", null); if(mine != cbx.generation) return;
+        var result = await garage.Call("drive/status", null); if(mine != garage.generation) return;
         progress.Text = S(result,"hint","") + " " + S(result,"fault","");
         // Any of these phases ends the capture, and the list is reloaded from the server so a
         // finished capture shows up.
@@ -115,21 +122,21 @@ public partial class Garage : Window {
 
     public void FocusSearch()
     {
-      if(mine == cbx.generation) search.Focus();
+      if(mine == garage.generation) search.Focus();
     }
 
     private static string AsText(object x) { return Convert.ToString(x); }
 
     private static Dictionary<string,object> CopyRow(Dictionary<string,object> x) { return new Dictionary<string,object>(x); }
 
-    private async Task OpenMods() { await cbx.Navigate("Mods"); }
+    private async Task OpenMods() { await garage.Navigate("Mods"); }
 
     private static string CarLabel(Dictionary<string,object> x) { return S(x,"label",""); }
 
     private static Choice CarChoice(Dictionary<string,object> x) { return new Choice(S(x,"id",""),S(x,"label",""),x); }
 
     internal sealed class JoinDialog {
-      public LobbyBrowser owner;
+      public ServerBrowser owner;
       public Dictionary<string,object> row;
       public ComboBox joinCar;
 
@@ -150,7 +157,7 @@ public partial class Garage : Window {
         var car = Selected(joinCar);
         // An empty value means no allowed installed car was chosen, so the join stops here.
         if(Convert.ToString(car.Value) == "") throw new InvalidOperationException("Choose an installed car allowed by this lobby.");
-        owner.cbx.SelectLobby(row, Convert.ToString(car.Value)); Keyboard.ClearFocus(); await owner.cbx.Navigate("Drive"); owner.cbx.status.Text = "Selected " + S(row,"name","") + ". Enter a password if required, then Join session.";
+        owner.garage.SelectLobby(row, Convert.ToString(car.Value)); Keyboard.ClearFocus(); await owner.garage.Navigate("Drive"); owner.garage.status.Text = "Selected " + S(row,"name","") + ". Enter a password if required, then Join session.";
       }
     }
   }

@@ -28,8 +28,6 @@ public partial class Garage : Window {
 
     Task StorePage(int c) { throw new NotImplementedException(); }
 
-    Task LobbiesPage(int c) { throw new NotImplementedException(); }
-
     Task HostingPage(int c) { throw new NotImplementedException(); }
 
     Task HistoryPage(int c) { throw new NotImplementedException(); }
