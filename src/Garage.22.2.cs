@@ -57,7 +57,7 @@ public partial class Garage : Window {
       // they are not taken as a user change of the filter.
       updatingFilters = true;
       string keep = garage.lobbyTrackFilter;
-      track.ItemsSource = null; track.Items.Clear(); track.Items.Add(new Choice("","Any track",null));
+      track.Items.Clear(); track.Items.Add(new Choice("","Any track",null));
       foreach(var v in rows.Select(x=>S(x,"track_label","")).Distinct().OrderBy(x=>x,StringComparer.OrdinalIgnoreCase))
         track.Items.Add(new Choice(v,v,null));
       if(keep != "" && !track.Items.Cast<Choice>().Any(x=>Convert.ToString(x.Value) == keep)) track.Items.Add(new Choice(keep,keep + " · unavailable",null));
