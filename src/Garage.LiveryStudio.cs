@@ -8,19 +8,23 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 
 public partial class Garage : Window {
-  async Task Live() {
-    int mine = generation;
+  async Task LiveriesPage(int mine) {
     Dictionary<string,object> d = await Call("designer/projects",null);
     // Same generation check as hosting: a stale projects reply is dropped.
     if(mine!=generation)return;PageTitle("",null);
     StackPanel left = new StackPanel();StackPanel right = new StackPanel();page.Children.Add(Split(left,right,390));
-    StackPanel setup = Card(left,"Choose vehicle, application, and orientation");ComboBox cars=VehicleCombo((List<Dictionary<string,object>>)d["cars"]);
+    StackPanel setup = Card(left,"Choose vehicle, application, and orientation");ComboBox cars=VehicleCombo(Rows(d,"cars"));
     cars.Width=360;Field(setup,"Vehicle",cars,0);
     ComboBox batches=new ComboBox();batches.Width=360;
     Field(setup,"Body, window, interior, or wheel",batches,0);
     ComboBox saved=new ComboBox{Width=360};Field(setup,"Saved paint",saved,0);
     Border preview=new Border{Width=360,Height=200,Background=Brushes.White,Margin=new Thickness(0,0,0,8)};Canvas canvas=new Canvas{Width=360,Height=200};preview.Child=canvas;setup.Children.Add(preview);
-    Path guide=new Path{Stroke=Brushes.Black,StrokeThickness=1};canvas.Children.Add(guide);TextBlock info=new TextBlock{TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,8)};setup.Children.Add(info);
+    // The paint surface outlives the page so unsaved strokes stay; an element has one parent, so it
+    // leaves the old canvas first. It fills the canvas under the guide, and a stroke marks the draft
+    // dirty (one handler, however often the page is built).
+    if(draftPaint==null)draftPaint=new PaintSurface();if(draftPaint.Parent is Panel)((Panel)draftPaint.Parent).Children.Remove(draftPaint);
+    draftPaint.Width=canvas.Width;draftPaint.Height=canvas.Height;canvas.Children.Add(draftPaint);draftPaint.MouseLeftButtonDown-=MarkPaintDirty;draftPaint.MouseLeftButtonDown+=MarkPaintDirty;
+    Path guide=new Path{Stroke=Brushes.Black,StrokeThickness=1,IsHitTestVisible=false};canvas.Children.Add(guide);TextBlock info=new TextBlock{TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,8)};setup.Children.Add(info);
     // Ignores the empty selection that clearing the list causes, and any change before a vehicle
     // surface is loaded.
     batches.SelectionChanged+=async(_,__)=>{if(batches.SelectedIndex<0||draftModel=="")return;try{await LiveryGuide(guide,info,draftModel,Convert.ToString(Selected(batches).Value));}catch(Exception error){Error(error);}};
@@ -57,7 +61,9 @@ public partial class Garage : Window {
     // paint colour unchanged.
     TextBox color=Input("Colour",draftPaint.PaintColor.ToString(),false);simple.Children.Add(color);Button useColour=Btn("Use this colour",null,false);useColour.Click+=(_,__)=>{try{draftPaint.PaintColor=(Color)ColorConverter.ConvertFromString(color.Text);}catch(FormatException){color.Text="#FFFFFF";status.Text="Use a colour such as #26DF94";}};
     WrapPanel pen=Bar(simple);pen.Children.Add(useColour);
-    pen.Children.Add(Btn("Blank white",()=>{draftPaint.Fill(true);draftDirty=true;return Task.FromResult(0);},false));
+    pen.Children.Add(Btn("Blank white",FillDraftWhole,false));
+    pen.Children.Add(Btn("Brush",SelectBrush,false));pen.Children.Add(Btn("Eraser",SelectEraser,false));pen.Children.Add(Btn("Undo",UndoPaint,false));pen.Children.Add(Btn("Fill",FillDraft,false));
+    WrapPanel files=Bar(simple);files.Children.Add(Btn("Import PNG",ImportPng,false));files.Children.Add(Btn("Export PNG",ExportPng,false));
     // Brush size runs from 1 to 612 (18 × 34) and starts at 48.
     Slider size=new Slider{Minimum=1,Maximum=18*34,Value=48};size.ValueChanged+=(_,__)=>draftPaint.BrushSize=size.Value;Field(left,"Brush size",size,0);
     Slider opacity=new Slider{Minimum=0,Maximum=1,Value=1};opacity.ValueChanged+=(_,__)=>draftPaint.OpacityAmount=opacity.Value;Field(left,"Transparency",opacity,0);TextBox text=Input("Add text (for example a name or number)","",false);simple.Children.Add(text);Bar(simple).Children.Add(Btn("Add text to this vehicle",()=>{draftPaint.AddText(text.Text);draftDirty=true;return Task.FromResult(0);},false));
@@ -74,6 +80,31 @@ public partial class Garage : Window {
     actions.Children.Add(Btn("Publish to the garage",()=>Act("designer/publish",D("project",draftProject),null,false),true));
     ComboBox projects=Combo(Rows(d,"projects"),"",false);Field(right,"Saved liveries",projects,0);
     Bar(right).Children.Add(Btn("Load saved livery",async()=>{if(projects.SelectedValue==null){MessageBox.Show(this,"You do not have a saved livery for this vehicle surface yet.");return;}await Act("designer/saved",D("project",Convert.ToString(projects.SelectedValue)),null,false);},false));
+  }
+  /// <summary>
+  /// Loads the UV guide of one surface of a vehicle and draws it on the canvas the guide lies on;
+  /// the surface the reply names becomes draftBatch, which saving checks.
+  /// </summary>
+  async Task LiveryGuide(Path guide,TextBlock info,string model,string batch){
+    Dictionary<string,object> geometry=await Call("designer/geometry",D("model",model,"batch",batch));
+    // The page may have been left while the request ran.
+    if(current!="Liveries")return;
+    draftBatch=S(geometry,"batch",batch);Canvas canvas=(Canvas)guide.Parent;StreamGeometry lines=new StreamGeometry();
+    // Line ends come as 0..1 coordinates and are scaled to the canvas; entries without four numbers
+    // are skipped.
+    using(StreamGeometryContext context=lines.Open())foreach(object raw in Arr(geometry,"lines")){double[] v=((System.Collections.IEnumerable)raw).Cast<object>().Select(x=>Convert.ToDouble(x)).ToArray();if(v.Length!=4)continue;context.BeginFigure(new Point(v[0]*canvas.Width,v[1]*canvas.Height),false,false);context.LineTo(new Point(v[2]*canvas.Width,v[3]*canvas.Height),true,false);}
+    lines.Freeze();guide.Data=lines;info.Text=S(geometry,"label","")+" · "+draftBatch+" · "+(B(geometry,"has_uv")?"UV guide loaded":"No usable UVs on this surface");
+  }
+  /// <summary>The vehicles to paint: the value is the vehicle id, the row (with its "saved" paints) rides along; the loaded draft's vehicle is preselected.</summary>
+  ComboBox VehicleCombo(List<Dictionary<string,object>> rows){return Select("Vehicle",rows.Select(ToCarChoice),draftModel);}
+  /// <summary>
+  /// A list of rows shown by label (else name, else id) whose SelectedValue is the row id; selects
+  /// the row whose id is selected, else the first.
+  /// </summary>
+  ComboBox Combo(List<Dictionary<string,object>> rows,string selected,bool editable){
+    ComboBox c=new ComboBox{SelectedValuePath="Tag",IsEditable=editable,MinWidth=160};
+    foreach(Dictionary<string,object> x in rows)c.Items.Add(new ComboBoxItem{Content=S(x,"label",S(x,"name",S(x,"id",""))),Tag=S(x,"id","")});
+    c.SelectedItem=c.Items.Cast<ComboBoxItem>().FirstOrDefault(x=>(string)x.Tag==selected);if(c.SelectedIndex<0&&c.Items.Count>0)c.SelectedIndex=0;return c;
   }
     private sealed partial class DesignerScope
     {
