@@ -6,6 +6,55 @@ using System.Windows;
 using System.Windows.Controls;
 
 public partial class Garage : Window {
+    /// <summary>
+    /// Builds the store page. Each await is followed by a check of mine against generation, so a
+    /// page that was replaced while a call was pending stops adding controls.
+    /// </summary>
+    async Task StorePage(int mine) {
+        StoreTab tab = new StoreTab();
+        tab.owner = this;
+        tab.mine = mine;
+        tab.store = await this.Call("store/catalog", null);
+        if (mine != this.generation) return;
+        this.PageTitle("Store", "Community mods for Assetto Corsa EVO. Install in one click, and support the original authors.");
+        if (S(tab.store, "source", "") != "online") {
+            TextBlock warning = this.Text("The online store could not be reached, so this is the " + S(tab.store, "source", "") + " list.", 12, false);
+            warning.Foreground = this.Brush("Warning");
+            this.page.Children.Add(warning);
+        }
+        tab.queueSection = this.Section(this.page, "Downloads");
+        tab.queueSection.Style = (Style)this.Resources["CompactExpander"];
+        StackPanel queuePanel = (StackPanel)tab.queueSection.Content;
+        queuePanel.Children.Add(this.Text("Add several mods; downloads and installs run one at a time while Garage is open.", 12, false));
+        tab.queueList = new StackPanel();
+        queuePanel.Children.Add(tab.queueList);
+        tab.refreshQueue = new Func<Task>(tab.RefreshQueue);
+        WrapPanel toolbar = this.Bar(this.page);
+        tab.search = this.Input("Search the store", "", false);
+        this.Field(toolbar, "Search mods · name, author or description", tab.search, 460);
+        tab.kindFilter = "";
+        this.ChipRow(this.page, "Show", new object[] { "All", "Tracks", "Cars", "Other" }, "All", new Func<object, Task>(tab.SetKindFilter));
+        tab.grid = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
+        ScrollViewer pane = this.Pane(tab.grid);
+        this.page.Children.Add(pane);
+        this.FitWorkspace(pane, 64);
+        tab.empty = this.Text("No mods match.", 13, false);
+        tab.empty.Foreground = this.Brush("Dim");
+        tab.search.TextChanged += tab.OnSearchChanged;
+        tab.draw = new Action(tab.DrawMods);
+        tab.draw();
+        // The download queue is polled every second while the page is shown.
+        this.Poll(tab.refreshQueue, 1);
+        Expander reviewSection = this.Section(this.page, "Store requests (operators)");
+        StackPanel reviewPanel = (StackPanel)reviewSection.Content;
+        reviewPanel.Children.Add(this.Text("Takedown requests sent to the store. Only store operators can load this list.", 12, false));
+        tab.reviewList = new StackPanel();
+        tab.loadRequests = new Func<Task>(tab.LoadRequests);
+        // Requests load only on demand, since the list is for operators.
+        this.Bar(reviewPanel).Children.Add(this.Btn("Load requests", tab.loadRequests, false));
+        reviewPanel.Children.Add(tab.reviewList);
+    }
+
     private sealed partial class StoreTab {
         public Dictionary<string, object> store;
         public Expander queueSection;
@@ -136,6 +185,71 @@ public partial class Garage : Window {
                     this.owner.status.Text = "Takedown request sent. The store operator will review it.";
                     MessageBox.Show(this.owner, "Takedown request sent. The store operator will review it and contact you.", "Mod store", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 }, true));
+            }
+        }
+
+        public async Task RefreshQueue() {
+            Dictionary<string, object> s = await this.owner.Call("store/download-status", null);
+            // Stops when the window is closing or another page has taken over.
+            if (this.mine != this.owner.generation || this.owner.closing) return;
+            this.queueList.Children.Clear();
+            string state = S(s, "state", "");
+            List<Dictionary<string, object>> queue = Rows(s, "queue");
+            this.queueSection.Header = "Downloads" + (queue.Count > 0 ? " · " + queue.Count + " waiting" : "");
+            if (state != "idle") this.queueSection.IsExpanded = true;
+            if (state == "waiting_game") this.queueList.Children.Add(this.owner.Text("Close EVO to install " + S(s, "name", "") + ". Your download is ready.", 13, true));
+            if (state == "downloading" || state == "installing") {
+                // Math.Max keeps the divisor at least 1 when the size is unknown. For example,
+                // done 5242880 of total 10485760 reads "50% · 5 / 10 MB".
+                double total = Math.Max(1, N(s, "total", 0)), done = N(s, "done", 0);
+                string line = state == "installing" ? "Installing " + S(s, "name", "") + "…" : "Downloading " + S(s, "name", "") + " · " + (int)(100 * done / total) + "% · " + Math.Round(done / 1048576) + " / " + Math.Round(total / 1048576) + " MB";
+                this.queueList.Children.Add(this.owner.Text(line, 13, true));
+                // While installing there is no byte count, so the bar is indeterminate.
+                this.queueList.Children.Add(new ProgressBar { Minimum = 0, Maximum = 100, Value = Math.Min(100, 100 * done / total), IsIndeterminate = state == "installing", Height = 5, Margin = new Thickness(0, 6, 0, 8) });
+            }
+            int shown = 1;
+            foreach (Dictionary<string, object> q in queue) {
+                WrapPanel row = this.owner.Bar(this.queueList);
+                row.Children.Add(this.owner.Text((shown++) + ". " + S(q, "name", "") + " · Waiting", 12, false));
+                QueuedDownload waiting = new QueuedDownload { page = this, waitingId = S(q, "id", "") };
+                row.Children.Add(this.owner.Btn("Remove", new Func<Task>(waiting.CancelAsync), false));
+            }
+            List<Dictionary<string, object>> finished = Rows(s, "finished");
+            bool changed = false;
+            // Marks finished installs in the cached catalogue, so cards show Installed without
+            // fetching the catalogue again; redraws only on a change.
+            foreach (Dictionary<string, object> result in finished.Where(IsInstalledDone)) {
+                Dictionary<string, object> mod = Rows(this.store, "mods").FirstOrDefault(new ResultMatch { page = this, result = result }.Matches);
+                if (mod != null && !B(mod, "installed")) { mod["installed"] = true; changed = true; }
+            }
+            if (changed) this.draw();
+            // Shows the last four results, newest first.
+            foreach (Dictionary<string, object> result in finished.AsEnumerable().Reverse().Take(4)) {
+                TextBlock row = this.owner.Text(S(result, "name", "") + (S(result, "state", "") == "done" ? (B(result, "installed") ? " · Installed" : " · Downloaded") : " · Failed: " + S(result, "error", "")), 12, false);
+                if (S(result, "state", "") == "failed") row.Foreground = this.owner.Brush("Warning");
+                this.queueList.Children.Add(row);
+            }
+            if (state == "idle" && shown == 1 && finished.Count == 0) this.queueList.Children.Add(this.owner.Text("No downloads queued. Choose mods below.", 12, false));
+        }
+
+        public async Task LoadRequests() {
+            Dictionary<string, object> requests = await this.owner.Call("store/requests", null);
+            if (this.mine != this.owner.generation) return;
+            this.reviewList.Children.Clear();
+            List<Dictionary<string, object>> items = Rows(requests, "items");
+            if (items.Count == 0) this.reviewList.Children.Add(this.owner.Text("No requests yet.", 12, false));
+            foreach (Dictionary<string, object> request in items) {
+                // Any kind other than takedown is shown as a submission.
+                bool takedown = S(request, "kind", "") == "takedown";
+                StackPanel card = this.owner.Card(this.reviewList, (takedown ? "Takedown: " + S(request, "mod_id", "") : "Submission: " + S(request, "name", "")) + (S(request, "status", "") == "open" ? "" : " (closed)"));
+                // created is Unix seconds; "g" is the short date and time in the current culture.
+                card.Children.Add(this.owner.Text("From " + S(request, "name", "") + " · " + S(request, "contact", "") + (S(request, "username", "") != "" ? " · account " + S(request, "username", "") : "") + " · " + DateTimeOffset.FromUnixTimeSeconds((long)N(request, "created", 0)).LocalDateTime.ToString("g"), 12, true));
+                card.Children.Add(this.owner.Text(S(request, "details", ""), 12, false));
+                RequestActions actions = new RequestActions { page = this, link = S(request, "link", ""), requestId = S(request, "id", "") };
+                WrapPanel links = this.owner.Bar(card);
+                // Only https links get a button; only open requests can be closed.
+                if (actions.link.StartsWith("https://")) links.Children.Add(this.owner.Btn("Open link", new Func<Task>(actions.OpenLink), false));
+                if (S(request, "status", "") == "open") links.Children.Add(this.owner.Btn("Mark handled", new Func<Task>(actions.CloseAsync), false));
             }
         }
 

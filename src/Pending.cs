@@ -24,8 +24,6 @@ public partial class Garage : Window {
 
     Task NewsPage(int c) { throw new NotImplementedException(); }
 
-    Task StorePage(int c) { throw new NotImplementedException(); }
-
     Task LobbiesPage(int c) { throw new NotImplementedException(); }
 
     Task HostingPage(int c) { throw new NotImplementedException(); }
