@@ -20,10 +20,6 @@ public partial class Garage : Window {
 
     Task NewsPage(int c) { throw new NotImplementedException(); }
 
-    Task LiveriesPage(int c) { throw new NotImplementedException(); }
-
-    Task StorePage(int c) { throw new NotImplementedException(); }
-
     Task HostingPage(int c) { throw new NotImplementedException(); }
 
     Task HistoryPage(int c) { throw new NotImplementedException(); }
