@@ -8,6 +8,11 @@ using System.Windows.Input;
 
 public partial class Garage:Window{
     private sealed partial class HistoryView{
+        public int mine;public Garage owner;public Dictionary<string,object> response;public WrapPanel summary;public StackPanel recorder,area,detail;public TextBlock recorderState,warning,count;public TextBox search;public string periodChoice,last;public Action redraw,draw;public Action<Dictionary<string,object>> show;
+        public ComboBox period,car,track,mode,source,online;public List<Dictionary<string,object>> items,visible;public Button export,journal,personal;public bool bests;
+        // The notice is the whole "Recording status" block; dismissing hides it for this visit.
+        public Task DismissNotice(){((UIElement)recorder.Parent).Visibility=Visibility.Collapsed;return Task.FromResult(0);}
+        public void PeriodChanged(object s,SelectionChangedEventArgs e){periodChoice=Selected(period).Label;redraw();}
         internal sealed class SessionFilter{
             public HistoryView view;public DateTime cutoff;public DataGrid table;
             public bool Matches(Dictionary<string,object> x){
@@ -46,7 +51,7 @@ public partial class Garage:Window{
             last=key;response=fresh;items=Rows(fresh,"items");draw();
         }
     }
-    async Task MyRuns(int mine){
+    async Task HistoryPage(int mine){
         HistoryView v=new HistoryView();v.mine=mine;v.owner=this;
         v.response=await Call("history",null);
         // A newer navigation started while history was loading, so nothing is built for this page.
@@ -63,7 +68,7 @@ public partial class Garage:Window{
         v.search=Input("Search session history","",false);Field(row,"Search car, track, session or driver",v.search,290);
         // Redraw stays a no-op until every filter box and the draw target exist. The real draw is
         // swapped in just before the first render.
-        v.periodChoice="All time";v.redraw=NoOp;
+        v.periodChoice="All time";v.redraw=Ignore;
         v.period=Strings("Period",new object[]{"All time","Last 7 days","Last 30 days","This year"},v.periodChoice);Field(row,"Period",v.period,170);
         v.period.SelectionChanged+=v.PeriodChanged;
         Expander more=Section(filter,"More filters");more.Style=(Style)Resources["CompactExpander"];
@@ -72,9 +77,9 @@ public partial class Garage:Window{
         // so it stays collapsed with the other options.
         page.Children.Remove(recording);((StackPanel)more.Content).Children.Add(recording);
         v.items=Rows(v.response,"items");
-        v.car=Select("History car",new[]{new Choice("","All cars",null)}.Concat(v.items.GroupBy(HistoryCarId).OrderBy(HistoryCarOrder).Select(HistoryCarChoice)),null);Field(lists,"Car",v.car,225);
-        v.track=Select("History track",new[]{new Choice("","All tracks",null)}.Concat(v.items.Select(HistoryTrackName).Distinct().OrderBy(TrackOrder).Select(TrackChoice)),null);Field(lists,"Track",v.track,225);
-        v.mode=Select("History session",new[]{new Choice("","All sessions",null)}.Concat(v.items.Select(HistoryModeName).Distinct().OrderBy(ModeOrder).Select(ModeChoice)),null);Field(lists,"Session",v.mode,180);
+        v.car=Select("History car",new[]{new Choice("","All cars",null)}.Concat(v.items.GroupBy(HistoryCarId).OrderBy(HistoryCarOf).Select(ToHistoryCarChoice)),null);Field(lists,"Car",v.car,225);
+        v.track=Select("History track",new[]{new Choice("","All tracks",null)}.Concat(v.items.Select(TrackOf).Distinct().OrderBy(SameTrack).Select(ToTrackChoice)),null);Field(lists,"Track",v.track,225);
+        v.mode=Select("History session",new[]{new Choice("","All sessions",null)}.Concat(v.items.Select(ModeOf).Distinct().OrderBy(SameMode).Select(ToModeChoice)),null);Field(lists,"Session",v.mode,180);
         v.source=Strings("History source",new object[]{"All records","Live telemetry","EVO results"},null);Field(lists,"Source",v.source,165);
         v.online=Strings("History connection",new object[]{"All driving","Single player","Online"},null);Field(lists,"Connection",v.online,165);
         WrapPanel actions=Bar((StackPanel)more.Content);
@@ -90,12 +95,14 @@ public partial class Garage:Window{
         v.area=new StackPanel();ScrollViewer pane=Pane(v.area);page.Children.Add(pane);FitWorkspace(pane,58);
         v.detail=(StackPanel)Section(page,"Selected session details").Content;
         v.show=v.ShowDetail;v.draw=v.Draw;
-        v.journal.Click+=v.JournalClick;v.personal.Click+=v.PersonalClick;v.search.TextChanged+=v.SearchChanged;
-        foreach(ComboBox box in new[]{v.car,v.track,v.mode,v.source,v.online})box.SelectionChanged+=v.FilterChanged;
+        v.journal.Click+=v.RedrawOnClick;v.personal.Click+=v.RedrawOnClick;v.search.TextChanged+=v.RedrawOnSearchChanged;
+        foreach(ComboBox box in new[]{v.car,v.track,v.mode,v.source,v.online})box.SelectionChanged+=v.RedrawOnFilterChanged;
         v.redraw=v.draw;v.draw();
         // Must be built exactly like the key in PollHistory, or the first poll redraws unchanged
         // data.
         v.last=json.Serialize(Val(v.response,"items",null))+S(v.response,"status","")+S(v.response,"unmatched","");
         Poll(v.PollHistory,5);
     }
+    /// <summary>A drop-down of plain values: each value is both the choice's value and, as text, its label.</summary>
+    ComboBox Strings(string label,IEnumerable<object> values,object selected=null){return Select(label,values.Select(x=>new Choice(x,Convert.ToString(x),null)),selected);}
 }
