@@ -7,8 +7,15 @@ using System.Windows.Controls;
 
 public partial class Garage : Window
 {
-    private sealed partial class ChallengesPage
+    private sealed partial class ChallengesView
     {
+        public Garage owner;
+        public int mine;
+        public ListBox list;
+        public List<Choice> entries;
+        public TextBox search;
+        public Action draw;
+
         /// <summary>
         /// Case-insensitive substring match; an empty search text matches every entry.
         /// </summary>
@@ -18,7 +25,7 @@ public partial class Garage : Window
 
         internal sealed class EventDetail
         {
-            public ChallengesPage page;
+            public ChallengesView page;
             public int local;
             public Dictionary<string, object> c;
             public StackPanel boardPanel;
@@ -47,8 +54,8 @@ public partial class Garage : Window
             /// the call was pending, nothing is drawn.
             /// </summary>
             public async Task RefreshEventBoard()
-            { var d = await page.owner.Call("challenges/detail", D("id", S(c, "id", ""))); if (page.mine != page.owner.generation || local != page.detailGeneration) return; drawBoard(d); if (page.syncMessage != null) page.syncMessage.Text = S(Obj(Val(d, "sync", null)), "message", "Automatic posting is off."); }
-            public async Task RefreshAsync() => await page.refreshBoard();
+            { var d = await page.owner.Call("challenges/detail", D("id", S(c, "id", ""))); if (page.mine != page.owner.generation || local != page.owner.detailGeneration) return; drawBoard(d); if (page.owner.syncMessage != null) page.owner.syncMessage.Text = S(Obj(Val(d, "sync", null)), "message", "Automatic posting is off."); }
+            public async Task RefreshAsync() => await page.owner.refreshBoard();
             /// <summary>
             /// Picking a result fills the time box from that result's data; the box stays editable
             /// before submitting.
@@ -57,7 +64,7 @@ public partial class Garage : Window
             public async Task SubmitAsync()
             {
                 var result = await page.owner.Call("challenges/submit", D("id", S(c, "id", ""), "result", Selected(results).Value, "time", time.Text, "attest", attest.IsChecked == true));
-                await page.refreshBoard();
+                await page.owner.refreshBoard();
                 // The server keeps only the best time, so a slower or equal submit still succeeds
                 // but reports no improvement.
                 page.owner.status.Text = B(result, "improved") ? "New personal best posted" : "An equal or faster best time is already saved";
@@ -65,7 +72,7 @@ public partial class Garage : Window
             public async Task SyncAsync()
             {
                 var result = await page.owner.Call("challenges/sync", null);
-                await page.refreshBoard();
+                await page.owner.refreshBoard();
                 page.owner.status.Text = S(result, "message", "");
             }
             /// <summary>
@@ -78,7 +85,7 @@ public partial class Garage : Window
         internal sealed class ShareLinks
         {
             public EventDetail detail;
-            public ChallengesPage page;
+            public ChallengesView page;
             public string share;
 
             public Task CopyLink() { Clipboard.SetText(share); page.owner.status.Text = "Event link copied"; return Task.FromResult(0); }
@@ -92,7 +99,7 @@ public partial class Garage : Window
         internal sealed class AutoSync
         {
             public EventDetail detail;
-            public ChallengesPage page;
+            public ChallengesView page;
             public CheckBox auto;
 
             /// <summary>
@@ -104,7 +111,7 @@ public partial class Garage : Window
                 try
                 {
                     await page.owner.Call("challenges/auto-sync", D("id", S(detail.c, "id", ""), "enabled", auto.IsChecked == true, "attest", detail.attest.IsChecked == true));
-                    await page.refreshBoard();
+                    await page.owner.refreshBoard();
                 }
                 catch (Exception ex) { auto.IsChecked = !(auto.IsChecked == true); page.owner.Error(ex); }
             }

@@ -49,22 +49,5 @@ private async void AutoPostingChanged(Dictionary<string,object> c, CheckBox auto
  try{ await Call("challenges/auto-sync",D("id",S(c,"id",""),"enabled",auto.IsChecked==true,"attest",attest.IsChecked==true)); await refreshBoard(); }
  catch(Exception ex){ auto.IsChecked=!(auto.IsChecked==true); Error(ex); }
 }
-private async Task Publish(string publicationId, TextBox title, ComboBox cars, ComboBox tracks, ComboBox category, ComboBox weather, ComboBox grip, TextBox hour, TextBox duration, TextBox ends, TextBox rules){
- long endsAt=0;
- if(ends.Text.Trim()!=""){
-  DateTime parsed;
-  // A malformed date throws before anything is sent to the server.
-  if(!DateTime.TryParseExact(ends.Text.Trim(),"yyyy-MM-dd HH:mm",CultureInfo.InvariantCulture,DateTimeStyles.None,out parsed)) throw new InvalidOperationException("Use yyyy-MM-dd HH:mm for the closing date.");
-  // The text is read as local time and sent as Unix seconds in UTC. An empty field sends 0.
-  endsAt=(long)(DateTime.SpecifyKind(parsed,DateTimeKind.Local).ToUniversalTime()-new DateTime(1970,1,1)).TotalSeconds;
- }
- var car=Selected(cars); var track=Selected(tracks);
- var result=await Call("challenges/create",D("id",publicationId,"title",title.Text,"car",car.Value,"car_label",car.Label,"track",S(track.Data,"track",""),"layout",S(track.Data,"layout",""),"category",Selected(category).Value,"weather",Selected(weather).Value,"grip",Selected(grip).Value,"hour",Integer(hour,"Hour",0,23),"duration",Integer(duration,"Duration",5,180),"ends",endsAt,"description",rules.Text));
- // If the response has no challenge object, the id becomes an empty string.
- challengeId=S(Obj(Val(result,"challenge",null)),"id","");
- challengeCategory=Convert.ToString(Selected(category).Value);
- await Navigate(current);
- status.Text="Event published. Use Copy event post to share it.";
-}
 #pragma warning restore CS4014
 }

@@ -12,13 +12,6 @@ using WM = System.Windows.Media;
 public partial class Garage : Window
 {
  string challengeCategory=""; // "official" or "community"
- /// <summary>
- /// Clearing challengeId keeps the re-render from reselecting or fetching the event chosen under
- /// the previous section.
- /// </summary>
- async Task Official(){challengeCategory="official";challengeId="";await Navigate(current);}
- async Task Community(){challengeCategory="community";challengeId="";await Navigate(current);}
-
  async Task Challenges(int mine)
  {
   // If generation moved on while the request was pending, this render stops so a stale response

@@ -32,8 +32,6 @@ public partial class Garage : Window {
 
     Task HostingPage(int c) { throw new NotImplementedException(); }
 
-    Task ChallengesPage(int c) { throw new NotImplementedException(); }
-
     Task SettingsPage(int c) { throw new NotImplementedException(); }
 
     Task DiagnosticsPage(int c) { throw new NotImplementedException(); }
