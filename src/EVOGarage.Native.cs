@@ -1,13 +1,85 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Media;
+using System.Windows.Threading;
 
 public partial class Garage : Window {
+  /// <summary>A drop-down of plain values, each shown as its text.</summary>
+  ComboBox Strings(string label,IEnumerable<object> values,object selected=null){return Select(label,values.Select(x=>new Choice(x,Convert.ToString(x),null)),selected);}
+  /// <summary>
+  /// Cars or Tracks: installed content as tiles with search, filters, paging and a details card;
+  /// the page's state and handlers are in ka.
+  /// </summary>
+  async Task ContentBrowser(int mine,bool cars){
+    var v=new ka{ceu=this,mine=mine,cars=cars,kind=cars?"cars":"tracks"};
+    var inventory=await Call("drive/browser",D("kind",v.kind));
+    if(mine!=generation)return;
+    v.rows=Rows(inventory,"items");
+    // Without a subscription only stock content is offered.
+    if(!entitled)v.rows=v.rows.Where(IsNotMod).ToList();
+    foreach(var r in v.rows){r["favourite_label"]=B(r,"favourite")?"★":"";r["tag_labels"]=string.Join(", ",Arr(r,"tags").Select(AsText));}
+    PageTitle(cars?"Your cars":"Your tracks","Find your next drive. Search, select and organise your installed content.");
+    var top=Bar(page);top.Children.Add(Btn("Back to Drive",GoDrive));top.Children.Add(Btn("Refresh content",v.RefreshAsync));
+    foreach(var note in Arr(inventory,"notes"))LibraryText(page,Convert.ToString(note),13,false);
+    var controls=Bar(page);v.search=Input(cars?"Search cars":"Search tracks");Field(controls,"Search installed content",v.search,240);
+    v.favourites=Check("Favourites only");controls.Children.Add(v.favourites);
+    var more=Section(page,"More filters");more.Style=(Style)Resources["CompactExpander"];var filters=Bar((StackPanel)more.Content);
+    v.source=Strings("Content source",new object[]{"All content","Stock","Mods"});Field(filters,"Source",v.source,150);
+    v.brand=Strings("Brand",new object[]{"All brands"}.Concat(v.rows.Select(BrandOf).Where(IsNotEmpty).Distinct().OrderBy(SameBrand)));if(cars)Field(filters,"Manufacturer",v.brand,180);
+    v.tags=Strings("Tags",new object[]{"All tags"}.Concat(v.rows.SelectMany(TagsOf).Select(AsTagText).Distinct().OrderBy(SameTag)));Field(filters,"Tag",v.tags,160);
+    v.availability=Strings("Availability",new object[]{"All items","Ready to select","Needs attention"});Field(filters,"Availability",v.availability,180);
+    v.count=LibraryText(page,"",12,false);v.count.Foreground=Brush("Dim");
+    // Tiles with "Show more" below them on the left, the details card on the right.
+    var catalog=new Grid();catalog.ColumnDefinitions.Add(new ColumnDefinition());catalog.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(300)});
+    var tiles=new DockPanel();catalog.Children.Add(tiles);
+    v.right=new StackPanel{Margin=new Thickness(10,0,0,0)};var side=Pane(v.right);Grid.SetColumn(side,1);catalog.Children.Add(side);
+    page.Children.Add(catalog);FitWorkspace(catalog,8);
+    v.moreItems=Btn("Show more content",v.ShowMoreItems);DockPanel.SetDock(v.moreItems,Dock.Bottom);tiles.Children.Add(v.moreItems);
+    v.table=new ListBox{BorderThickness=new Thickness(0),Background=Brushes.Transparent,HorizontalContentAlignment=HorizontalAlignment.Stretch,ItemContainerStyle=(Style)Resources["CatalogItem"]};
+    ScrollViewer.SetHorizontalScrollBarVisibility(v.table,ScrollBarVisibility.Disabled);ScrollViewer.SetCanContentScroll(v.table,false);
+    var grid=new FrameworkElementFactory(typeof(UniformGrid));grid.AddHandler(FrameworkElement.SizeChangedEvent,new SizeChangedEventHandler(OnCardGridSizeChanged));v.table.ItemsPanel=new ItemsPanelTemplate(grid);
+    var tile=new FrameworkElementFactory(typeof(StackPanel));
+    var thumb=new FrameworkElementFactory(typeof(Image));thumb.SetValue(FrameworkElement.HeightProperty,100.0);thumb.SetValue(Image.StretchProperty,Stretch.Uniform);thumb.SetValue(UIElement.VisibilityProperty,Visibility.Collapsed);
+    thumb.AddHandler(FrameworkElement.LoadedEvent,new RoutedEventHandler(v.LoadPreview));tile.AppendChild(thumb);
+    // The star of a favourite stands before its label.
+    var head=new FrameworkElementFactory(typeof(DockPanel));tile.AppendChild(head);
+    foreach(var field in new[]{"favourite_label","label",cars?"variant":"layout","availability"}){var text=new FrameworkElementFactory(typeof(TextBlock));text.SetBinding(TextBlock.TextProperty,new Binding("["+field+"]"));text.SetValue(TextBlock.TextTrimmingProperty,TextTrimming.CharacterEllipsis);text.SetValue(TextBlock.FontSizeProperty,field=="label"||field=="favourite_label"?16.0:12.0);if(field=="favourite_label")text.SetValue(FrameworkElement.MarginProperty,new Thickness(0,0,4,0));(field=="favourite_label"||field=="label"?head:tile).AppendChild(text);}
+    v.table.ItemTemplate=new DataTemplate{VisualTree=tile};tiles.Children.Add(v.table);
+    v.table.SelectionChanged+=v.OnSelectionChanged;
+    v.search.TextChanged+=v.OnSearchChanged;v.source.SelectionChanged+=v.OnSourceChanged;v.brand.SelectionChanged+=v.OnBrandChanged;v.tags.SelectionChanged+=v.OnTagChanged;v.availability.SelectionChanged+=v.OnAvailabilityChanged;v.favourites.Click+=v.OnFavouritesToggled;
+    // The item shown last time is selected again, else the one picked for the drive.
+    var key=cars?browserCarKey:browserTrackKey;
+    v.initial=v.rows.FirstOrDefault(r=>S(r,"key","")==key)??v.rows.FirstOrDefault(r=>cars?S(r,"id","")==S(pick,"car",""):N(r,"index",-1)==N(pick,"track_index",-2));
+    v.filter=v.ApplyFilter;v.filter();
+    if(v.initial!=null&&v.table.Items.Contains(v.initial))v.table.SelectedItem=v.initial;
+    await Dispatcher.InvokeAsync(v.FocusSearch,DispatcherPriority.Input);
+  }
   private sealed partial class ka {
+    public Garage ceu;
+    public int mine;
+    public bool cars;
+    public string kind;
+    public List<Dictionary<string,object>> rows;
+    public TextBox search;
+    public CheckBox favourites;
+    public ComboBox source,brand,tags,availability;
+    public TextBlock count;
+    public ListBox table;
+    public StackPanel right;
+    public Button moreItems;
+    public bool updatingFilters;
+    public Action filter;
+    public Dictionary<string,object> initial;
+    public int visibleLimit;
+    public string previousFilter;
     /// <summary>
     /// Skips filtering while the tag choices are being rebuilt, since clearing and refilling them
     /// raises selection changes.
@@ -35,6 +107,22 @@ public partial class Garage : Window {
     public void OnTagChanged(object s,SelectionChangedEventArgs e){filter();}
     public void OnAvailabilityChanged(object s,SelectionChangedEventArgs e){filter();}
     public void OnFavouritesToggled(object s,RoutedEventArgs e){filter();}
+    /// <summary>Fills the details card for the selected tile and remembers its key for the next visit.</summary>
+    public void OnSelectionChanged(object s,SelectionChangedEventArgs e){var g=ceu;var row=table.SelectedItem as Dictionary<string,object>;right.Children.Clear();
+      if(row==null){g.LibraryText(right,"No content matches these filters.",18,true);return;}
+      if(cars)g.browserCarKey=S(row,"key","");else g.browserTrackKey=S(row,"key","");
+      var card=g.Card(right);g.LibraryText(card,S(row,"label",""),19,true);
+      var image=new Image{Height=120,Stretch=Stretch.Uniform,Visibility=Visibility.Collapsed,DataContext=row};image.Loaded+=LoadPreview;card.Children.Add(image);
+      g.LibraryText(card,S(row,"availability",""),14,true).Foreground=g.Brush(B(row,"available")?"Accent":"Dim");
+      if(S(row,"reason","")!="")g.LibraryText(card,S(row,"reason",""),13,false);
+      if(cars){g.LibraryText(card,"Manufacturer: "+S(row,"brand","Unknown")+"  ·  Variant: "+S(row,"variant","Standard"),13,false);g.LibraryText(card,"Model: "+S(row,"model","Unresolved"),12,false);}
+      else{g.LibraryText(card,"Layout: "+S(row,"layout","Default"),14,true);if(N(row,"length_m",0)>0)g.LibraryText(card,(N(row,"length_m",0)/1000.0).ToString("0.00",CultureInfo.InvariantCulture)+" km",13,false);g.LibraryText(card,"Folder: "+S(row,"folder",S(row,"track","")),12,false);}
+      var editor=new ItemEditor{owner=this,row=row,favourite=g.Check("Favourite",B(row,"favourite")),editTags=g.Input("Custom tags",S(row,"tag_labels",""))};
+      card.Children.Add(editor.favourite);g.Field(card,"Tags · separate with commas",editor.editTags,270);
+      var actions=g.Bar(card);actions.Children.Add(g.Btn("Save favourite & tags",editor.SaveAsync));
+      var use=g.Btn(cars?"Use this car":"Use this layout",editor.SelectAsync,true);use.IsEnabled=B(row,"available");actions.Children.Add(use);
+      if(!B(row,"mod"))g.LibraryText(card,"Listed in EVO’s stock catalogue. Packed game assets are not fully verified by this browser.",12,false);
+    }
     public Task ShowMoreItems(){visibleLimit+=12;filter();return Task.FromResult(0);}
     public void FocusSearch(){if(mine==ceu.generation)search.Focus();}
     internal sealed class ItemEditor {

@@ -22,7 +22,7 @@ public partial class Garage : Window {
   if(mine!=generation)return;
   PageTitle("Mods & packages","Install, organise and manage your content.");
   var bar=Bar(page);
-  bar.Children.Add(Btn("Install mods",InstallMods,true));
+  bar.Children.Add(Btn("Install mods",AddMods,true));
   bar.Children.Add(Text("You can also drop mod files anywhere in Garage.",12,false));
   // ModSupportCard makes its own call without checking the generation, so the check runs again
   // right after it.
@@ -35,8 +35,8 @@ public partial class Garage : Window {
   host.Children.Add(Text((B(support,"loader_present")?"ASI loader present":"ASI loader missing")+" · "+(B(support,"running")?"Close EVO to toggle plugins":"EVO closed"),12,false));
   var table=Table(host,Rows(support,"plugins"),"name","id","enabled","size");
   var pluginBar=Bar(host);
-  // The lambda reads the table's selection when clicked, not when the page is built.
-  var toggle=Btn("Enable / disable selected plugin",()=>TogglePlugin(table),false);
+  // Toggle reads the table's selection when clicked, not when the page is built.
+  var toggle=Btn("Enable / disable selected plugin",new PluginToggle{table=table,owner=this}.Toggle,false);
   pluginBar.Children.Add(toggle);
   pluginBar.Children.Add(Btn("Adjust drift camera",OpenDriftCamera,false));
   pluginBar.Children.Add(Btn("Refresh",Reload,false));

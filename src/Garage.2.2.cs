@@ -1,6 +1,6 @@
 using System; using System.Collections; using System.Collections.Generic; using System.Diagnostics; using System.Drawing; using System.Globalization; using System.IO; using System.IO.Compression; using System.Linq; using System.Runtime.InteropServices; using System.Text; using System.Threading; using System.Threading.Tasks; using System.Web.Script.Serialization; using System.Windows; using System.Windows.Controls; using System.Windows.Input; using System.Windows.Media; using System.Windows.Threading; using Forms=System.Windows.Forms;
 public partial class Garage : Window {
-async Task Installed(int mine, WrapPanel tools) {
+async Task ContentPage(int mine, WrapPanel tools) {
  Dictionary<string,object> d=await Call("content/library", null);
  // The library request is awaited, so drop the result if the user has navigated away since.
  if (mine!=generation) return;
@@ -17,5 +17,12 @@ async Task Installed(int mine, WrapPanel tools) {
  // clears.
  table.SelectionChanged += delegate { bool s=table.SelectedItem!=null; foreach(MenuItem a in selectedActions) a.IsEnabled=s; };
  bar.Children.Add(MenuButton("Manage packages", new[]{ MenuAction("Rescan installed content", async delegate { await Act("content/refresh", null, "Content refreshed", true); }), MenuAction("Open mods folder", delegate { return Call("content/folder", null); }) }.Concat(selectedActions).ToArray()));
+}
+/// <summary>Shows the rows whose serialized JSON holds the text, ignoring case; empty text shows all.</summary>
+void Filter(DataGrid table, List<Dictionary<string,object>> rows, string text) { table.ItemsSource=rows.Where(x=>json.Serialize(x).IndexOf(text,StringComparison.OrdinalIgnoreCase)>=0).ToList(); }
+/// <summary>Packs one installed car or track into a ZIP file the player chooses.</summary>
+async Task ExportContent(string kind, string name, string label) {
+ var dialog=new Microsoft.Win32.SaveFileDialog{Title="Export "+label, Filter="ZIP archive|*.zip", FileName=label+".zip"};
+ if (dialog.ShowDialog(this)==true) await Act("content/export", D("kind",kind,"name",name,"path",dialog.FileName), "Content exported", false);
 }
 }

@@ -37,6 +37,42 @@ public partial class Garage : Window {
 		this.page.Children.Add(this.Text("Playback requires EVO running with its Replay Gallery open. Close EVO before keeping an autosave.", 12d, false));
 	}
 
+	private Task RefreshReplays() {
+		return this.Navigate(this.current);
+	}
+
+	private Task OpenReplayFolder() {
+		return this.Act("replays/reveal", null, "Replay folder opened", false);
+	}
+
+	/// <summary>
+	/// The replay list of the Replays page: the search narrows it, and each action reads the
+	/// selected row when clicked.
+	/// </summary>
+	private sealed class ReplayView {
+		public Garage owner;
+		public TextBox search;
+		public List<Dictionary<string, object>> rows;
+		public DataGrid table;
+		public Func<Dictionary<string, object>> selected;
+		// Matches the whole serialized row, so fields without a column count too.
+		public void Filter(object s, TextChangedEventArgs e) {
+			this.table.ItemsSource = this.rows.Where(x => this.owner.json.Serialize(x).IndexOf(this.search.Text, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+		}
+		public Dictionary<string, object> Current() {
+			return this.table.SelectedItem as Dictionary<string, object> ?? Garage.throwSelect();
+		}
+		public Task Watch() {
+			return this.owner.Act("replays/watch", Garage.D(new object[]{"id", Garage.S(this.selected(), "id", "")}), "Replay opened", false);
+		}
+		public Task ShowFile() {
+			return this.owner.Act("replays/reveal", Garage.D(new object[]{"id", Garage.S(this.selected(), "id", "")}), "Replay selected in Explorer", false);
+		}
+		public Task KeepAutosave() {
+			return this.owner.Act("replays/keep", Garage.D(new object[]{"id", Garage.S(this.selected(), "id", "")}), "Saved copy kept", true);
+		}
+	}
+
 	private async Task SetupsPage(int mine) {
 		Dictionary<string, object> data = await this.Call("setups", null);
 		if (mine != this.generation) {
@@ -55,7 +91,7 @@ public partial class Garage : Window {
 		StackPanel right = new StackPanel();
 		this.page.Children.Add(this.Split(left, right, 350d));
 		StackPanel card = this.Card(left, "Save to library");
-		ComboBox source = this.Select("Existing car setup", Enumerable.Select<Dictionary<string, object>, Choice>(Garage.Rows(data, "native"), new Func<Dictionary<string, object>, Choice>(Garage.ToChoice)), null);
+		ComboBox source = this.Select("Existing car setup", Enumerable.Select<Dictionary<string, object>, Choice>(Garage.Rows(data, "native"), new Func<Dictionary<string, object>, Choice>(Garage.ToSetupChoice)), null);
 		card.Children.Add(source);
 		TextBox title = this.Input("Setup name", "", false);
 		this.Field(card, "Library setup name", title, 300d);

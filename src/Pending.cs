@@ -4,25 +4,11 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 public partial class Garage : Window {
-    Task InstallFiles(string[] paths) { throw new NotImplementedException(); }
-
     Task UpdateAccountButton() { throw new NotImplementedException(); }
 
     Task DrivePage(int c) { throw new NotImplementedException(); }
 
     Task SessionLibrary(int c) { throw new NotImplementedException(); }
-
-    Task ContentBrowser(int c, bool cars) { throw new NotImplementedException(); }
-
-    Task ContentPage(int c, WrapPanel tools) { throw new NotImplementedException(); }
-
-    Task ModsPage(int c) { throw new NotImplementedException(); }
-
-    Task SetupsPage(int c) { throw new NotImplementedException(); }
-
-    Task ReplaysPage(int c) { throw new NotImplementedException(); }
-
-    Task NewsPage(int c) { throw new NotImplementedException(); }
 
     Task LiveriesPage(int c) { throw new NotImplementedException(); }
 
