@@ -4,21 +4,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 public partial class Garage : Window {
-    Task InstallFiles(string[] paths) { throw new NotImplementedException(); }
 
     Task UpdateAccountButton() { throw new NotImplementedException(); }
-
-    Task ContentBrowser(int c, bool cars) { throw new NotImplementedException(); }
-
-    Task ContentPage(int c, WrapPanel tools) { throw new NotImplementedException(); }
-
-    Task ModsPage(int c) { throw new NotImplementedException(); }
-
-    Task SetupsPage(int c) { throw new NotImplementedException(); }
-
-    Task ReplaysPage(int c) { throw new NotImplementedException(); }
-
-    Task NewsPage(int c) { throw new NotImplementedException(); }
 
     Task HostingPage(int c) { throw new NotImplementedException(); }
 
