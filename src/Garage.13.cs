@@ -17,7 +17,58 @@ using Drawing = System.Drawing;
 using WinMessage = System.Windows.MessageBox;
 
 public partial class Garage : Window {
-    sealed partial class SettingsPage {
+    sealed partial class GaragePreferences {
+        public Garage owner;
+        public Dictionary<string, object> config, locations;
+        public ComboBox scheme;
+        public Dictionary<string, Button> swatchButtons;
+        public TextBlock feedback, found, pathsNote;
+        public bool saving;
+        public string pending;
+        public TextBox gameFolder;
+
+        public async void SchemeChanged(object sender, SelectionChangedEventArgs e) {
+            pending = Convert.ToString(Selected(scheme).Value);
+            // The scheme is applied before saving, so a failed save still changes this session.
+            owner.ApplyColourScheme(pending);
+            feedback.Text = "Saving colour scheme…";
+            foreach (KeyValuePair<string, Button> item in swatchButtons) item.Value.BorderBrush = owner.Brush(item.Key == pending ? "Fg" : "Line");
+            if (saving) return;
+            saving = true;
+            try {
+                // Saves are serialised: while one is in flight, later picks only overwrite pending, and the
+                // loop then saves the last pick once. Three quick picks A, B, C save A, then C.
+                while (pending != null) {
+                    string item = pending;
+                    pending = null;
+                    try {
+                        await owner.Call("config/save", D("ui_theme", item));
+                        // The success text shows only when no newer pick is waiting, so it never reports an older
+                        // scheme as the saved one.
+                        if (pending == null) feedback.Text = "Colour scheme saved · applies throughout Garage";
+                    } catch (Exception ex) { feedback.Text = "Applied for this session. Could not save: " + ex.Message; }
+                }
+            } finally { saving = false; }
+        }
+
+        public async Task FindGame() {
+            locations = await owner.Call("locations/save", D("automatic", true));
+            gameFolder.Text = S(locations, "game_dir", "");
+            pathsNote.Text = "Mods: " + S(locations, "mods_dir", "");
+            found.Text = B(locations, "detected") ? "Game found · ready" : "Game not found · select its installation folder";
+        }
+
+        public Task OpenMods() {
+            string mods = S(locations, "mods_dir", "");
+            if (!System.IO.Directory.Exists(mods)) owner.status.Text = "The mods folder will be created during your first installation"; else owner.OpenPath(mods);
+            return Task.FromResult(0);
+        }
+
+        public Task OpenData() {
+            owner.OpenPath(S(config, "data", ""));
+            return Task.FromResult(0);
+        }
+
         public async Task ChooseGameFolder() {
             using (Forms.FolderBrowserDialog dialog = new Forms.FolderBrowserDialog { Description = "Select the Assetto Corsa EVO installation folder", SelectedPath = gameFolder.Text, ShowNewFolderButton = false }) {
                 if (dialog.ShowDialog() != Forms.DialogResult.OK) return;
@@ -30,8 +81,8 @@ public partial class Garage : Window {
         }
     }
 
-    async Task ShowSettings(StackPanel parent) {
-        SettingsPage page = new SettingsPage();
+    async Task GarageSettings(StackPanel parent) {
+        GaragePreferences page = new GaragePreferences();
         page.owner = this;
         // Captured before any await so the check after the call can tell whether this build is
         // still wanted.
@@ -85,6 +136,18 @@ public partial class Garage : Window {
         actions.Children.Add(Btn("Choose game folder…", page.ChooseGameFolder, false));
         actions.Children.Add(Btn("Open mods", page.OpenMods, false));
         actions.Children.Add(Btn("Open Garage data", page.OpenData, false));
+        Dictionary<string, object> values = Obj(Val(page.config, "values", null));
+        StackPanel garage = Card(parent, "Garage preferences");
+        WrapPanel paths = Bar(garage);
+        TextBox exe = Input("EVO executable", S(values, "game_exe", ""), false);
+        Field(paths, "EVO executable", exe, 520);
+        TextBox ace = Input("EVO user folder", S(values, "ace_dir", ""), false);
+        Field(paths, "EVO user folder", ace, 520);
+        TextBox mods = Input("Mods folder", S(values, "client_mods_dir", ""), false);
+        Field(paths, "Mods folder", mods, 520);
+        Bar(garage).Children.Add(Btn("Save paths", async delegate {
+            await Act("config/save", D("game_exe", exe.Text, "ace_dir", ace.Text, "client_mods_dir", mods.Text), "Garage paths saved", false);
+        }, true));
     }
 
     sealed partial class SettingsView {

@@ -7,6 +7,15 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 
 public partial class Garage : Window {
+ async Task SettingsPage(int c) {
+  PageTitle(settingsSection=="Garage"?"Appearance and app":settingsSection);
+  StackPanel body=new StackPanel();
+  settingsBody=body;
+  ScrollViewer scroll=Pane(body);
+  page.Children.Add(scroll);
+  FitWorkspace(scroll);
+  await ShowSettingsPage(settingsSection,body,null);
+ }
  private async Task ShowSettingsPage(string name, StackPanel body, StackPanel rail) {
   // Stops the drift-camera page's work before leaving it, so it does not run on behind another
   // section.
@@ -160,56 +169,5 @@ public partial class Garage : Window {
     (int)N(a,"Behavior",0)==(int)N(b,"Behavior",0)&&
     fields.All(f=>Math.Abs(N(a,Convert.ToString(f[0]),0)-N(b,Convert.ToString(f[0]),0))<0.0005);
   }
- }
- private async Task GarageSettings(StackPanel parent) {
-  int generation=this.generation;
-  int request=settingsRequest;
-  Dictionary<string,object> d=await Call("config",null);
-  // A reload or a newer section request during the await makes this result stale; it is dropped
-  // without touching the panel.
-  if (current!="Settings"||generation!=this.generation||request!=settingsRequest) return;
-  parent.Children.Clear();
-  Dictionary<string,object> values=Obj(Val(d,"values",null));
-  StackPanel appearance=Card(parent,"Appearance");
-  ComboBox scheme=Select("UI colour scheme",ColourSchemes.Select(x=>new Choice(x[0],x[1],null)),colourScheme);
-  Field(appearance,"Colour scheme",scheme,330);
-  TextBlock feedback=Text("Changes apply immediately and are saved automatically.",12,false);
-  appearance.Children.Add(feedback);
-  string pending=null;
-  bool saving=false;
-  scheme.SelectionChanged+=async delegate {
-   pending=Convert.ToString(Selected(scheme).Value);
-   // The scheme is applied before saving, so a failed save still changes this session.
-   ApplyColourScheme(pending);
-   feedback.Text="Saving colour scheme…";
-   if (saving) return;
-   saving=true;
-   try {
-    // Saves are serialised: while one is in flight, later picks only overwrite pending, and the
-    // loop then saves the last pick once. Three quick picks A, B, C save A, then C.
-    while (pending!=null) {
-     string item=pending;
-     pending=null;
-     try {
-      await Call("config/save",D("ui_theme",item));
-      // The success text shows only when no newer pick is waiting, so it never reports an older
-      // scheme as the saved one.
-      if (pending==null) feedback.Text="Colour scheme saved · applies throughout Garage";
-     } catch(Exception ex) { feedback.Text="Applied for this session. Could not save: "+ex.Message; }
-    }
-   } finally { saving=false; }
-  };
-  StackPanel garage=Card(parent,"Garage preferences");
-  WrapPanel paths=Bar(garage);
-  TextBox exe=Input("EVO executable",S(values,"game_exe",""),false);
-  Field(paths,"EVO executable",exe,520);
-  TextBox ace=Input("EVO user folder",S(values,"ace_dir",""),false);
-  Field(paths,"EVO user folder",ace,520);
-  TextBox mods=Input("Mods folder",S(values,"client_mods_dir",""),false);
-  Field(paths,"Mods folder",mods,520);
-  Bar(garage).Children.Add(Btn("Save paths",async delegate {
-   await Act("config/save",D("game_exe",exe.Text,"ace_dir",ace.Text,"client_mods_dir",mods.Text),"Garage paths saved",false);
-  },true));
-  Bar(garage).Children.Add(Btn("Open Garage data",delegate { OpenPath(S(d,"data","")); return Task.FromResult(0); },false));
  }
 }

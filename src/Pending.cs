@@ -36,10 +36,6 @@ public partial class Garage : Window {
 
     Task ChallengesPage(int c) { throw new NotImplementedException(); }
 
-    Task SettingsPage(int c) { throw new NotImplementedException(); }
-
-    Task DiagnosticsPage(int c) { throw new NotImplementedException(); }
-
     Task BackupsPage(int c) { throw new NotImplementedException(); }
 
     Task SettingsPresetsPage(int c) { throw new NotImplementedException(); }
