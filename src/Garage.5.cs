@@ -111,6 +111,7 @@ public partial class Garage : Window {
 
       if (Environment.GetCommandLineArgs().Contains("--verify-ui")) {
         await VerifyUI();
+        await VerifyNativeUi();
       }
     } catch (Exception ex) {
       // Reported here, so Drive still opens after a failed start.
