@@ -11,7 +11,7 @@ public partial class Garage : Window
         await Navigate("Backup & Restore");
     }
 
-    async Task BackupPage(int mine)
+    async Task BackupsPage(int mine)
     {
         var data=await Call("backups", null);
         // A newer navigation has started while the backup list loaded, so this page must not draw
@@ -156,6 +156,8 @@ public partial class Garage : Window
         // selection never changes, so show is called directly to clear the detail pane.
         list.SelectionChanged+=delegate{show();};list.SelectedItem=rows.FirstOrDefault(r=>S(r,"id")==selectedBackup)??rows.FirstOrDefault();if(rows.Count==0)show();
     }
+
+    string SaveFile(string title,string filter,string name){var dialog=new Microsoft.Win32.SaveFileDialog{Title=title,Filter=filter,FileName=name};return dialog.ShowDialog(this)==true?dialog.FileName:null;}
 
     async Task ImportBackup(){
         var path=OpenFile("EVO Garage backup ZIP|*.zip",false);

@@ -6,13 +6,13 @@ using System.Windows.Controls;
 
 public partial class Garage : Window
 {
-    private sealed partial class kw
+    private sealed partial class nh
     {
         public async Task Authenticate(string action)
         {
             kx request = new kx();
             request.clq = this;
-            request.clr = clm;
+            request.clr = den;
             request.action = action;
             // The confirm box is compared only when registering; a login ignores it.
             if (request.action == "register" && password.Password != confirm.Password)
@@ -24,7 +24,7 @@ public partial class Garage : Window
             // attempt never leaves the typed password in the form.
             try
             {
-                await clm.clf.BackupOperation(request.cls);
+                await den.ddw.BackupOperation(request.cls);
             }
             finally
             {
@@ -35,9 +35,9 @@ public partial class Garage : Window
             // Refreshing the button and navigating run only after success; on failure the
             // exception reaches the caller with the form still shown and the password boxes
             // already emptied.
-            await clm.clf.UpdateAccountButton();
-            await clm.clf.Navigate("Account");
-            clm.clf.status.Text = request.action == "register" ? "Account created" : "Signed in";
+            await den.ddw.UpdateAccountButton();
+            await den.ddw.Navigate("Account");
+            den.ddw.status.Text = request.action == "register" ? "Account created" : "Signed in";
         }
 
         public async Task SignInClicked()
@@ -49,6 +49,8 @@ public partial class Garage : Window
         {
             await signIn.Invoke("register");
         }
+
+        private sealed class kx { public nh clq; public nc clr; public string action; public Task cls() => clq.SendSignIn(action); }
     }
 
     private async Task CheckConnection()
@@ -99,9 +101,9 @@ public partial class Garage : Window
     /// </summary>
     private async Task AccountPage(int mine)
     {
-        kt context = new kt();
+        nc context = new nc();
         context.mine = mine;
-        context.clf = this;
+        context.ddw = this;
         Dictionary<string, object> account = await Call("account", null);
         // Call is awaited before anything is drawn, so a newer page build may have started
         // meanwhile; if generation moved on, this stale result must not add controls to the page.
@@ -116,14 +118,47 @@ public partial class Garage : Window
         page.Children.Add(intro);
         if (B(account, "signed_in"))
         {
-            ku presets = new ku();
-            presets.clh = context;
+            AccountPanel presets = new AccountPanel();
+            presets.owner = context;
+            // The username cards and the auto-renew box follow the subscription answer of the last
+            // RefreshEntitlement: a first choice of name, or a rename that may cost credits.
+            if (B(subscriptionInfo, "choose_username"))
+            {
+                UsernameEditor naming = new UsernameEditor { panel = presets, owner = context, newName = Input("Username", S(account, "username", ""), false) };
+                StackPanel choose = Card(page, "Choose your username");
+                Field(choose, "Username · 3–24 letters, numbers or underscores", naming.newName, 420.0);
+                Bar(choose).Children.Add(Btn("Save username", naming.SaveUsername, true));
+            }
+            else if (B(Obj(subscriptionInfo, "rename"), "available"))
+            {
+                PaidUsernameEditor renaming = new PaidUsernameEditor { panel = presets, owner = context, cost = (int)N(Obj(subscriptionInfo, "rename"), "credits", 0.0), newName = Input("New username", S(account, "username", ""), false), request = Guid.NewGuid().ToString("N") };
+                renaming.newName.TextChanged += renaming.NewRequest;
+                StackPanel rename = Card(page, "Change username");
+                rename.Children.Add(Text(renaming.cost == 0 ? "Your first name change is free. Later changes cost 50 EVO credits." : "Changing your name costs 50 EVO credits. Your account, mods and rentals stay with you.", 13.0, false));
+                Field(rename, "Username · 3–24 letters, numbers or underscores", renaming.newName, 420.0);
+                Bar(rename).Children.Add(Btn(renaming.cost == 0 ? "Rename · free" : "Rename · 50 credits", renaming.ChangeUsername, true));
+            }
+
             StackPanel signedIn = Card(page, "Signed in as " + S(account, "username", ""));
             signedIn.Children.Add(Text("Server: " + S(account, "url", ""), 14.0, false));
             WrapPanel bar = Bar(signedIn);
             bar.Children.Add(Btn("Check connection", CheckConnection, true));
             bar.Children.Add(Btn("Sign out", SignOut, false));
             bar.Children.Add(Btn("Forget this device", ForgetDevice, false));
+            // A linked Google account is shown as text; otherwise it can be linked here.
+            if (S(subscriptionInfo, "google", "") != "")
+            {
+                signedIn.Children.Add(Text("Google sign-in: " + S(subscriptionInfo, "google", ""), 13.0, false));
+            }
+            else
+            {
+                bar.Children.Add(Btn("Link Google account", context.LinkGoogle, false));
+            }
+
+            StackPanel subscription = Card(page, "Subscription");
+            presets.autoRenew = Check("Renew automatically from my credits", B(subscriptionInfo, "auto_renew"));
+            presets.autoRenew.Click += presets.ToggleAutoRenew;
+            subscription.Children.Add(presets.autoRenew);
             StackPanel credits = Card(page, "EVO credits");
             Dictionary<string, object> wallet = await Call("account/wallet", null);
             // The wallet request is a second await, so the generation check is repeated; the
@@ -168,12 +203,12 @@ public partial class Garage : Window
             cloud.Children.Add(Text("Download saves a local copy. Use Presets at the bottom right to choose which categories to apply.", 13.0, false));
             presets.body = new StackPanel();
             cloud.Children.Add(presets.body);
-            Bar(cloud).Children.Add(Btn("Load my cloud presets", presets.cli, true));
+            Bar(cloud).Children.Add(Btn("Load my cloud presets", presets.LoadPresets, true));
         }
         else
         {
-            kw form = new kw();
-            form.clm = context;
+            nh form = new nh();
+            form.den = context;
             StackPanel stackPanel = Card(page, "Sign in or create an account");
             form.username = Input("Username", "", false);
             Field(stackPanel, "Username · 3–24 letters, numbers or underscores", form.username, 420.0);
@@ -197,6 +232,7 @@ public partial class Garage : Window
             button.IsEnabled = button2.IsEnabled = S(account, "url", "") != "";
             wrapPanel.Children.Add(button);
             wrapPanel.Children.Add(button2);
+            wrapPanel.Children.Add(Btn("Continue with Google", context.SignInWithGoogle, false));
             if (S(account, "url", "") == "")
             {
                 stackPanel.Children.Add(Text("The Oracle backend has not been connected yet. Set the server address below once it is deployed.", 13.0, false));
@@ -208,7 +244,7 @@ public partial class Garage : Window
         // the address the account call returned.
         context.url = Input("EVO Garage HTTPS server address", S(account, "url", ""), false);
         Field(server, "Server address", context.url, 560.0);
-        Bar(server).Children.Add(Btn("Save server address", context.clg, false));
+        Bar(server).Children.Add(Btn("Save server address", context.SaveServer, false));
     }
 
     private sealed partial class lk

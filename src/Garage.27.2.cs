@@ -12,17 +12,9 @@ using System.Net.NetworkInformation;
 public partial class Garage : Window
 {
     /// <summary>
-    /// Account, OpenAccount and ShowAccount all do the same thing: navigate to "Account".
+    /// Account does the same as OpenAccount (Garage.19.cs) and ShowAccount (Garage.2.6.cs): navigate to "Account".
     /// </summary>
     public async Task Account()
-    {
-        await Navigate("Account");
-    }
-    public async Task OpenAccount()
-    {
-        await Navigate("Account");
-    }
-    public async Task ShowAccount()
     {
         await Navigate("Account");
     }

@@ -30,7 +30,7 @@ public partial class Garage : Window {
       // Apply is re-evaluated on every checkbox click and enabled only when at least one box is
       // checked and all of them are saved categories.
       Action enabled=()=>apply.IsEnabled=chosen().Length>0&&chosen().All(available.Contains);foreach(var c in checks.Values)c.Click+=(s,e)=>enabled();enabled();
-      bar.Children.Add(czw.Btn("Delete preset",async()=>{await czw.Call("settings/presets/delete",D("id",id));czw.selectedSettingsPreset="";await czw.Navigate("Settings presets");czw.status.Text="Settings preset deleted";},false));
+      bar.Children.Add(czw.Btn("Delete preset",new mn{dae=this,row=row,id=id}.Delete,false));
     }
     /// <summary>
     /// With no dictionary row selected, the selection id is cleared and the create form is shown.

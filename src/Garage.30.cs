@@ -11,6 +11,10 @@ public partial class Garage : Window
     {
         internal sealed partial class mn
         {
+            public mm dae;
+            public Dictionary<string, object> row;
+            public string id;
+
             /// <summary>
             /// Asks for confirmation first; only a Yes answer deletes, and closing the dialog
             /// counts as No.
@@ -76,7 +80,7 @@ public partial class Garage : Window
         // raises SelectionChanged, which displays the row.
         state.show = new Action<Dictionary<string, object>>(state.daa);
         state.table.SelectionChanged += new SelectionChangedEventHandler(state.dab);
-        Dictionary<string, object> selected = Enumerable.FirstOrDefault<Dictionary<string, object>>(state.rows, new Func<Dictionary<string, object>, bool>(this.wm));
+        Dictionary<string, object> selected = Enumerable.FirstOrDefault<Dictionary<string, object>>(state.rows, new Func<Dictionary<string, object>, bool>(this.ActivePreset));
         if (selected != null)
         {
             state.table.SelectedItem = selected;
@@ -130,17 +134,17 @@ public partial class Garage : Window
     private sealed partial class nc
     {
         public TextBox url;
-        public Garage owner;
+        public Garage ddw;
         public int mine;
 
         public async Task LinkGoogle()
         {
-            await this.owner.GoogleSignIn(this.mine, true);
+            await this.ddw.GoogleSignIn(this.mine, true);
         }
 
         public async Task SignInWithGoogle()
         {
-            await this.owner.GoogleSignIn(this.mine, false);
+            await this.ddw.GoogleSignIn(this.mine, false);
         }
     }
 }

@@ -6,8 +6,6 @@ using System.Windows.Controls;
 public partial class Garage : Window {
     Task InstallFiles(string[] paths) { throw new NotImplementedException(); }
 
-    Task UpdateAccountButton() { throw new NotImplementedException(); }
-
     Task DrivePage(int c) { throw new NotImplementedException(); }
 
     Task SessionLibrary(int c) { throw new NotImplementedException(); }
@@ -39,10 +37,4 @@ public partial class Garage : Window {
     Task SettingsPage(int c) { throw new NotImplementedException(); }
 
     Task DiagnosticsPage(int c) { throw new NotImplementedException(); }
-
-    Task BackupsPage(int c) { throw new NotImplementedException(); }
-
-    Task SettingsPresetsPage(int c) { throw new NotImplementedException(); }
-
-    Task AccountPage(int c) { throw new NotImplementedException(); }
 }
