@@ -159,6 +159,7 @@ public partial class Garage : Window
             presets.autoRenew = Check("Renew automatically from my credits", B(subscriptionInfo, "auto_renew"));
             presets.autoRenew.Click += presets.ToggleAutoRenew;
             subscription.Children.Add(presets.autoRenew);
+
             StackPanel credits = Card(page, "EVO credits");
             Dictionary<string, object> wallet = await Call("account/wallet", null);
             // The wallet request is a second await, so the generation check is repeated; the
