@@ -5,13 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 public partial class Garage : Window {
 
-    Task UpdateAccountButton() { throw new NotImplementedException(); }
-
     Task HostingPage(int c) { throw new NotImplementedException(); }
 
-    Task BackupsPage(int c) { throw new NotImplementedException(); }
-
-    Task SettingsPresetsPage(int c) { throw new NotImplementedException(); }
-
-    Task AccountPage(int c) { throw new NotImplementedException(); }
 }
