@@ -28,6 +28,12 @@ public partial class Garage : Window
 
     async Task HostingPage(int mine)
     {
+        // The tabs go through Login / navigateHome, which set hostOnThisPC and open Host again;
+        // the VPS half is built instead of this one while hostOnThisPC is false.
+        WrapPanel tabs = this.Bar(this.page);
+        tabs.Children.Add((UIElement) this.Btn("On VPS", new Func<Task>(this.navigateHome), !this.hostOnThisPC));
+        tabs.Children.Add((UIElement) this.Btn("On this PC", new Func<Task>(this.Login), this.hostOnThisPC));
+        if (!this.hostOnThisPC) { await this.CloudServerPage(mine); return; }
         HostingScope scope = new HostingScope();
         scope.owner = this;
         scope.d = await this.Call("hosting", null);
@@ -71,8 +77,25 @@ public partial class Garage : Window
         if (scope.list.Items.Count > 0) scope.list.SelectedIndex = 0;
     }
 
+    ComboBox Strings(string label, IEnumerable<object> values, object selected = null) { return this.Select(label, values.Select(delegate(object x) { return new Choice(x, Convert.ToString(x), null); }), selected); }
+
     private sealed partial class HostingScope
     {
+        public Garage owner;
+        public Dictionary<string, object> d;
+        public Dictionary<string, object> setup;
+        public StackPanel right;
+        public TextBox folder;
+        public ListBox list;
+        public Func<Dictionary<string, object>, Task> edit;
+        public Func<Dictionary<string, object>> selectedProfile;
+        public TextBlock state;
+        public TextBox log;
+
+        public Dictionary<string, object> GetSelectedProfile() { return (this.list.SelectedItem as Choice)?.Data; }
+
+        public async Task OpenGuide() { await this.owner.Act("hosting/setup", D(new object[] { "action", "guide", "directory", S(this.setup, "directory", "") }), "Setup guide opened", false); }
+
         public async Task PollStatus()
         {
             // Polling does nothing until a profile is selected; the last line of HostingPage

@@ -7,17 +7,17 @@ using System.Windows.Controls;
 using System.Windows.Input;
 
 public partial class Garage : Window {
-private sealed partial class HostingView {
-public async Task SaveFolder(){await owner.Act("hosting/setup",D("action","folder","path",folder.Text),"Server folder saved",true);}
-public async Task NewProfile(){await edit(Obj(Val(d,"defaults",null)));}
-public async void OpenSelected(object sender,EventArgs args){var item=list.SelectedItem as Choice;if(item!=null)await edit(item.Data);}
-public async Task Start(){await owner.Act("hosting/start",D("id",S(selectedProfile(),"id","")),"Server is starting…",false);}
-public async Task Stop(){await owner.Act("hosting/stop",D("id",S(selectedProfile(),"id","")),"Server stopped",false);}
+private sealed partial class HostingScope {
+public async Task UseFolder(){await owner.Act("hosting/setup",D("action","folder","path",folder.Text),"Server folder saved",true);}
+public async Task AddServer(){await edit(Obj(Val(d,"defaults",null)));}
+public async void OnProfileSelected(object sender,EventArgs args){var item=list.SelectedItem as Choice;if(item!=null)await edit(item.Data);}
+public async Task StartServer(){await owner.Act("hosting/start",D("id",S(selectedProfile(),"id","")),"Server is starting…",false);}
+public async Task StopServer(){await owner.Act("hosting/stop",D("id",S(selectedProfile(),"id","")),"Server stopped",false);}
 /// <summary>
 /// Nothing is sent unless the user answers Yes.
 /// </summary>
-public async Task Delete(){var profile=selectedProfile();if(MessageBox.Show(owner,"Delete "+S(profile,"name","")+"?","Delete server profile",MessageBoxButton.YesNo)!=MessageBoxResult.Yes)return;await owner.Act("hosting/delete",D("id",S(profile,"id","")),"Profile deleted",true);}
-public async Task EditProfile(Dictionary<string,object> profile){
+public async Task DeleteProfile(){var profile=selectedProfile();if(MessageBox.Show(owner,"Delete "+S(profile,"name","")+"?","Delete server profile",MessageBoxButton.YesNo)!=MessageBoxResult.Yes)return;await owner.Act("hosting/delete",D("id",S(profile,"id","")),"Profile deleted",true);}
+public async Task Edit(Dictionary<string,object> profile){
 // Edits go into a shallow copy of the profile, so the shown profile keeps its values until the
 // draft is saved.
 right.Children.Clear();var c=owner.Card(right,S(profile,"id","")==""?"New server":"Edit server");var form=owner.Bar(c);var draft=new Dictionary<string,object>(profile);
@@ -27,7 +27,10 @@ Action<string,string,int,int> number=(key,title,min,max)=>{var t=owner.Input(tit
 Action<string,string> text=(key,title)=>{var t=owner.Input(title,S(draft,key,""),false);owner.Field(form,title,t,320);t.TextChanged+=(s,e)=>draft[key]=t.Text;};
 Action<string,string> check=(key,title)=>{var cb=owner.Check(title,B(draft,key));c.Children.Add(cb);cb.Click+=(s,e)=>draft[key]=cb.IsChecked==true;};
 text("name","Server name");
-var tracks=owner.Select("Server track",Rows(d,"tracks").Select(x=>new Choice(Val(x,"index",null),S(x,"label",""),x)),Val(draft,"track_index",null));owner.Field(form,"Track / layout",tracks,320);tracks.SelectionChanged+=(s,e)=>draft["track_index"]=Selected(tracks).Value;
+var tracks=owner.Select("Server track",Rows(d,"tracks").Select(x=>new Choice(Val(x,"index",null),S(x,"label",""),x)),Val(draft,"track_index",null));owner.Field(form,"Track / layout",tracks,320);
+// A track change creates the track folders right away, before Save. The draft index is set
+// before that call, so it stays even if the call fails.
+tracks.SelectionChanged+=async(s,e)=>{try{draft["track_index"]=Selected(tracks).Value;await owner.Act("hosting/setup",D("action","track","track_index",draft["track_index"]),"Track folders created",false);}catch(Exception ex){owner.status.Text=ex.Message;}};
 number("max_players","Player slots",1,90);number("practice_duration","Session seconds",60,604800);number("tcp_port","Game port TCP + UDP",1024,65535);number("http_port","HTTP status port",1024,65535);number("tod_hour","Time · hour",0,23);number("tod_minute","Minute",0,59);number("time_mult","Time speed · 0 freezes clock",0,60);
 var options=Obj(Val(d,"options",null));
 // The "CUSTOM" entry is never offered in these lists, though a stored value is still passed in as

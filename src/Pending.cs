@@ -30,8 +30,6 @@ public partial class Garage : Window {
 
     Task LobbiesPage(int c) { throw new NotImplementedException(); }
 
-    Task HostingPage(int c) { throw new NotImplementedException(); }
-
     Task HistoryPage(int c) { throw new NotImplementedException(); }
 
     Task ChallengesPage(int c) { throw new NotImplementedException(); }
