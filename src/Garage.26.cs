@@ -103,6 +103,4 @@ public partial class Garage:Window{
         v.last=json.Serialize(Val(v.response,"items",null))+S(v.response,"status","")+S(v.response,"unmatched","");
         Poll(v.PollHistory,5);
     }
-    /// <summary>A drop-down of plain values: each value is both the choice's value and, as text, its label.</summary>
-    ComboBox Strings(string label,IEnumerable<object> values,object selected=null){return Select(label,values.Select(x=>new Choice(x,Convert.ToString(x),null)),selected);}
 }
