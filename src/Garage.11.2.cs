@@ -55,7 +55,7 @@ public partial class Garage : Window
             /// </summary>
             public async Task RefreshEventBoard()
             { var d = await page.owner.Call("challenges/detail", D("id", S(c, "id", ""))); if (page.mine != page.owner.generation || local != page.owner.detailGeneration) return; drawBoard(d); if (page.owner.syncMessage != null) page.owner.syncMessage.Text = S(Obj(Val(d, "sync", null)), "message", "Automatic posting is off."); }
-            public async Task RefreshAsync() => await page.owner.refreshBoard();
+            public async Task RefreshAsync() => await RefreshEventBoard();
             /// <summary>
             /// Picking a result fills the time box from that result's data; the box stays editable
             /// before submitting.
@@ -64,7 +64,7 @@ public partial class Garage : Window
             public async Task SubmitAsync()
             {
                 var result = await page.owner.Call("challenges/submit", D("id", S(c, "id", ""), "result", Selected(results).Value, "time", time.Text, "attest", attest.IsChecked == true));
-                await page.owner.refreshBoard();
+                await RefreshEventBoard();
                 // The server keeps only the best time, so a slower or equal submit still succeeds
                 // but reports no improvement.
                 page.owner.status.Text = B(result, "improved") ? "New personal best posted" : "An equal or faster best time is already saved";
@@ -72,7 +72,7 @@ public partial class Garage : Window
             public async Task SyncAsync()
             {
                 var result = await page.owner.Call("challenges/sync", null);
-                await page.owner.refreshBoard();
+                await RefreshEventBoard();
                 page.owner.status.Text = S(result, "message", "");
             }
             /// <summary>
@@ -111,7 +111,7 @@ public partial class Garage : Window
                 try
                 {
                     await page.owner.Call("challenges/auto-sync", D("id", S(detail.c, "id", ""), "enabled", auto.IsChecked == true, "attest", detail.attest.IsChecked == true));
-                    await page.owner.refreshBoard();
+                    await detail.RefreshEventBoard();
                 }
                 catch (Exception ex) { auto.IsChecked = !(auto.IsChecked == true); page.owner.Error(ex); }
             }

@@ -56,7 +56,7 @@ public partial class Garage : Window
         scope.list = new ListBox { MinHeight = 150, MaxHeight = 500 };
         left.Children.Add((UIElement) scope.list);
         List<Dictionary<string, object>> rows = Rows(scope.d, "profiles");
-        scope.list.ItemsSource = rows.Select(delegate(Dictionary<string, object> x) { return new Choice(x, S(x, "name", "")); }).ToList();
+        scope.list.ItemsSource = rows.Select(delegate(Dictionary<string, object> x) { return new Choice(x, S(x, "name", ""), x); }).ToList();
         scope.edit = new Func<Dictionary<string, object>, Task>(scope.Edit);
         this.Bar(left).Children.Add((UIElement) this.Btn("+ New server", new Func<Task>(scope.AddServer), true));
         scope.list.SelectionChanged += scope.OnProfileSelected;

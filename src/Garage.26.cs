@@ -97,10 +97,10 @@ public partial class Garage:Window{
         v.show=v.ShowDetail;v.draw=v.Draw;
         v.journal.Click+=v.RedrawOnClick;v.personal.Click+=v.RedrawOnClick;v.search.TextChanged+=v.RedrawOnSearchChanged;
         foreach(ComboBox box in new[]{v.car,v.track,v.mode,v.source,v.online})box.SelectionChanged+=v.RedrawOnFilterChanged;
-        v.redraw=v.draw;v.draw();
-        // Must be built exactly like the key in PollHistory, or the first poll redraws unchanged
-        // data.
+        // Must be built exactly like the key in PollHistory, and before the draw writes its label
+        // fields into the items, or the first poll redraws unchanged data.
         v.last=json.Serialize(Val(v.response,"items",null))+S(v.response,"status","")+S(v.response,"unmatched","");
+        v.redraw=v.draw;v.draw();
         Poll(v.PollHistory,5);
     }
 }

@@ -127,7 +127,7 @@ public partial class Garage
         {
             Header = "Players",
             Width = new DataGridLength(70),
-            CellTemplate = template("<StackPanel VerticalAlignment='Center'><TextBlock Text='{Binding [players_label]}' Margin='0,0,0,7'/><ProgressBar Minimum='0' Maximum='100' Value='{Binding [_occupancy]}' Height='5' Foreground='{DynamicResource Accent}' Background='{DynamicResource Track}' BorderThickness='0'/></StackPanel>")
+            CellTemplate = template("<StackPanel VerticalAlignment='Center'><TextBlock Text='{Binding [players_label]}' Margin='0,0,0,7'/><ProgressBar Minimum='0' Maximum='100' Value='{Binding [_occupancy]}' Height='5' Foreground='{DynamicResource Accent}' Background='{DynamicResource Field}' BorderThickness='0'/></StackPanel>")
         });
         list.table.Columns.Add(new DataGridTemplateColumn
         {
