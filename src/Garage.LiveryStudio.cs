@@ -14,16 +14,17 @@ public partial class Garage : Window {
     if(mine!=generation)return;PageTitle("",null);
     StackPanel left = new StackPanel();StackPanel right = new StackPanel();page.Children.Add(Split(left,right,390));
     StackPanel setup = Card(left,"Choose vehicle, application, and orientation");ComboBox cars=VehicleCombo(Rows(d,"cars"));
-    cars.Width=360;Field(setup,"Vehicle",cars,0);
+    cars.Width=360;Field(setup,"Vehicle",cars,360);
     ComboBox batches=new ComboBox();batches.Width=360;
-    Field(setup,"Body, window, interior, or wheel",batches,0);
-    ComboBox saved=new ComboBox{Width=360};Field(setup,"Saved paint",saved,0);
+    Field(setup,"Body, window, interior, or wheel",batches,360);
+    ComboBox saved=new ComboBox{Width=360};Field(setup,"Saved paint",saved,360);
     Border preview=new Border{Width=360,Height=200,Background=Brushes.White,Margin=new Thickness(0,0,0,8)};Canvas canvas=new Canvas{Width=360,Height=200};preview.Child=canvas;setup.Children.Add(preview);
     // The paint surface outlives the page so unsaved strokes stay; an element has one parent, so it
     // leaves the old canvas first. It fills the canvas under the guide, and a stroke marks the draft
-    // dirty (one handler, however often the page is built).
+    // dirty (one handler, however often the page is built; added for handled clicks too, since the
+    // surface marks its own click handled).
     if(draftPaint==null)draftPaint=new PaintSurface();if(draftPaint.Parent is Panel)((Panel)draftPaint.Parent).Children.Remove(draftPaint);
-    draftPaint.Width=canvas.Width;draftPaint.Height=canvas.Height;canvas.Children.Add(draftPaint);draftPaint.MouseLeftButtonDown-=MarkPaintDirty;draftPaint.MouseLeftButtonDown+=MarkPaintDirty;
+    draftPaint.Width=canvas.Width;draftPaint.Height=canvas.Height;canvas.Children.Add(draftPaint);draftPaint.RemoveHandler(MouseLeftButtonDownEvent,(System.Windows.Input.MouseButtonEventHandler)MarkPaintDirty);draftPaint.AddHandler(MouseLeftButtonDownEvent,(System.Windows.Input.MouseButtonEventHandler)MarkPaintDirty,true);
     Path guide=new Path{Stroke=Brushes.Black,StrokeThickness=1,IsHitTestVisible=false};canvas.Children.Add(guide);TextBlock info=new TextBlock{TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,8)};setup.Children.Add(info);
     // Ignores the empty selection that clearing the list causes, and any change before a vehicle
     // surface is loaded.
@@ -64,9 +65,9 @@ public partial class Garage : Window {
     pen.Children.Add(Btn("Blank white",FillDraftWhole,false));
     pen.Children.Add(Btn("Brush",SelectBrush,false));pen.Children.Add(Btn("Eraser",SelectEraser,false));pen.Children.Add(Btn("Undo",UndoPaint,false));pen.Children.Add(Btn("Fill",FillDraft,false));
     WrapPanel files=Bar(simple);files.Children.Add(Btn("Import PNG",ImportPng,false));files.Children.Add(Btn("Export PNG",ExportPng,false));
-    // Brush size runs from 1 to 612 (18 × 34) and starts at 48.
-    Slider size=new Slider{Minimum=1,Maximum=18*34,Value=48};size.ValueChanged+=(_,__)=>draftPaint.BrushSize=size.Value;Field(left,"Brush size",size,0);
-    Slider opacity=new Slider{Minimum=0,Maximum=1,Value=1};opacity.ValueChanged+=(_,__)=>draftPaint.OpacityAmount=opacity.Value;Field(left,"Transparency",opacity,0);TextBox text=Input("Add text (for example a name or number)","",false);simple.Children.Add(text);Bar(simple).Children.Add(Btn("Add text to this vehicle",()=>{draftPaint.AddText(text.Text);draftDirty=true;return Task.FromResult(0);},false));
+    // Brush size runs from 1 to 612 (18 × 34); both sliders start at what the surface uses.
+    Slider size=new Slider{Minimum=1,Maximum=18*34,Value=draftPaint.BrushSize};size.ValueChanged+=(_,__)=>draftPaint.BrushSize=size.Value;Field(left,"Brush size",size,360);
+    Slider opacity=new Slider{Minimum=0,Maximum=1,Value=draftPaint.OpacityAmount};opacity.ValueChanged+=(_,__)=>draftPaint.OpacityAmount=opacity.Value;Field(left,"Transparency",opacity,360);TextBox text=Input("Add text (for example a name or number)","",false);simple.Children.Add(text);Bar(simple).Children.Add(Btn("Add text to this vehicle",()=>{draftPaint.AddText(text.Text);draftDirty=true;return Task.FromResult(0);},false));
     // Hidden keeps the guide's space in the canvas while it is not shown.
     CheckBox uv=new CheckBox{Content="Show EVO's Money Highway grid",IsChecked=true};uv.Click+=(_,__)=>{guide.Visibility=uv.IsChecked==true?Visibility.Visible:Visibility.Hidden;};simple.Children.Add(uv);
     // Checks run in order: the selected vehicle and surface must match the loaded draft, a surface
@@ -78,7 +79,7 @@ public partial class Garage : Window {
     actions.Children.Add(Btn("Export for players",async()=>{await saveProject();await Act("designer/export",D("project",draftProject),"Livery exported",false);}));
     // Publishes the last saved project id as it stands; unlike export it does not save first.
     actions.Children.Add(Btn("Publish to the garage",()=>Act("designer/publish",D("project",draftProject),null,false),true));
-    ComboBox projects=Combo(Rows(d,"projects"),"",false);Field(right,"Saved liveries",projects,0);
+    ComboBox projects=Combo(Rows(d,"projects"),"",false);Field(right,"Saved liveries",projects,360);
     Bar(right).Children.Add(Btn("Load saved livery",async()=>{if(projects.SelectedValue==null){MessageBox.Show(this,"You do not have a saved livery for this vehicle surface yet.");return;}await Act("designer/saved",D("project",Convert.ToString(projects.SelectedValue)),null,false);},false));
   }
   /// <summary>
