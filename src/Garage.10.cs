@@ -24,8 +24,8 @@ public partial class Garage : Window {
   var bar=Bar(page);
   bar.Children.Add(Btn("Install mods",AddMods,true));
   bar.Children.Add(Text("You can also drop mod files anywhere in Garage.",12,false));
-  // ModSupportCard makes its own call without checking the generation, so the check runs again
-  // right after it.
+  // ModSupportCard makes its own call and draws nothing when a newer navigation started meanwhile;
+  // the page stops there too.
   await ModSupportCard(page);
   if(mine!=generation)return;
   await ContentPage(mine,bar);
@@ -45,7 +45,8 @@ public partial class Garage : Window {
  /// Tool buttons are disabled while EVO is running, matching the hint shown below them.
  /// </summary>
  async Task ModSupportCard(StackPanel parent){
-  var support=await Call("modding/status");
+  var mine=generation;var support=await Call("modding/status");
+  if(mine!=generation)return;
   var card=Card(parent,"Game modding support");
   card.Children.Add(Text(S(support,"message",""),14,true));
   card.Children.Add(Text(
