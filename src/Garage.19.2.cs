@@ -94,9 +94,10 @@ public partial class Garage : Window
                     // read again at click time, so they can differ from the ones that preview was
                     // planned for.
                     var result=await Call("backups/restore",D(new object[]{"id",S(selected,"id"),"categories",selectedGroups(),"token",S(plan,"token")}));
-                    // Zero changed files means nothing was written, so no reload is needed and the
-                    // restore button stays off until another preview.
-                    if(N(result,"changed")==0){summary.Text="Selected files already match this backup.";restore.IsEnabled=false;return;}
+                    // Zero changed files means nothing was written, so no reload is needed. The
+                    // plan is dropped, so Restore does nothing until another preview (the button
+                    // itself is enabled again when this handler ends).
+                    if(N(result,"changed")==0){summary.Text="Selected files already match this backup.";restore.IsEnabled=false;plan=null;return;}
                     // The safety backup from this restore is remembered so the reloaded page
                     // selects it and the user can undo.
                     selectedBackup=S(result,"safety_id");
