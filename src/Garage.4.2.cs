@@ -12,7 +12,7 @@ using System.Windows.Threading;
 public partial class Garage:Window{
 class AssistsLoader{public DriveContext drive;public string section;public async void OnClick(object s,System.Windows.RoutedEventArgs e){await LoadAssists();}
 public async Task LoadAssists(){drive.assistsLoaded=await drive.garage.ChooseAssists(drive.assists,drive.mine);}}
-class NavLink{public string target;public Garage garage;public async Task Open(){Keyboard.ClearFocus();await garage.Navigate(target);}}
+class NavLink{public string target;public Garage garage;public async Task Open(){Keyboard.ClearFocus();garage.pickingContent=target=="Cars"||target=="Tracks";await garage.Navigate(target);}}
 class DriveContext{public Dictionary<string,object> car;public StackPanel session,tuning,assists;public bool assistsLoaded,assistsLoading;public StackPanel liveryCard;public Button cancel;public TextBlock state;public Garage garage;public int mine;
  /// <summary>
  /// Results are dropped when the garage generation has moved on since this context was created, so
