@@ -206,7 +206,8 @@ public partial class Garage : Window {
             e.Handled = true;
             await task;
         };
-        // Drive is shown only after BootstrapPlatform completes; if it throws, Drive is not shown.
+        // Drive is shown after BootstrapPlatform, which reports its own failures, so Drive opens even
+        // after a failed start.
         Loaded += async delegate { await BootstrapPlatform(); await Show("Drive"); };
         Closing += async delegate(object s, System.ComponentModel.CancelEventArgs e) {
             await SavePendingSettingsDraft();
