@@ -64,9 +64,7 @@ public sealed class Bridge : IDisposable
         // streams above.
         psi.EnvironmentVariables["PYTHONIOENCODING"] = "utf-8";
         child = Process.Start(psi);
-        string log = Path.Combine(Environment.GetEnvironmentVariable("EVOGARAGE_DATA")
-            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "EVOGarage-ACECM"), "native-backend.log");
+        string log = Path.Combine(DataFolder(), "native-backend.log");
         Directory.CreateDirectory(Path.GetDirectoryName(log));
         // The log is emptied once it passes about 2 MB at startup, so it grows by at most one
         // session's stderr beyond that.
@@ -76,6 +74,13 @@ public sealed class Bridge : IDisposable
         // locked log file just drops that line.
         child.ErrorDataReceived += (s, e) => { if (e.Data != null) try { File.AppendAllText(log, e.Data + Environment.NewLine); } catch (IOException) { } };
         child.BeginErrorReadLine();
+    }
+    /// <summary>The Garage data folder: EVOGARAGE_DATA, else %LOCALAPPDATA%\EVOGarage-ACECM.</summary>
+    public static string DataFolder()
+    {
+        return Environment.GetEnvironmentVariable("EVOGARAGE_DATA")
+            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "EVOGarage-ACECM");
     }
     /// <summary>
     /// Send one request and await its reply.
