@@ -35,6 +35,8 @@ public partial class Garage : Window {
       foreach (Button b in nav.Children) { bool selected = Convert.ToString(b.Tag) == group; b.Background = selected ? Brush("Field") : Brushes.Transparent; b.Foreground = Brush(selected ? "Accent" : "Fg");
         foreach (MenuItem item in b.ContextMenu.Items) { item.IsCheckable = true; item.IsChecked = Convert.ToString(item.Tag) == selectedSubpage; }
       }
+      // A pick that Drive started ends when any page other than Cars or Tracks opens.
+      if (name != "Cars" && name != "Tracks") pickingContent = false;
       if (IsLocked(name)) { LockedPage(selectedSubpage); status.Text = selectedSubpage + " is locked"; return; }
       status.Text = "Loading " + selectedSubpage + "…";
       // Any name not matched here falls through to the diagnostics page.
