@@ -17,8 +17,6 @@ public partial class Garage : Window
     /// </summary>
     async Task DrivePage(int mine)
     {
-        // Back on Drive, the car or track pick that opened Cars or Tracks is over.
-        pickingContent = false;
         var o = await Call("drive");
         // A newer render began while the call was pending, so this result is stale and is dropped.
         if (mine != generation) return;
