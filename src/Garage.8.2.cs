@@ -140,10 +140,9 @@ public partial class Garage:Window{
                     if(MessageBox.Show(this, error + "\nReplace the existing mod?",
                             "Replace mod", MessageBoxButton.YesNo, MessageBoxImage.Question)
                              != MessageBoxResult.Yes) {
-                        // Declining the replacement stops the loop, so the remaining batches are
-                        // not installed, yet the status still reports completion and the Mods page
-                        // is shown.
-                        break;
+                        // Declining the replacement skips only this batch; the remaining batches
+                        // are still installed.
+                        continue;
                     }
                     // The overwrite retry goes through Call rather than bridge.Call, and its
                     // result is not checked.
