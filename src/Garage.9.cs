@@ -161,9 +161,8 @@ public partial class Garage : Window {
 						throw new InvalidOperationException(error);
 					}
 					if (MessageBox.Show(this, error + "\nReplace the existing mod?", "Replace mod", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) {
-						// Declining stops every group not yet installed, yet the status still
-						// reads complete and the Mods page opens.
-						break;
+						// Declining skips only this group; the groups after it are still installed.
+						continue;
 					}
 					await this.Call("content/install", Garage.D(new object[]{"path", path, "overwrite", true}));
 				}
