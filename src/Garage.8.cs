@@ -134,7 +134,7 @@ public partial class Garage : Window {
       new Column { Title = "Recorded", Path = "saved_text", Width = 150 },
       new Column { Title = "Track", Path = "track_name", Width = 220 },
       new Column { Title = "Driving or watching", Path = "driving_name", Width = 200 },
-      new Column { Title = "Previous finish", Path = "car_name", Width = 180 },
+      new Column { Title = "Car", Path = "car_name", Width = 180 },
       new Column { Title = "Result", Path = "result", Width = 140 },
       new Column { Title = "Size", Path = "size_text", Width = 80 },
       new Column { Title = "Shareable", Path = "shareable", Width = 90 },
