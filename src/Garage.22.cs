@@ -212,8 +212,9 @@ public partial class Garage : Window {
             updatingFilters = true; foreach (FrameworkElement filterControl in filters.Children) filterControl.Margin = new Thickness(favouritesOnly.IsChecked == true ? 18 : 0, 0, favouritesOnly.IsChecked == true ? 0 : 18, 4);
             // The current selection, or else the initial row, is preferred.
             Dictionary<string, object> keep = table.SelectedItem as Dictionary<string, object> ?? initial, keepDisplayed = matches.Count > visibleLimit && keep != null && matches.IndexOf(keep) >= visibleLimit ? keep : null;
-            table.ItemsSource = matches.Take(visibleLimit).ToList();
-            if (keepDisplayed != null) matches.Add(keepDisplayed);
+            List<Dictionary<string, object>> displayed = matches.Take(visibleLimit).ToList();
+            if (keepDisplayed != null) displayed.Add(keepDisplayed);
+            table.ItemsSource = displayed;
             // The kept item stays selected only if it is among the displayed rows. Otherwise the
             // first displayed row is selected, or nothing when the list is empty.
             table.SelectedItem = keep != null && ((System.Collections.IEnumerable)table.ItemsSource).Cast<object>().Contains(keep) ? keep : ((System.Collections.IEnumerable)table.ItemsSource).Cast<object>().FirstOrDefault();
