@@ -225,7 +225,7 @@ public partial class Garage : Window {
             right.Margin = new Thickness(table.SelectedItem == null ? 0 : 10, 0, 0, 0);
             right.MaxHeight = Math.Max(280, catalog.ActualHeight - 280); side.MaxHeight = right.MaxHeight;
             // The "more" button is enabled only while matches exceed the visible limit.
-            count.Text = matches.Count + " of " + rows.Count + " shown"; count.Visibility = table.SelectedItems.Count > 1 ? Visibility.Visible : Visibility.Collapsed; moreItems.IsEnabled = matches.Count > visibleLimit; updatingFilters = false;
+            count.Text = matches.Count + " of " + rows.Count + " shown"; count.Visibility = Visibility.Visible; moreItems.IsEnabled = matches.Count > visibleLimit; updatingFilters = false;
         };
         search.TextChanged += delegate { filter(); };
         source2.SelectionChanged += delegate { filter(); };
