@@ -75,7 +75,7 @@ public partial class Garage : Window {
         catalog.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(280) });
         // The detail pane height follows the catalogue height minus 280, never below 280. For
         // example, a height of 900 gives 620 and a height of 400 gives 280.
-        catalog.SizeChanged += delegate(object sender, SizeChangedEventArgs e) { if (right != null && e.WidthChanged) right.MaxHeight = Math.Max(280, ((FrameworkElement)sender).ActualHeight - 280); };
+        catalog.SizeChanged += delegate(object sender, SizeChangedEventArgs e) { if (right != null && e.HeightChanged) right.MaxHeight = Math.Max(280, ((FrameworkElement)sender).ActualHeight - 280); };
         right.Margin = new Thickness(10, 0, 0, 0);
         Grid.SetColumn(right, 1);
         catalog.Children.Add(content);
