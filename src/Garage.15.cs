@@ -208,7 +208,7 @@ public partial class Garage : Window
                 // After 30 minutes the timer stops for good on this page.
                 if (age.TotalMinutes >= 30) { active = false; timer.Stop(); feedback.Text = "Camera preview paused · ready to resume"; }
                 busy = false;
-            }); };
+            }, TaskScheduler.FromCurrentSynchronizationContext()); };
         // Called by the next render and by cleanups. It stops further ticks, and a request already
         // in flight is caught by the page check.
         stopCameraPage = delegate { active = false; timer.Stop(); };
