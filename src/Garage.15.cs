@@ -172,7 +172,7 @@ public partial class Garage : Window
             return Act("defaults", null, "Defaults restored", false); }, false));
         // dirty is cleared before the request, so polls may overwrite the page again while the
         // save is running.
-        Func<Task> save = delegate { dirty = false; return Act("save", true, "Ready · camera applied", true); };
+        Func<Task> save = delegate { dirty = false; return Act("save", values, "Ready · camera applied", true); };
         row.Children.Insert(0, Btn("Apply camera", delegate { return save(); }, true));
         Func<Dictionary<string, object>, Dictionary<string, object>, bool> same = delegate(Dictionary<string, object> a, Dictionary<string, object> b) {
             // Equal only if both have the same key count and every key in b has a non-null value.
