@@ -167,7 +167,7 @@ public partial class Garage : Window
             foreach (var pair in behaviorButtons) if (pair.Key == (int)(N(values, "Behavior", 0.0) + 0.5)) pair.Value.IsChecked = true;
             invert.IsChecked = B(values, "Invert"); paintToggle(); showResponse(); dirty = false; feedback.Text = "Saved camera ready"; };
         row.Children.Add(Btn("Load preset", delegate {
-            return Act("preset", D(new object[]{"preset",S(values,"Preset","smooth")}), "Preset loaded", false); }, false));
+            return Act("preset", D(new object[]{"preset",Selected(preset).Value}), "Preset loaded", false); }, false));
         row.Children.Add(Btn("Defaults", delegate {
             return Act("defaults", null, "Defaults restored", false); }, false));
         // dirty is cleared before the request, so polls may overwrite the page again while the
@@ -221,7 +221,7 @@ public partial class Garage : Window
         presetRow.Children.Add(Btn("Refresh presets", delegate { title.Text=""; return Refresh("Preset library refreshed"); }, false));
         presetRow.Children.Add(Btn("Delete selected custom preset", delegate {
             return MessageBoxResult.Yes!=MessageBox.Show("Delete the selected custom preset?","EVO Garage",
-                MessageBoxButton.YesNo,MessageBoxImage.Warning)?(Task)Task.FromResult(0):Act("presets/delete",D(new object[]{"key",S(values,"Preset","custom")}),"Custom preset deleted",false); }, false));
+                MessageBoxButton.YesNo,MessageBoxImage.Warning)?(Task)Task.FromResult(0):Act("presets/delete",D(new object[]{"key",Selected(preset).Value}),"Custom preset deleted",false); }, false));
         Expander log = Section(adv, "Camera log"); ((StackPanel)log.Content).Children.Add(Input("Camera log", S(response, "log", ""), true));
     }
 }
