@@ -86,7 +86,7 @@ public partial class Garage : Window
         toggle.MinWidth = 150;
         primary.Children.Add(toggle);
         CheckBox invert = Check("Invert orbit direction", B(values, "Invert"));
-        invert.Click += delegate { values["Invert"] = invert.IsChecked == true; };
+        invert.Click += delegate { values["Invert"] = invert.IsChecked == true; changed(); };
         card.Children.Add(Text("Camera follows", 14, true));
         WrapPanel modes = Bar(card);
         var behaviorButtons = new Dictionary<int, RadioButton>();
