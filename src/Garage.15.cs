@@ -198,7 +198,7 @@ public partial class Garage : Window
                 // camera echoes the loaded snapshot.
                 if ((!dirty || same(incoming, sent)) && !filling) { filling = true;
                     values = incoming; foreach (var item in values) if (sliders.ContainsKey(item.Key)) sliders[item.Key].Value = N(item.Value, 0);
-                    preset.Value = S(values, "Preset", "custom"); invert.IsChecked = N(values, "Invert", 0) >= 0.5;
+                    preset.Value = S(values, "Preset", "custom"); invert.IsChecked = B(values, "Invert");
                     paintToggle(); showResponse(); filling = false; }
                 // pendingSince is set only when the page is built, so the backoff counts from page
                 // open. For example, 3 s in gives 250 ms and 12 s in gives 5000 ms.
