@@ -132,7 +132,7 @@ async Task CameraPage(StackPanel parent){
   }
   // A server-side difference replaces the controls; filling in try/finally makes sure the guard is
   // cleared even if an update throws.
-  if(!same(received,values)){sent=received;filling=true;try{
+  if(!same(received,values)){sent=received;values=new Dictionary<string,object>(received);filling=true;try{
    foreach(var pair in behaviorButtons)pair.Value.IsChecked=(int)N(received,"Behavior")==pair.Key;
    foreach(var pair in sliders)pair.Value.Value=N(received,pair.Key);
    invert.IsChecked=B(received,"Invert");paintToggle();
