@@ -100,6 +100,7 @@ async Task CameraPage(StackPanel parent){
    await CameraPage(parent);}}));};
  timer.Tick+=async delegate{
   if(!active){timer.Stop();return;}
+  if(dirty&&!busy&&liveUpdates.IsChecked==true){await save();return;}
   // Skip the poll while a save is in flight or unsaved edits exist, so local changes are not
   // replaced by server values.
   if(busy||dirty||DateTime.UtcNow<nextPoll)return;
