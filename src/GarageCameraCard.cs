@@ -70,7 +70,7 @@ async Task CameraPage(StackPanel parent){
  showResponse();
  panel.Children.Add(Text("Lower smoothing values respond faster. Transition smoothing keeps the same response through centre.",12));
  var advanced=Section(panel,"Advanced tuning");var advancedBody=(StackPanel)advanced.Content;advancedBody.Children.Add(invert);
- foreach(var f in fields.Where(f=>new[]{"MaxAngle","Gain","LogW","ShowW","PeakW"}.Contains(Convert.ToString(f[0]))))add(advancedBody,f);
+ foreach(var f in fields.Where(f=>new[]{"MaxAngle","Gain","LogW","ShowW","PeakW"}.Contains(Convert.ToString(f[0]))&&!sliders.ContainsKey(Convert.ToString(f[0]))))add(advancedBody,f);
  var library=Rows(data,"presets");
  var preset=Select("Camera preset",library.Select(x=>new Choice(S(x,"name"),S(x,"name")+(B(x,"builtin")?"":" (custom)"),x)));
  Field(preview,"Camera preset",preset,440);
