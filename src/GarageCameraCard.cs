@@ -80,7 +80,7 @@ async Task CameraPage(StackPanel parent){
  Action<Dictionary<string,object>> fill=delegate(Dictionary<string,object> p){filling=true;foreach(var item in p.Where(x=>!(x.Key=="Label"||x.Key=="Source"||x.Key=="Height")))values[item.Key]=item.Value;if(p.ContainsKey("Height"))foreach(var pos in new[]{"RealDriverStretch","RealPassengerStretch","RealRearStretch","RealInteriorStretch"})if(p.ContainsKey("RealDriverStretch"))values[pos]=p["RealDriverStretch"];else values[pos]=p["Height"];values["Behavior"]=N(p,"Behavior");foreach(var pair in behaviorButtons)pair.Value.IsChecked=(int)N(values,"Behavior")==pair.Key;showResponse();foreach(var pair in sliders)pair.Value.Value=N(values,pair.Key);invert.IsChecked=B(values,"Invert");paintToggle();feedback.Text="Previewing ©"+S(p,"name");filling=false;dirty=true;};
  // Loading a preset or defaults does nothing while live updates are on.
  var row=Bar(preview);row.Children.Add(Btn("Load preset",delegate{var value=preset.Value;if(liveUpdates.IsChecked==true)return Task.FromResult(0);fill((Dictionary<string,object>)value);return Task.FromResult(0);},false));
- row.Children.Add(Btn("Defaults",delegate{if(liveUpdates.IsChecked==true)return Task.FromResult(0);fill(Obj(Val(Obj(values["defaults"]),"values")));return Task.FromResult(0);},false));
+ row.Children.Add(Btn("Defaults",delegate{if(liveUpdates.IsChecked==true)return Task.FromResult(0);fill(Obj(Val(Obj(Val(data,"defaults")),"values")));return Task.FromResult(0);},false));
  Func<Task> save=null;var apply=Btn("Apply camera",delegate{return save();},true);row.Children.Insert(0,apply);
  // Compares two settings maps by their serialized cleaned form, so the result depends on key order
  // and number formatting as well as values.
