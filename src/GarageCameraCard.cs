@@ -111,7 +111,7 @@ async Task CameraPage(StackPanel parent){
   bool leadIn=B(received,"leadIn");
   if(lastLeadIn&&!leadIn)liveOpenTap=DateTime.UtcNow;
   lastLeadIn=leadIn;
-  log.Text=S(data,"log");
+  log.Text=S(w,"log");
   Dictionary<string,object> waitingValues=Obj(Val(w,"waitingValues"));
   int waitingApplied=(int)N(w,"waitingApplied");
   int waitingRejected=(int)N(w,"waitingRejected");
@@ -141,7 +141,7 @@ async Task CameraPage(StackPanel parent){
   else feedback.Text=live&&dirty?"Sending live settings…":live?"Live updates on":dirty?"Changes ready · press Apply camera":leadIn?"Waiting to open":"Matches EVO";
   // The branches are ordered: active camera first, then a revision reaching the pending target,
   // then an 8-second timeout that stops waiting.
-  if(!leadIn&&activeUnseen()){pendingSince=DateTime.MaxValue;feedback.Text="Camera active"+(N(w,"sequence")<=N(data,"sequence")?" · restart EVO for a new installer version":"");}
+  if(!leadIn&&activeUnseen()){pendingSince=DateTime.MaxValue;feedback.Text="Camera active"+(N(w,"sequence")>N(data,"sequence")?" · restart EVO for a new installer version":"");}
   else if(pending>=0&&N(w,"revision")>=pending&&N(w,"revision")>=N(data,"revision")){dirty=false;feedback.Text=N(w,"sequence")>N(data,"sequence")?"EVO installed a new camera version · restart EVO":liveUpdates.IsChecked==true?"Live updates on":"EVO has these settings";pending=-1;}
   else if(pending>=0&&DateTime.UtcNow-pendingSince>TimeSpan.FromSeconds(8)){dirty=false;feedback.Text="Settings applied"+(N(w,"sequence")>N(data,"sequence")?" · restart EVO for a new installer version":"");pending=-1;}
   // Poll every 150 ms while waiting or dirty, otherwise every 400 ms.
