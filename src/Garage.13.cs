@@ -121,6 +121,7 @@ public partial class Garage : Window {
         // not fire SchemeChanged.
         page.scheme.SelectionChanged += page.SchemeChanged;
         page.locations = await Call("locations", null);
+        if (current != "Settings" || startGeneration != generation || request != settingsRequest) return;
         StackPanel location = Card(parent, "Game location");
         location.Children.Add(Text("Garage finds EVO through Steam. Save files and mod storage are managed automatically.", 13, false));
         page.gameFolder = Input("Game folder", S(page.locations, "game_dir", ""), false);
