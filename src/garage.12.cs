@@ -93,8 +93,8 @@ public partial class Garage : Window {
   };
   scheme.SelectionChanged += new SelectionChangedEventHandler(changed);
   panel.Children.Add(Section("Colour scheme", scheme, swatches, feedback, Meta(new object[]{ "JSON palettes", options.Count, "stored in interface/themes", dir })));
-  // Opening this page already sends automatic=true, the same request the button sends.
-  Dictionary<string,object> d = await Call("locations/save", D("automatic", true));
+  // Opening this page only reads the current locations; the button below saves automatic ones.
+  Dictionary<string,object> d = await Call("locations", null);
   // The button reassigns locations, but d keeps the page-load response. The data folder path
   // therefore always comes from that first call.
   Dictionary<string,object> locations = d;
