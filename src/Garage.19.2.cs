@@ -77,7 +77,7 @@ public partial class Garage : Window
             // return when another selection has come since.
             int current=++request;var selected=list.SelectedItem as Dictionary<string,object>;right.Children.Clear();if(selected==null)return;
             var detail=(StackPanel)Section(right,"Backup details").Content;LibraryText(detail,S(selected,"name"),22,true);
-            foreach(var item in new[]{S(selected,"when"),S(selected,"size"),S(selected,"type")=="safety"?"Automatic safety backup":"Manual backup"}) LibraryText(detail,item,12).Foreground=Brush("Dim");
+            foreach(var item in new[]{S(selected,"when"),S(selected,"size"),S(selected,"kind")=="safety"?"Automatic safety backup":"Manual backup"}) LibraryText(detail,item,12).Foreground=Brush("Dim");
             Dictionary<string,object> plan=null;
             var groups=new Dictionary<string,CheckBox>();
             Func<string[]> selectedGroups=()=>groups.Where(x=>x.Value.IsChecked==true).Select(x=>x.Key).ToArray();
@@ -143,7 +143,7 @@ public partial class Garage : Window
             var nameInput=Input("Backup name",S(selected,"name"));rename.Children.Add(nameInput);nameInput.Width=360;rename.Children.Add(Btn("Save name",async delegate{await Call("backups/rename",D(new object[]{"id",S(selected,"id"),"name",nameInput.Text}));await Navigate("Backup & Restore");}));
             // Safety backups get no delete button, which keeps the undo point for a restore. The
             // page reloads whether or not the deletion was confirmed.
-            if(S(selected,"type")!="safety")rename.Children.Add(Btn("Delete backup",async delegate{if(MessageBox.Show(this,"Delete this backup? This cannot be undone.","Delete backup",MessageBoxButton.YesNo,MessageBoxImage.Warning)==MessageBoxResult.Yes)await Call("backups/delete",D(new object[]{"id",S(selected,"id")}));await Navigate("Backup & Restore");}));
+            if(S(selected,"kind")!="safety")rename.Children.Add(Btn("Delete backup",async delegate{if(MessageBox.Show(this,"Delete this backup? This cannot be undone.","Delete backup",MessageBoxButton.YesNo,MessageBoxImage.Warning)==MessageBoxResult.Yes)await Call("backups/delete",D(new object[]{"id",S(selected,"id")}));await Navigate("Backup & Restore");}));
             // The continuation runs on the UI context so it may add controls. It is dropped when
             // the selection changed meanwhile or the call faulted, and the restore checkboxes only
             // exist once it has run.
