@@ -146,7 +146,12 @@ public partial class Garage : Window {
             restoreActions.Children.Add(Btn("Preview restore", async delegate {
                 string[] selected = selectedGroups().Cast<string>().ToArray();
                 previewArea.Children.Clear();
-                plan = await Call("backups/plan", D("id", S(row, "id"), "groups", selected));
+                // A box click or another selection while the call is pending bumps request, so that
+                // stale reply is dropped and neither stored as the plan nor shown.
+                int asked = request;
+                Dictionary<string, object> reply = await Call("backups/plan", D("id", S(row, "id"), "groups", selected));
+                if (asked != request) return;
+                plan = reply;
                 // Clears again after the await, so content added to the area while waiting is
                 // removed.
                 previewArea.Children.Clear();
