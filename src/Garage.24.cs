@@ -183,7 +183,8 @@ public partial class Garage : Window {
                     Dictionary<string, object> item = table.SelectedItem as Dictionary<string, object>;
                     table.ToolTip = item == null ? null : S(item, "target");
                 };
-                filter.Text = "";
+                table.ItemsSource = changed;
+                table.SelectedIndex = 0;
                 restore.IsEnabled = true;
                 if (checks.Any(x => x.Value.IsChecked == true && simp.ContainsKey(x.Key))) status.Text = "Simpeg paths are derived after restore because they may contain your Windows path.";
             }));
