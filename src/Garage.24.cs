@@ -163,7 +163,7 @@ public partial class Garage : Window {
                 List<Dictionary<string, object>> changed = Objects(plan, "items").Where(x => S(x, "action") != "Unchanged").ToList();
                 if (changed.Count == 0) {
                     restore.IsEnabled = false;
-                    new Badge("SUCCESS", "Every selected file already has the same contents.");
+                    previewArea.Children.Add(new Badge("SUCCESS", "Every selected file already has the same contents."));
                     return;
                 }
                 var filter = new TextBox { Width = 340 };
