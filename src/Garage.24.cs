@@ -198,7 +198,7 @@ public partial class Garage : Window {
                 bool specific = selectedItems.Any(x => (S(x,"kind")=="custom" || S(x,"kind")=="wrap") && need.Contains(S(x,"group")));
                 if (specific) status.Text = selectedItems.Count(x => (S(x,"kind")=="custom" || S(x,"kind")=="wrap") && need.Contains(S(x,"group"))) + " specific files were checked before restore.";
                 var explanation = new StringBuilder();
-                explanation.AppendLine("This restore will apply " + selectedItems.Count + " file changes in " + selected.Length + " categories:");
+                explanation.AppendLine("This restore will apply " + (creates + replaces + removes) + " file changes in " + selected.Length + " categories:");
                 explanation.AppendLine();
                 explanation.AppendLine(creates + " create");
                 explanation.AppendLine(replaces + " replace");
