@@ -39,7 +39,7 @@ public partial class Garage
         // Apply stays disabled while nothing is chosen or a chosen category is not in the known
         // set.
         Action enabled = () => apply.IsEnabled = Chosen().Length > 0 && Chosen().All(available.Contains);
-        foreach (var check in checks.Values) check.Checked += (s, e) => enabled();
+        foreach (var check in checks.Values) { check.Checked += (s, e) => enabled(); check.Unchecked += (s, e) => enabled(); }
         // Sets the initial state before the dialog is shown.
         enabled();
         apply.Click += async (_, _) => { try { await ApplySelected(); } catch (Exception e) { status.Text = "Could not apply preset: " + e.Message; } };
