@@ -81,8 +81,9 @@ public partial class Garage {
             // Clears the detail only when no newer change has happened and nothing matches.
             if (request == generation && visible.Count == 0) Detail(null);
         };
-        // The detail is applied only if generation is unchanged since the request was sent.
-        list.SelectionChanged += async delegate { var row = (Dictionary<string, object>)list.SelectedItem; request = generation; if (row == null) { Detail(null); return; } var detail = await Call("backup-detail", J(new { id = S(row, "id", "") })); if (request == generation) Detail(detail); };
+        // The detail is applied only if neither another selection nor a generation change has come
+        // since the request was sent.
+        list.SelectionChanged += async delegate { var row = (Dictionary<string, object>)list.SelectedItem; int sent = ++request, at = generation; if (row == null) { Detail(null); return; } var detail = await Call("backup-detail", J(new { id = S(row, "id", "") })); if (sent == request && at == generation) Detail(detail); };
         // Reselects the remembered backup, or else the first row; a selection change loads its
         // detail.
         list.SelectedItem = rows.FirstOrDefault(x => S(x, "id", "") == selectedBackup) ?? rows.FirstOrDefault();
