@@ -72,7 +72,14 @@ public partial class Garage : Window
             // The flag is cleared on the next dispatcher pass, so only an Unchecked raised during
             // this same event is swallowed.
             this.Dispatcher.BeginInvoke(new Action(() => { fromChecked = false; }));
-            await run();
+            try
+            {
+                await run();
+            }
+            catch (Exception ex)
+            {
+                this.Error(ex);
+            }
         };
 
         syncCheckbox.Unchecked += async (s, e) =>
@@ -84,10 +91,17 @@ public partial class Garage : Window
                 fromChecked = false;
                 return;
             }
-            await run();
+            try
+            {
+                await run();
+            }
+            catch (Exception ex)
+            {
+                this.Error(ex);
+            }
         };
 
-        // Errors from go are reported here; run's errors are not caught by these handlers.
+        // Errors from go are reported here, as the handlers above report run's.
         return async () =>
         {
             try
