@@ -108,9 +108,11 @@ public partial class Garage : Window
         modeBar.Children.Add(personal);
         var area = new StackPanel(); page.Children.Add(area);
         var detail = new StackPanel(); page.Children.Add(detail);
-        Action<Dictionary<string, object>> show = null; Action draw = null;
+        Action<Dictionary<string, object>> show = null; Action draw = null; int shown = 0;
         draw = () =>
         {
+            // A redraw clears the detail panel, so a card that is still loading stops adding to it.
+            ++shown;
             // Personal bests come from a separate list in the same response; every filter below
             // runs against whichever list is active.
             List<Dictionary<string, object>> source = bests ? Rows(response, "personal_bests") : items, filtered;
@@ -203,6 +205,7 @@ public partial class Garage : Window
         // time.
         show = async entry =>
         {
+            int opened = ++shown;
             detail.Children.Clear();
             detail.Children.Add(Text(S(entry, "car", "") + "  ·  " + S(entry, "track", ""), 18, true));
             detail.Children.Add(Text(S(entry, "mode", "") + "  ·  " + S(entry, "track_id", "") + "  ·  " + S(entry, "track_length_km", "0") + " km"));
@@ -234,6 +237,8 @@ public partial class Garage : Window
                     var scan = await AddCentreOfGravityCoverage(centre, Val(Data, "user_car", null), null);
                     HistoricalCentreOfGravityScan(Val(Data, "user_car", null), scan);
                 }, null);
+                // Another card or a redraw has replaced this entry's detail meanwhile.
+                if (opened != shown) return;
                 var laps = Table(detail, Rows(entry, "laps"), new[] { "lap", "verified_time", "invalid", "in_lap", "out_lap", "pit_used", "off_track", "session_type", "result_type", "completed_lap", "car", "source", "timing_status" });
                 laps.MaxHeight = 260;
                 laps.Columns[0].Header = "Lap"; laps.Columns[1].Header = "Verified sector time"; laps.Columns[2].Header = "Cut"; laps.Columns[3].Header = "In-lap"; laps.Columns[4].Header = "Out-lap";
