@@ -57,7 +57,7 @@ public partial class Garage : Window
     /// <summary>
     /// The route depends on the "local" flag, and in both cases only the name is sent.
     /// </summary>
-    async Task SaveProfile() { await Act(B(d, "local") ? "challenges/profile" : "challenges/disconnect", D(new object[] { "name", name.Text }), "Challenge profile updated", true); }
+    async Task SaveProfile() { await Act(B(d, "local") ? "challenges/profile" : "challenges/disconnect", D(new object[] { "name", name.Text }), B(d, "local") ? "Challenge profile updated" : "Disconnected from hub", true); }
     /// <summary>
     /// Whether the hub is running decides between stop and start. The port must be between 1024 and
     /// 65535 even when stopping.
