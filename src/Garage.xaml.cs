@@ -84,6 +84,7 @@ public partial class Garage : Window
 
         syncCheckbox.Unchecked += async (s, e) =>
         {
+            if (this.syncingMode) return;
             // An Unchecked that arrives while the Checked handler is still dispatching is ignored
             // once, so run does not fire twice for one click.
             if (fromChecked)
