@@ -168,7 +168,7 @@ public partial class Garage : Window {
     /// <summary>
     /// For a local profile this saves the name; otherwise the same action disconnects.
     /// </summary>
-    async Task SaveProfile(Dictionary<string, object> d, TextBox name) { await Act(B(d, "local") ? "challenges/profile" : "challenges/disconnect", D("name", name.Text), "Challenge profile updated", true); }
+    async Task SaveProfile(Dictionary<string, object> d, TextBox name) { await Act(B(d, "local") ? "challenges/profile" : "challenges/disconnect", D("name", name.Text), B(d, "local") ? "Challenge profile updated" : "Disconnected from hub", true); }
 
     async Task ToggleHosting(Dictionary<string, object> hosting, TextBox port) {
         // Ports are limited to 1024–65535.
