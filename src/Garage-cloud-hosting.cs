@@ -239,7 +239,7 @@ public partial class Garage : Window
             if (raw == lastHostingRequest) return;
             lastHostingRequest = raw;
             Dictionary<string, object> quote = await Call("cloud-hosting/quote", values(), true);
-            if (IsMissing(quote)) await ServerPage(mine);
+            if (IsMissing(quote)) { await ServerPage(mine); return; }
             // An empty quote clears the cached request so the next refresh asks again rather than
             // being skipped as a duplicate.
             if (quote == null || quote.Count == 0) { lastHostingRequest = ""; return; }
@@ -260,7 +260,12 @@ public partial class Garage : Window
         purchaseId = Guid.NewGuid().ToString("N");
         rent = Btn("Create server · 10 credits", async delegate
         {
-            Dictionary<string, object> result = await Call("cloud-hosting/rent", values());
+            // The passwords go with the create request only, so they stay out of quotes and the
+            // saved profile.
+            Dictionary<string, object> settings = values();
+            settings["driver_password"] = driverPassword.Password;
+            settings["admin_password"] = adminPassword.Password;
+            Dictionary<string, object> result = await Call("cloud-hosting/rent", settings);
             if (IsMissing(result)) { await ServerPage(mine); return; }
             // An empty result means the call got no usable answer. Which message is shown depends
             // on whether the "host" permission is still held.
