@@ -30,7 +30,7 @@ public partial class Garage
         var summary = LibraryText(results, "", 12, false);
         Field(Bar(results), "Search", search, 360);
         var r = Bar(results); var track = Select("Any track", new[] { new Choice("", "Any track", null) }.Concat(rows.Select(x => S(x, "track_label", "")).Distinct().OrderBy(x => x, StringComparer.OrdinalIgnoreCase).Select(v => new Choice(v, v, null))), lobbyTrackFilter); Field(r, "Track", track, 240);
-        var car = Select("Any car", new[] { new Choice("", "Any car", null) }.Concat(cars.Select(c => new Choice(S(c, "id", ""), S(c, "label", ""), null))), lobbyCarFilter); Field(r, "Car", car, 240);
+        var car = Select("Any car", new[] { new Choice("", "Any car", null) }.Concat(cars.Select(c => new Choice(S(c, "id", ""), S(c, "label", ""), c))), lobbyCarFilter); Field(r, "Car", car, 240);
         var sort = Select("Sorting", new[] { new Choice("activity", "Most active", null), new Choice("name", "Name", null), new Choice("ping", "Lowest ping", null) }, lobbySort); Field(r, "Sort by", sort, 150);
         var population = Bar(results);
         population.VerticalAlignment = VerticalAlignment.Bottom;
