@@ -74,7 +74,8 @@ public partial class Garage : Window {
         if (mine != generation) return;
         progress.Text = S(state, "hint", "") + " " + S(state, "fault", "");
         // Any of these phases ends the capture, so polling stops and the server list reloads once.
-        if (new[] { "idle", "launched", "failed", "cancelled" }.Contains(S(state, "phase", ""))) {
+        // While another refresh is loading, the capture stays open and the next poll reloads.
+        if (!loading && new[] { "idle", "launched", "failed", "cancelled" }.Contains(S(state, "phase", ""))) {
             capturing = false;
             await Refresh(false, false);
         }
