@@ -63,7 +63,7 @@ public partial class Garage:Window{
      // Tab only moves focus; the arrow entries also run their Keys move.
      if(S(entry,0)!="Tab"){((Action)entry[1])();}
      await Task.Delay(80);
-     try{var focused=global::System.Windows.Input.Keyboard.FocusedElement as DependencyObject;if(focused!=null){Dispatcher.Invoke(()=>((UIElement)focused).MoveFocus(new TraversalRequest(S(entry,0)=="Tab"?(Keyboard.Modifiers==ModifierKeys.Shift?FocusNavigationDirection.Previous:FocusNavigationDirection.Next):FocusNavigationDirection.Right)));}}catch(Exception){}
+     try{var focused=global::System.Windows.Input.Keyboard.FocusedElement as DependencyObject;if(focused!=null){Dispatcher.Invoke(()=>((UIElement)focused).MoveFocus(new TraversalRequest(S(entry,0)=="Tab"?(Keyboard.Modifiers==ModifierKeys.Shift?FocusNavigationDirection.Previous:FocusNavigationDirection.Next):(FocusNavigationDirection)Enum.Parse(typeof(FocusNavigationDirection),S(entry,0)))));}}catch(Exception){}
      Shot("key-"+S(entry,0).ToLowerInvariant());
    }
    var result=new Dictionary<string,object>();
