@@ -44,9 +44,10 @@ public partial class Garage : Window {
   }
   /// <summary>
   /// Options are fetched on every open, and the panel is cleared so switching profiles replaces the
-  /// editor instead of stacking another.
+  /// editor instead of stacking another. The panel's Tag names the last profile opened, so a late
+  /// reply for an earlier one is dropped.
   /// </summary>
-  async Task Edit(StackPanel right,Dictionary<string,object> p){Dictionary<string,object> options=await Call("hosting/setup",null);right.Children.Clear();Section(right,"Server profile");TextBox name=Input("Name",S(p,"name","Main Showroom Server"),false);
+  async Task Edit(StackPanel right,Dictionary<string,object> p){right.Tag=p;Dictionary<string,object> options=await Call("hosting/setup",null);if(right.Tag!=p)return;right.Children.Clear();Section(right,"Server profile");TextBox name=Input("Name",S(p,"name","Main Showroom Server"),false);
     // Fields missing from a new profile fall back to ports 17777, 17778 and 8080, coop mode and 16
     // players.
     Field(right,"Server name",name,420);Field(right,"What players see in Server Browser. Keep it short.",null,0);TextBox port=Input("Game port",S(p,"port","17777"),false),query=Input("Query port",S(p,"query_port","17778"),false),ws=Input("WebSocket port",S(p,"websocket_port","8080"),false);Row(right,"Ports (change only when required)",port,"Server connection",query,"Browser listing",ws,"EVO controller");ComboBox mode=Combo(Rows(options,"modes"),S(p,"mode","coop"),false);CheckBox modRequired=Check("TokyoRaider required for surface sync",B(p,"mod_required"));Field(right,"How vehicles are started",mode,420);Field(right,"Server rule",null,0);right.Children.Add(modRequired);TextBox max=Input("Max players",S(p,"max_players","16"),false),password=Input("Join password",S(p,"password",""),false),folder=Input("Server folder",S(p,"server_directory",""),false);
