@@ -103,8 +103,9 @@ public partial class Garage : Window {
         var result = await garage.Call("drive/status", null); if(mine != garage.generation) return;
         progress.Text = S(result,"hint","") + " " + S(result,"fault","");
         // Any of these phases ends the capture, and the list is reloaded from the server so a
-        // finished capture shows up.
-        if(new[]{"idle","launched","failed","cancelled"}.Contains(S(result,"phase",""))) {
+        // finished capture shows up. While another load runs, the capture stays open and the next
+        // poll reloads.
+        if(!loading && new[]{"idle","launched","failed","cancelled"}.Contains(S(result,"phase",""))) {
           capturing = false; await load(false,false);
         }
       }
