@@ -85,7 +85,7 @@ public partial class Garage : Window {
             var toolbar = Bar(page);
             var search = Input("Search the store", "", false);
             Field(toolbar, "Search mods · name, author or description", search, 460);
-            var kindFilter = "";
+            var kindFilter = "All";
             ChipRow(page, "Show", new object[] { "All", "Tracks", "Cars", "Other" }, "All", delegate (object o) { kindFilter = (string)o; draw(); return Task.FromResult(0); });
             var grid = new WrapPanel();
             grid.Margin = new Thickness(0, 6, 0, 0);
