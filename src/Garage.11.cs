@@ -86,7 +86,7 @@ public partial class Garage : Window {
             var search = Input("Search the store", "", false);
             Field(toolbar, "Search mods · name, author or description", search, 460);
             var kindFilter = "All";
-            ChipRow(page, "Show", new object[] { "All", "Tracks", "Cars", "Other" }, "All", delegate (object o) { kindFilter = (string)o; draw(); return Task.FromResult(0); });
+            ChipRow(page, "Show", new object[] { "All", "Tracks", "Cars", "Other" }, "All", delegate (object o) { kindFilter = (string)o == "Tracks" ? "track" : (string)o == "Cars" ? "car" : (string)o == "Other" ? "other" : "All"; draw(); return Task.FromResult(0); });
             var grid = new WrapPanel();
             grid.Margin = new Thickness(0, 6, 0, 0);
             var pane = Pane(grid);
