@@ -107,12 +107,12 @@ public partial class Garage
     async Task LoadSurface(System.Windows.Shapes.Path guide, TextBlock info, string model, string batch)
     {
         var geometry = await Call("designer/geometry", D("model", model, "batch", batch));
-        // The user may have left the Liveries page during the request; writing draftBatch or the
+        // The user may have left the Liveries page during the request; writing the draft or the
         // guide then would touch a view that is gone.
         if (current != "Liveries") return;
         // The batch comes from the server reply, not the request argument, so draftBatch reflects
-        // the surface actually loaded.
-        draftBatch = S(geometry, "batch");
+        // the surface actually loaded; draftModel records the vehicle it belongs to.
+        draftModel = model; draftBatch = S(geometry, "batch");
         var path = new StreamGeometry();
         using (var context = path.Open()) foreach (object rawLine in Arr(geometry, "lines"))
             {
