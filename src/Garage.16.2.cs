@@ -80,7 +80,7 @@ table.SelectionChanged+=async(_,__)=>{try{await details();}catch(Exception ex){i
 // The flag stops re-entry if updating ItemsSource raises another filter event while the list is
 // being rebuilt.
 filter=()=>{if(updatingFilters)return;updatingFilters=true;
-string term=(search.Text??"").ToLowerInvariant();string chosenSource=source.Text??"";string chosenBrand=brand.Text??"";string chosenTag=tags.Text??"";string chosenAvailability=availability.Text??"";
+string term=(search.Text??"").ToLowerInvariant();string chosenSource=Convert.ToString(Selected(source).Value);string chosenBrand=Convert.ToString(Selected(brand).Value);string chosenTag=Convert.ToString(Selected(tags).Value);string chosenAvailability=Convert.ToString(Selected(availability).Value);
 // Each filter passes when its box is empty or on its "All" entry; the search term is matched
 // case-insensitively against one joined string of the row's text fields, so "gt3" finds a tag,
 // label or reason alike.
