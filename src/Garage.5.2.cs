@@ -91,7 +91,7 @@ public partial class Garage : Window {
 
     double defaultRatio = N(car, "final_drive", 0);
     var customDrive = new CheckBox {
-      Content = "Selected car default",
+      Content = "Use custom final drive for this car",
       IsChecked = Actual(driveGearingDraft["enabled"], false),
       Margin = new Thickness(0, 4, 0, 12)
     };
