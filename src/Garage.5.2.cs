@@ -130,7 +130,7 @@ public partial class Garage : Window {
         return D(new object[] {
           "gear", S(g, "name", ""),
           "ratio", N(g, "ratio", 0).ToString("0.000", CultureInfo.InvariantCulture),
-          "default_speed", factor > 0 ? (factor / defaultRatio).ToString("0.0", CultureInfo.InvariantCulture) : "—",
+          "default_speed", factor > 0 && defaultRatio > 0 ? (factor / defaultRatio).ToString("0.0", CultureInfo.InvariantCulture) : "—",
           "selected_speed", factor > 0 ? (factor / ratio.Value).ToString("0.0", CultureInfo.InvariantCulture) : "—"
         });
       }).ToList();
