@@ -70,8 +70,8 @@ public partial class Garage {
         int request = 0;
         show = delegate {
             request = generation;
-            // Matches label and kind without regard to case; an empty search matches every row.
-            var visible = rows.Where(x => (x["label"] + " " + x["kind"]).ToString().IndexOf(search.Text, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+            // Matches name and kind without regard to case; an empty search matches every row.
+            var visible = rows.Where(x => (S(x, "name", "") + " " + S(x, "kind", "")).IndexOf(search.Text, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
             list.ItemsSource = visible;
             list.BeginInit(); list.Columns.Clear();
             Property(list.Columns, "name", "Backup", 2);
