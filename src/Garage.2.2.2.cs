@@ -24,7 +24,6 @@ public partial class Garage
         // ToDictionary throws if two cars share an id, so the response must list each car id at
         // most once.
         var carById = cars.ToDictionary(c => S(c, "id", ""));
-        var tracks = Arr(response, "tracks").Cast<Dictionary<string, object>>().ToList();
         var search = Input("Search everything", lobbyQuery, false);
         var refresh = Btn("Refresh server list", null);
         var summary = LibraryText(results, "", 12, false);
