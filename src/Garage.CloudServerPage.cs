@@ -148,18 +148,18 @@ public partial class Garage
 
         form.values = form.Values;
         form.uploadMods = form.UploadMods;
-        form.refresh = form.cpd;
+        form.refresh = form.RefreshStatus;
         // One request key per page build, so a repeated rent call counts as one purchase.
         form.purchaseId = Guid.NewGuid().ToString("N");
         WrapPanel actions = Bar(setup);
         // Rent, start and stop stay disabled until the first status refresh decides.
-        form.rent = Btn("Create server", form.cpe, true);
+        form.rent = Btn("Create server", form.Rent, true);
         form.rent.IsEnabled = false;
         actions.Children.Add(form.rent);
         form.start = Btn("Start rented server", delegate { return form.startCloudServer(mine); }, false);
         form.start.IsEnabled = false;
         actions.Children.Add(form.start);
-        actions.Children.Add(Btn("Save hosting profile", form.saveMods, false));
+        actions.Children.Add(Btn("Save hosting profile", form.saveProfile, false));
         form.stop = Btn("Stop rented server", form.stopCloudServer, false);
         form.stop.IsEnabled = false;
         actions.Children.Add(form.stop);
@@ -383,7 +383,7 @@ public partial class Garage
             await refresh();
         }
 
-        public async Task saveMods()
+        public async Task saveProfile()
         {
             await owner.Act("cloud-hosting/save", values(), "Cloud hosting profile saved", false);
         }

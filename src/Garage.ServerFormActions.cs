@@ -13,7 +13,7 @@ using Microsoft.Win32;
 
 public partial class Garage : Window {
 	private sealed partial class ServerForm {
-		public Dictionary<string, object> cpc() {
+		public Dictionary<string, object> BasicValues() {
 			Keyboard.ClearFocus();
 			// The set removes duplicate ids when the stock list overlaps the manual selection.
 			var chosenIds = new HashSet<string>(this.selectedCars);
@@ -34,7 +34,7 @@ public partial class Garage : Window {
 			return configuration;
 		}
 
-		public async Task cpd() {
+		public async Task RefreshStatus() {
 			var status = await this.owner.Call("cloud-hosting/status", null);
 			// The user can navigate away or re-enter the page while the call is pending; a changed
 			// generation means this instance is stale, so it must not touch the controls.
@@ -84,7 +84,7 @@ public partial class Garage : Window {
 			}
 		}
 
-		public async Task cpe() {
+		public async Task Rent() {
 			var values = this.values();
 			var quote = await this.owner.Call("cloud-hosting/quote", Garage.D(new object[] { "hours", values["hours"] }));
 			var estimate = quote;
@@ -108,7 +108,7 @@ public partial class Garage : Window {
 			await this.owner.Navigate("Host");
 		}
 
-		public async Task cpf() {
+		public async Task StartRented() {
 			// Start sends the current settings, and the passwords are cleared here in the same way
 			// as for rent.
 			try { await this.owner.Call("cloud-hosting/start", this.values()); } finally { this.driverPassword.Clear(); this.adminPassword.Clear(); }
@@ -116,20 +116,20 @@ public partial class Garage : Window {
 			await this.refresh();
 		}
 
-		public async Task cpg() {
+		public async Task SaveHostingProfile() {
 			await this.owner.Act("cloud-hosting/save", this.values(), "Cloud hosting profile saved", false);
 		}
 
-		public async Task cph() {
+		public async Task StopRented() {
 			await this.owner.Act("cloud-hosting/stop", null, "Server stopped · rental retained until expiry", false);
 			await this.refresh();
 		}
 
-		public async Task cpi() {
+		public async Task Refresh() {
 			await this.refresh();
 		}
 
-		public async Task cpj() {
+		public async Task ValidateServer() {
 			await this.owner.Act("cloud-hosting/selftest", null, "Cloud validation started · refresh status after a minute", false);
 			await this.refresh();
 		}
