@@ -31,8 +31,8 @@ public partial class Garage : Window
         // The tabs go through Login / navigateHome, which set hostOnThisPC and open Host again;
         // the VPS half is built instead of this one while hostOnThisPC is false.
         WrapPanel tabs = this.Bar(this.page);
-        tabs.Children.Add((UIElement) this.Btn("On VPS", new Func<Task>(this.navigateHome), !this.hostOnThisPC));
-        tabs.Children.Add((UIElement) this.Btn("On this PC", new Func<Task>(this.Login), this.hostOnThisPC));
+        tabs.Children.Add(this.Btn("On VPS", this.navigateHome, !this.hostOnThisPC));
+        tabs.Children.Add(this.Btn("On this PC", this.Login, this.hostOnThisPC));
         if (!this.hostOnThisPC) { await this.CloudServerPage(mine); return; }
         HostingScope scope = new HostingScope();
         scope.owner = this;
@@ -40,38 +40,38 @@ public partial class Garage : Window
         // The page load awaited a call; if another navigation started meanwhile the generation
         // moved on, so this stale load stops before adding anything to the page.
         if (mine != this.generation) return;
-        this.page.Children.Add((UIElement) this.Text("Server hosting", 24, true));
+        this.page.Children.Add(this.Text("Server hosting", 24, true));
         scope.setup = Obj(Val(scope.d, "setup", null));
         // A ready installation gets a plain section showing its folder; otherwise a setup card
         // shows the reported error.
-        StackPanel sa = B(scope.setup, "ready") ? (StackPanel) this.Section(this.page, "Server installation").Content : this.Card(this.page, "Set up the dedicated server");
-        sa.Children.Add((UIElement) this.Text(B(scope.setup, "ready") ? S(scope.setup, "directory", "") : S(scope.setup, "error", ""), 13, false));
-        { WrapPanel w = this.Bar(sa); w.Children.Add((UIElement) this.Btn("Install / manage in Steam", new Func<Task>(this.InstallServer), true)); w.Children.Add((UIElement) this.Btn("Refresh", new Func<Task>(this.RefreshPage))); w.Children.Add((UIElement) this.Btn("Open log folder", new Func<Task>(this.OpenServerLogs))); w.Children.Add((UIElement) this.Btn("Official setup guide", new Func<Task>(scope.OpenGuide))); }
+        StackPanel setupPanel = B(scope.setup, "ready") ? (StackPanel) this.Section(this.page, "Server installation").Content : this.Card(this.page, "Set up the dedicated server");
+        setupPanel.Children.Add(this.Text(B(scope.setup, "ready") ? S(scope.setup, "directory", "") : S(scope.setup, "error", ""), 13, false));
+        { WrapPanel w = this.Bar(setupPanel); w.Children.Add(this.Btn("Install / manage in Steam", this.InstallServer, true)); w.Children.Add(this.Btn("Refresh", this.RefreshPage)); w.Children.Add(this.Btn("Open log folder", this.OpenServerLogs)); w.Children.Add(this.Btn("Official setup guide", scope.OpenGuide)); }
         scope.folder = this.Input("Dedicated server folder", S(scope.setup, "directory", ""), false);
-        this.Field(sa, "Use an existing server installation", scope.folder, 650);
-        this.Bar(sa).Children.Add((UIElement) this.Btn("Use folder", new Func<Task>(scope.UseFolder)));
+        this.Field(setupPanel, "Use an existing server installation", scope.folder, 650);
+        this.Bar(setupPanel).Children.Add(this.Btn("Use folder", scope.UseFolder));
         StackPanel left = new StackPanel();
         scope.right = new StackPanel();
-        this.page.Children.Add((UIElement) this.Split(left, scope.right, 340));
+        this.page.Children.Add(this.Split(left, scope.right, 340));
         scope.list = new ListBox { MinHeight = 150, MaxHeight = 500 };
-        left.Children.Add((UIElement) scope.list);
+        left.Children.Add(scope.list);
         List<Dictionary<string, object>> rows = Rows(scope.d, "profiles");
         scope.list.ItemsSource = rows.Select(delegate(Dictionary<string, object> x) { return new Choice(x, S(x, "name", ""), x); }).ToList();
-        scope.edit = new Func<Dictionary<string, object>, Task>(scope.Edit);
-        this.Bar(left).Children.Add((UIElement) this.Btn("+ New server", new Func<Task>(scope.AddServer), true));
+        scope.edit = scope.Edit;
+        this.Bar(left).Children.Add(this.Btn("+ New server", scope.AddServer, true));
         scope.list.SelectionChanged += scope.OnProfileSelected;
         WrapPanel actions = this.Bar(left);
-        scope.selectedProfile = new Func<Dictionary<string, object>>(scope.GetSelectedProfile);
-        actions.Children.Add((UIElement) this.Btn("Start server", new Func<Task>(scope.StartServer), true));
-        actions.Children.Add((UIElement) this.Btn("Stop server", new Func<Task>(scope.StopServer)));
-        actions.Children.Add((UIElement) this.Btn("Delete profile", new Func<Task>(scope.DeleteProfile)));
+        scope.selectedProfile = scope.GetSelectedProfile;
+        actions.Children.Add(this.Btn("Start server", scope.StartServer, true));
+        actions.Children.Add(this.Btn("Stop server", scope.StopServer));
+        actions.Children.Add(this.Btn("Delete profile", scope.DeleteProfile));
         scope.state = this.Text("", 12, false);
-        left.Children.Add((UIElement) scope.state);
+        left.Children.Add(scope.state);
         scope.log = this.Input("Server log", "", true);
         scope.log.IsReadOnly = true;
         scope.log.Height = 210;
-        left.Children.Add((UIElement) scope.log);
-        this.Poll(new Func<Task>(scope.PollStatus), 3);
+        left.Children.Add(scope.log);
+        this.Poll(scope.PollStatus, 3);
         // Selecting after the poll and handlers are wired lets the first profile load through the
         // normal selection path.
         if (scope.list.Items.Count > 0) scope.list.SelectedIndex = 0;
