@@ -14,9 +14,9 @@ public partial class Garage : Window
     /// </summary>
     private async Task ShowServers(int mine)
     {
-        jo view = new jo();
+        ServerBrowser view = new ServerBrowser();
         view.mine = mine;
-        view.cbx = this;
+        view.garage = this;
         // Cached drive data is reused; only a fresh fetch goes to the backend.
         Dictionary<string, object> data = driveData ?? await Call("drive", null);
         // A newer page load started during the await, so this one must not build anything.
@@ -34,7 +34,7 @@ public partial class Garage : Window
         view.cars = Rows(data, "cars");
         // Cars are grouped before building the lookup so duplicate entries cannot make
         // ToDictionary throw on a repeated key.
-        view.carById = view.cars.GroupBy(rv).ToDictionary(rw, rx);
+        view.carById = view.cars.GroupBy(PresetId).ToDictionary(PresetTitle, FirstPresetCategory);
         view.rows = new List<Dictionary<string, object>>();
         PageTitle("Online servers", "Live list of EVO servers. Pick one to see its cars and join.");
         WrapPanel top = Bar(page);
@@ -59,7 +59,7 @@ public partial class Garage : Window
         // later.
         view.track = Select("Lobby track", new Choice[] { new Choice("", "Any track", null) }, null);
         Field(selects, "Track / layout", view.track, 330);
-        view.car = Select("Allowed car", new Choice[] { new Choice("", "Any car", null) }.Concat(view.cars.OrderBy(ry).Select(rz)), lobbyCarFilter);
+        view.car = Select("Allowed car", new Choice[] { new Choice("", "Any car", null) }.Concat(view.cars.OrderBy(PresetCategory).Select(PresetChoice)), lobbyCarFilter);
         Field(selects, "Allowed car", view.car, 330);
         view.sort = Select("Sort lobbies", new Choice[] { new Choice("players", "Most players", null), new Choice("name", "Lobby name", null), new Choice("ping", "Lowest known ping", null) }, lobbySort);
         Field(selects, "Sort by", view.sort, 220);
@@ -103,21 +103,21 @@ public partial class Garage : Window
         view.capturing = false;
         view.chosenCar = S(pick, "car", "");
         view.installedCars = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        view.details = new Action(view.ccn);
-        view.draw = new Action(view.cco);
-        view.search.TextChanged += view.ccp;
-        view.track.SelectionChanged += view.ccq;
-        view.car.SelectionChanged += view.ccr;
-        view.sort.SelectionChanged += view.ccs;
-        view.populated.Click += view.cct;
-        view.slots.Click += view.ccu;
-        view.unlocked.Click += view.ccv;
-        view.missingOnly.Click += view.ccw;
-        view.table.SelectionChanged += view.ccx;
-        Bar(filterPanel).Children.Add(Btn("Clear filters", view.ccy, false));
-        view.apply = new Action<Dictionary<string, object>>(view.ccz);
-        view.load = new Func<bool, bool, Task>(view.cda);
-        view.refresh = Btn("Refresh", view.cdb, false);
+        view.details = view.ShowDetails;
+        view.draw = view.Draw;
+        view.search.TextChanged += view.SearchChanged;
+        view.track.SelectionChanged += view.TrackChanged;
+        view.car.SelectionChanged += view.CarChanged;
+        view.sort.SelectionChanged += view.SortChanged;
+        view.populated.Click += view.PopulatedClicked;
+        view.slots.Click += view.SlotsClicked;
+        view.unlocked.Click += view.UnlockedClicked;
+        view.missingOnly.Click += view.MissingOnlyClicked;
+        view.table.SelectionChanged += view.TableSelectionChanged;
+        Bar(filterPanel).Children.Add(Btn("Clear filters", view.ClearFilters, false));
+        view.apply = view.ApplyLobbies;
+        view.load = view.LoadLobbies;
+        view.refresh = Btn("Refresh", view.RecheckContent, false);
         view.refresh.VerticalAlignment = VerticalAlignment.Bottom;
         view.refresh.Margin = new Thickness(0, 0, 8, 18);
         top.Children.Add(view.refresh);
@@ -139,12 +139,12 @@ public partial class Garage : Window
         Expander capture = Section(page, "Update official lobby list");
         StackPanel capturePanel = (StackPanel)capture.Content;
         capturePanel.Children.Add(Text("Official lobbies are saved from EVO’s Multiplayer browser. Capture launches EVO, opens its server list and closes the game afterward. Directory listings can be searched with EVO closed.", 12, false));
-        Bar(capturePanel).Children.Add(Btn("Capture from EVO", view.cdc, false));
+        Bar(capturePanel).Children.Add(Btn("Capture from EVO", view.CaptureList, false));
         view.progress = Text("", 12, false);
         capturePanel.Children.Add(view.progress);
-        Poll(view.cdd, 3);
-        Poll(view.cde, 2);
-        Poll(view.cdf, 20);
+        Poll(view.PollCapture, 3);
+        Poll(view.PollContent, 2);
+        Poll(view.Reload, 20);
         // A prefetch that began earlier is awaited instead of starting a second fetch; its result
         // is kept only if nothing else filled lobbyData meanwhile.
         if (lobbyData == null && lobbyPrefetch != null)
@@ -173,7 +173,7 @@ public partial class Garage : Window
         // The final step runs on the dispatcher only if this page is still current.
         if (view.mine == generation)
         {
-            await Dispatcher.InvokeAsync(new Action(view.cdg));
+            await Dispatcher.InvokeAsync(view.FocusSearch);
         }
     }
 }
