@@ -81,7 +81,7 @@ public partial class Garage : Window {
         }
     }
 
-    async Task RecheckContent() {
+    async Task PollContent() {
         if (!contentChecking) return;
         await Refresh(true, false);
     }

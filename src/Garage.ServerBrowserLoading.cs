@@ -38,8 +38,8 @@ public partial class Garage : Window {
         r["access_label"] = B(r,"locked") ? "Password" : "Open";
         // Ping bands: unknown, up to 60, up to 150, above. Occupancy is capped at 100 and is 0 when
         // the max is unknown.
-        double png = N(r,"ping",0);
-        r["_pingBrush"] = garage.Brush(png<=0 ? "#454F5C" : png<=60 ? "#28633E" : png<=150 ? "#79601D" : "#963F36");
+        double ping = N(r,"ping",0);
+        r["_pingBrush"] = garage.Brush(ping<=0 ? "#454F5C" : ping<=60 ? "#28633E" : ping<=150 ? "#79601D" : "#963F36");
         r["_garageBadge"] = B(r,"evo_garage") ? Visibility.Visible : Visibility.Collapsed;
         r["_occupancy"] = N(r,"max_players",0)>0 ? Math.Min(100,100*N(r,"players",0)/N(r,"max_players",0)) : 0;
         var content = Obj(Val(r,"content",null));
