@@ -13,8 +13,8 @@ private async Task Launch(Dictionary<string,object> c){await Act("challenges/lau
 /// Choosing No leaves the event open and sends nothing.
 /// </summary>
 private async Task CloseEvent(Dictionary<string,object> c){if(MessageBox.Show(this,"Close this event and stop accepting times? The leaderboard will remain available.","Close event",MessageBoxButton.YesNo)==MessageBoxResult.Yes) await Act("challenges/close",D("id",S(c,"id","")),"Event closed",true);}
-private void DrawBoard(Dictionary<string,object> data2, StackPanel boardPanel){
- boardPanel.Children.Clear(); var rows=Rows(data2,"leaderboard").Select(x=>D("rank",Val(x,"rank",null),"driver",S(x,"name",""),"lap",Lap(N(x,"ms",0)),"gap","+"+(N(x,"gap",0)/1000).ToString("0.000"),"source",S(x,"evidence",""))).ToList();
+private void DrawBoard(Dictionary<string,object> data, StackPanel boardPanel){
+ boardPanel.Children.Clear(); var rows=Rows(data,"leaderboard").Select(x=>D("rank",Val(x,"rank",null),"driver",S(x,"name",""),"lap",Lap(N(x,"ms",0)),"gap","+"+(N(x,"gap",0)/1000).ToString("0.000"),"source",S(x,"evidence",""))).ToList();
  // An empty leaderboard shows a prompt instead of an empty table.
  if(rows.Count==0){ boardPanel.Children.Add(Text("No times posted yet. Set the first personal best.",13,false)); return;} Table(boardPanel,rows,new[]{"rank","driver","lap","gap","source"});
 }
