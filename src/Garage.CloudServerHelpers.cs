@@ -35,7 +35,7 @@ public partial class Garage
     }
     #endregion
 
-    Task navigateHome()
+    Task ShowVpsHosting()
     {
         hostOnThisPC = false;
         return Navigate("Host");
