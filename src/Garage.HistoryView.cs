@@ -9,13 +9,13 @@ using System.Windows;
 using System.Windows.Controls;
 
 public partial class Garage : Window {
-    private async Task RetryHistory() { await Call("history", D(new object[] { "refresh", true })); status.Text = "Result refresh requested. The journal updates automatically."; }
+    private async Task RetryHistory() { await Call("history", D("refresh", true)); status.Text = "Result refresh requested. The journal updates automatically."; }
 
     private sealed partial class HistoryView {
         public async Task ExportHistory() {
             string path = owner.OpenFile("Session history CSV|*.csv", true); if (path == null) return;
             // Only the rows that pass the current filters are exported, in the order shown.
-            var result = await owner.Call("history/export", D(new object[] { "path", path, "ids", visible.Select(delegate(Dictionary<string, object> x) { return (object)S(x, "id", ""); }).ToArray() }));
+            var result = await owner.Call("history/export", D("path", path, "ids", visible.Select(delegate(Dictionary<string, object> x) { return (object)S(x, "id", ""); }).ToArray()));
             owner.status.Text = S(result, "count", "") + " sessions exported";
         }
 

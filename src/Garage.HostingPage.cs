@@ -19,12 +19,12 @@ public partial class Garage : Window
     // ------------------------------------------------- hosting (managed server)
     async Task InstallServer()
     {
-        await this.Act("hosting/setup", D(new object[] { "action", "install" }), "Steam opened; install the server tool then Refresh", false);
+        await this.Act("hosting/setup", D("action", "install"), "Steam opened; install the server tool then Refresh", false);
     }
 
     async Task RefreshPage() { await this.Navigate(this.current); }
 
-    async Task OpenServerLogs() { await this.Act("hosting/setup", D(new object[] { "action", "logs" }), "Log folder opened", false); }
+    async Task OpenServerLogs() { await this.Act("hosting/setup", D("action", "logs"), "Log folder opened", false); }
 
     async Task HostingPage(int mine)
     {
@@ -93,7 +93,7 @@ public partial class Garage : Window
 
         public Dictionary<string, object> GetSelectedProfile() { return (this.list.SelectedItem as Choice)?.Data; }
 
-        public async Task OpenGuide() { await this.owner.Act("hosting/setup", D(new object[] { "action", "guide", "directory", S(this.setup, "directory", "") }), "Setup guide opened", false); }
+        public async Task OpenGuide() { await this.owner.Act("hosting/setup", D("action", "guide", "directory", S(this.setup, "directory", "")), "Setup guide opened", false); }
 
         public async Task PollStatus()
         {
@@ -106,7 +106,7 @@ public partial class Garage : Window
             // blanks instead of failing.
             Dictionary<string, object> s = Rows(h, "states").FirstOrDefault(delegate(Dictionary<string, object> x) { return S(x, "id", "") == S(item.Data, "id", ""); }) ?? D();
             this.state.Text = S(s, "phase", "") + " · " + S(s, "local_address", "") + " " + S(s, "error", "");
-            this.log.Text = S(await this.owner.Call("hosting/log", D(new object[] { "id", S(item.Data, "id", "") })), "text", "");
+            this.log.Text = S(await this.owner.Call("hosting/log", D("id", S(item.Data, "id", ""))), "text", "");
         }
     }
 
