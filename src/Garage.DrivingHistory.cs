@@ -45,7 +45,7 @@ public partial class Garage {
         WrapPanel secondaryControls = Bar(page); secondaryControls.Children.Add(source); secondaryControls.Children.Add(online);
         bool bests = false;
         // These only set the view flag; the redraw is attached to Click further down.
-        var journal = (Button)Btn("All individual laps", delegate { bests = false; return Task.FromResult(0); }); var personal = (Button)Btn("Personal bests", delegate { bests = true; return Task.FromResult(0); });
+        var journal = Btn("All individual laps", delegate { bests = false; return Task.FromResult(0); }); var personal = Btn("Personal bests", delegate { bests = true; return Task.FromResult(0); });
         WrapPanel viewControls = Bar(page); viewControls.Children.Add(Btn("Clear filters", delegate { search.Text = ""; car.SelectedIndex = track.SelectedIndex = mode.SelectedIndex = source.SelectedIndex = online.SelectedIndex = 0; period.SelectedIndex = 0; return Task.FromResult(0); })); viewControls.Children.Add(journal); viewControls.Children.Add(personal); viewControls.Children.Add(new Button{Style=(Style)Resources["Ghost"],Content="Export shown sessions",IsEnabled=false});
         MetricsControls(periodChoice, primaryControls, secondaryControls, viewControls); page.Children.Add(search);
         // Index 3 depends on the order added above: clear filters, all laps, personal bests,

@@ -77,8 +77,8 @@ public partial class Garage : Window {
                 // One row per car, track and layout, keeping the session with the lowest best_ms;
                 // sessions with no positive lap time never count. The "\0" separator stops
                 // "ab"+"c" and "a"+"bc" from forming the same key.
-                var grouped = visible.Where(delegate(Dictionary<string, object> x) { return N(x, "best_ms", 0) > 0; }).GroupBy(delegate(Dictionary<string, object> x) { return owner.HistoryCarId(x) + "\0" + S(x, "track", "") + "\0" + S(x, "layout", ""); }).Select(delegate(IGrouping<string, Dictionary<string, object>> g) { return g.OrderBy(delegate(Dictionary<string, object> x) { return N(x, "best_ms", 0); }).First(); }).OrderBy(delegate(Dictionary<string, object> x) { return owner.HistoryCar(x); }).ThenBy(delegate(Dictionary<string, object> x) { return owner.HistoryTrack(x); });
-                display = grouped.ToList(); if (display.Count == 0) { owner.LibraryText(area, "No completed lap times in these sessions yet.", 13, false); return; }
+                display = visible.Where(delegate(Dictionary<string, object> x) { return N(x, "best_ms", 0) > 0; }).GroupBy(delegate(Dictionary<string, object> x) { return owner.HistoryCarId(x) + "\0" + S(x, "track", "") + "\0" + S(x, "layout", ""); }).Select(delegate(IGrouping<string, Dictionary<string, object>> g) { return g.OrderBy(delegate(Dictionary<string, object> x) { return N(x, "best_ms", 0); }).First(); }).OrderBy(delegate(Dictionary<string, object> x) { return owner.HistoryCar(x); }).ThenBy(delegate(Dictionary<string, object> x) { return owner.HistoryTrack(x); }).ToList();
+                if (display.Count == 0) { owner.LibraryText(area, "No completed lap times in these sessions yet.", 13, false); return; }
             } else display = visible;
             // The label fields are written into the shared row dictionaries so the grid can bind
             // to plain keys; they are rebuilt on every draw. Missing laps or driving show as a

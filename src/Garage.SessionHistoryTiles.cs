@@ -137,8 +137,7 @@ public partial class Garage : Window
                 (onlineBox.SelectedIndex <= 0 || (onlineBox.SelectedIndex == 1 && !B(r, "online")) || (onlineBox.SelectedIndex == 2 && B(r, "online")))).ToList();
             visibleRows = filtered.ToList();
             area.Children.Clear();
-            string label = filtered.Count + " of " + source.Count + " " + (bests ? "personal bests" : "sessions");
-            count.Text = label;
+            count.Text = filtered.Count + " of " + source.Count + " " + (bests ? "personal bests" : "sessions");
             export.IsEnabled = visibleRows.Any(); export.ToolTip = export.IsEnabled ? "Save the filtered session rows to a CSV spreadsheet." : "Available when the filtered sessions list contains rows.";
             if (!filtered.Any())
             {
