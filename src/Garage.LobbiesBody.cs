@@ -126,13 +126,9 @@ public partial class Garage
             if (N(row, "max_players", 0) > 0 && N(row, "players", 0) >= N(row, "max_players", 0)) detail.Children.Add(Text("This server was full when its player count was recorded."));
         };
 
-        TextChangedEventHandler search_TextChanged = (s, e) => draw();
-        SelectionChangedEventHandler track_SelectionChanged = (s, e) => draw(); SelectionChangedEventHandler car_SelectionChanged = (s, e) => draw(); SelectionChangedEventHandler sort_SelectionChanged = (s, e) => draw();
-        RoutedEventHandler populated_Click = (s, e) => draw(); RoutedEventHandler slots_Click = (s, e) => draw(); RoutedEventHandler unlocked_Click = (s, e) => draw(); RoutedEventHandler missingOnly_Click = (s, e) => draw();
-        SelectionChangedEventHandler table_SelectionChanged = (s, e) => details();
-        search.TextChanged += search_TextChanged; track.SelectionChanged += track_SelectionChanged; car.SelectionChanged += car_SelectionChanged; sort.SelectionChanged += sort_SelectionChanged;
-        populated.Click += populated_Click; slots.Click += slots_Click; unlocked.Click += unlocked_Click; missingOnly.Click += missingOnly_Click;
-        table.SelectionChanged += table_SelectionChanged;
+        search.TextChanged += (s, e) => draw(); track.SelectionChanged += (s, e) => draw(); car.SelectionChanged += (s, e) => draw(); sort.SelectionChanged += (s, e) => draw();
+        populated.Click += (s, e) => draw(); slots.Click += (s, e) => draw(); unlocked.Click += (s, e) => draw(); missingOnly.Click += (s, e) => draw();
+        table.SelectionChanged += (s, e) => details();
         // The guard holds back the per-control change events so the reset causes a single draw.
         filters.Children.Add(Btn("Clear filters", () =>
         {
