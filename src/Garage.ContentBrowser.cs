@@ -14,10 +14,10 @@ using System.Windows.Threading;
 public partial class Garage : Window {
   /// <summary>
   /// Cars or Tracks: installed content as tiles with search, filters, paging and a details card;
-  /// the page's state and handlers are in ka.
+  /// the page's state and handlers are in ContentBrowserState.
   /// </summary>
   async Task ContentBrowser(int mine,bool cars){
-    var v=new ka{ceu=this,mine=mine,cars=cars,kind=cars?"cars":"tracks"};
+    var v=new ContentBrowserState{garage=this,mine=mine,cars=cars,kind=cars?"cars":"tracks"};
     var inventory=await Call("drive/browser",D("kind",v.kind));
     if(mine!=generation)return;
     v.rows=Rows(inventory,"items");
@@ -58,8 +58,8 @@ public partial class Garage : Window {
     if(v.initial!=null&&v.table.Items.Contains(v.initial))v.table.SelectedItem=v.initial;
     await Dispatcher.InvokeAsync(v.FocusSearch,DispatcherPriority.Input);
   }
-  private sealed partial class ka {
-    public Garage ceu;
+  private sealed partial class ContentBrowserState {
+    public Garage garage;
     public int mine;
     public bool cars;
     public string kind;
@@ -104,7 +104,7 @@ public partial class Garage : Window {
     public void OnAvailabilityChanged(object s,SelectionChangedEventArgs e){filter();}
     public void OnFavouritesToggled(object s,RoutedEventArgs e){filter();}
     /// <summary>Fills the details card for the selected tile and remembers its key for the next visit.</summary>
-    public void OnSelectionChanged(object s,SelectionChangedEventArgs e){var g=ceu;var row=table.SelectedItem as Dictionary<string,object>;right.Children.Clear();
+    public void OnSelectionChanged(object s,SelectionChangedEventArgs e){var g=garage;var row=table.SelectedItem as Dictionary<string,object>;right.Children.Clear();
       if(row==null){g.LibraryText(right,"No content matches these filters.",18,true);return;}
       if(cars)g.browserCarKey=S(row,"key","");else g.browserTrackKey=S(row,"key","");
       var card=g.Card(right);g.LibraryText(card,S(row,"label",""),19,true);
@@ -120,9 +120,9 @@ public partial class Garage : Window {
       if(!B(row,"mod"))g.LibraryText(card,"Listed in EVO’s stock catalogue. Packed game assets are not fully verified by this browser.",12,false);
     }
     public Task ShowMoreItems(){visibleLimit+=12;filter();return Task.FromResult(0);}
-    public void FocusSearch(){if(mine==ceu.generation)search.Focus();}
+    public void FocusSearch(){if(mine==garage.generation)search.Focus();}
     internal sealed class ItemEditor {
-      public ka owner;
+      public ContentBrowserState owner;
       public Dictionary<string,object> row;
       public CheckBox favourite;
       public TextBox editTags;
@@ -130,39 +130,39 @@ public partial class Garage : Window {
       /// An indeterminate checkbox saves as not favourite. Tags come from the server reply, not
       /// from the typed text.
       /// </summary>
-      public async Task SaveAsync(){var p=D(new object[]{"kind",owner.kind,"key",S(row,"key",""),"favourite",favourite.IsChecked.GetValueOrDefault()&&favourite.IsChecked.HasValue,"tags",editTags.Text});var inventory=await owner.ceu.Call("drive/browser/bookmark",p);if(owner.mine!=owner.ceu.generation)return;row["favourite"]=favourite.IsChecked.GetValueOrDefault()&&favourite.IsChecked.HasValue;row["favourite_label"]=B(row,"favourite")?"★":"";row["tags"]=Val(inventory,"tags",null);row["tag_labels"]=string.Join(", ",Arr(row,"tags").Select(x=>Convert.ToString(x)));
+      public async Task SaveAsync(){var p=D(new object[]{"kind",owner.kind,"key",S(row,"key",""),"favourite",favourite.IsChecked.GetValueOrDefault()&&favourite.IsChecked.HasValue,"tags",editTags.Text});var inventory=await owner.garage.Call("drive/browser/bookmark",p);if(owner.mine!=owner.garage.generation)return;row["favourite"]=favourite.IsChecked.GetValueOrDefault()&&favourite.IsChecked.HasValue;row["favourite_label"]=B(row,"favourite")?"★":"";row["tags"]=Val(inventory,"tags",null);row["tag_labels"]=string.Join(", ",Arr(row,"tags").Select(x=>Convert.ToString(x)));
         // The guard keeps the rebuild from filtering on each item change. The previous tag is
         // restored if it still exists, otherwise "All tags".
-        owner.updatingFilters=true;var chosenTag=Selected(owner.tags).Value;owner.tags.ItemsSource=null;owner.tags.Items.Clear();owner.tags.Items.Add(new Choice("All tags","All tags",null));foreach(var tag in owner.rows.SelectMany(x=>Arr(x,"tags")).Select(x=>Convert.ToString(x)).Distinct().OrderBy(x=>x))owner.tags.Items.Add(new Choice(tag,tag,null));owner.tags.SelectedItem=owner.tags.Items.Cast<Choice>().FirstOrDefault(x=>object.Equals(x.Value,chosenTag))??owner.tags.Items[0];owner.updatingFilters=false;owner.filter();owner.table.Items.Refresh();owner.ceu.status.Text="Favourite and tags saved";}
+        owner.updatingFilters=true;var chosenTag=Selected(owner.tags).Value;owner.tags.ItemsSource=null;owner.tags.Items.Clear();owner.tags.Items.Add(new Choice("All tags","All tags",null));foreach(var tag in owner.rows.SelectMany(x=>Arr(x,"tags")).Select(x=>Convert.ToString(x)).Distinct().OrderBy(x=>x))owner.tags.Items.Add(new Choice(tag,tag,null));owner.tags.SelectedItem=owner.tags.Items.Cast<Choice>().FirstOrDefault(x=>object.Equals(x.Value,chosenTag))??owner.tags.Items[0];owner.updatingFilters=false;owner.filter();owner.table.Items.Refresh();owner.garage.status.Text="Favourite and tags saved";}
       /// <summary>
       /// Re-reads the catalogue so only an item that is still available can be picked. A different
       /// car model discards the gearing draft.
       /// </summary>
-      public async Task SelectAsync(){var inventory=await owner.ceu.Call("drive/browser",D(new object[]{"kind",owner.kind}));if(owner.mine!=owner.ceu.generation)return;var selected=Rows(inventory,"items").FirstOrDefault(x=>S(x,"key","")==S(row,"key","")&&B(x,"available"));if(selected==null)throw new InvalidOperationException("This content is unavailable. Refresh the browser.");if(owner.cars){owner.ceu.pick["car"]=Val(selected,"id",null);if(S(owner.ceu.driveGearingDraft,"model","")!=S(selected,"model",""))owner.ceu.driveGearingDraft.Clear();}else{owner.ceu.pick["track_index"]=Val(selected,"index",null);owner.ceu.pick["custom_track"]=S(selected,"custom_track","");}await owner.ceu.Navigate("Drive");}
+      public async Task SelectAsync(){var inventory=await owner.garage.Call("drive/browser",D(new object[]{"kind",owner.kind}));if(owner.mine!=owner.garage.generation)return;var selected=Rows(inventory,"items").FirstOrDefault(x=>S(x,"key","")==S(row,"key","")&&B(x,"available"));if(selected==null)throw new InvalidOperationException("This content is unavailable. Refresh the browser.");if(owner.cars){owner.garage.pick["car"]=Val(selected,"id",null);if(S(owner.garage.driveGearingDraft,"model","")!=S(selected,"model",""))owner.garage.driveGearingDraft.Clear();}else{owner.garage.pick["track_index"]=Val(selected,"index",null);owner.garage.pick["custom_track"]=S(selected,"custom_track","");}await owner.garage.Navigate("Drive");}
     }
     public async Task RefreshAsync()
     {
-      var inventory=await ceu.Call("drive/browser/refresh",null);
-      if(mine!=ceu.generation)return;
-      await ceu.Navigate(cars?"Cars":"Tracks");
+      var inventory=await garage.Call("drive/browser/refresh",null);
+      if(mine!=garage.generation)return;
+      await garage.Navigate(cars?"Cars":"Tracks");
     }
     public async void LoadPreview(object sender,RoutedEventArgs e)
     {
       var image=(Image)sender;if(!(image.DataContext is Dictionary<string,object> row)||!B(row,"available"))return;
       // Caps concurrent preview loads; the finally block always releases the slot.
-      await ceu.catalogPreviews.WaitAsync();
+      await garage.catalogPreviews.WaitAsync();
       try{
-        if(mine!=ceu.generation||!image.IsLoaded)return;
+        if(mine!=garage.generation||!image.IsLoaded)return;
         string path=S(row,"_previewPath","");
         if(!File.Exists(path)){
-          var payload=cars?D(new object[]{"preset",S(row,"id","")}):D(new object[]{"track",S(row,"track","")});var preview=await ceu.Call("thumbnail",payload);path=S(preview,"path","");row["_previewPath"]=path;
+          var payload=cars?D(new object[]{"preset",S(row,"id","")}):D(new object[]{"track",S(row,"track","")});var preview=await garage.Call("thumbnail",payload);path=S(preview,"path","");row["_previewPath"]=path;
         }
-        if(mine!=ceu.generation)return;
+        if(mine!=garage.generation)return;
         // The image may have been bound to another row during the await.
         if(File.Exists(path)&&object.ReferenceEquals(image.DataContext,row)){image.Source=LoadImage(path);image.Visibility=Visibility.Visible;}
         else image.ToolTip="No cached preview available";
-      }catch(Exception ex){if(mine==ceu.generation)image.ToolTip="Preview unavailable: "+ex.Message;}
-      finally{ceu.catalogPreviews.Release();}
+      }catch(Exception ex){if(mine==garage.generation)image.ToolTip="Preview unavailable: "+ex.Message;}
+      finally{garage.catalogPreviews.Release();}
     }
   }
 }
