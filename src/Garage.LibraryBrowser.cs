@@ -17,7 +17,7 @@ public partial class Garage : Window {
     /// Builds the cars or tracks browser page. `mine` is the page generation at entry, and every
     /// await below checks it so that a page the user has already left never writes to the window.
     /// </summary>
-    private async Task pBrowser(int mine, bool cars) {
+    private async Task LibraryBrowser(int mine, bool cars) {
         string kind = cars ? "cars" : "tracks";
         var source = await Call("drive/browser", D("kind", kind));
         // The user may have navigated away while the request ran, so a stale result is dropped
@@ -56,8 +56,8 @@ public partial class Garage : Window {
         Expander filtersSection = Section(controls, "More filters");
         filtersSection.Style = (Style)Resources["CompactExpander"];
         WrapPanel filters = Bar((StackPanel)filtersSection.Content);
-        ComboBox source2 = Strings("Content source", new object[] { "All content", "Stock", "Mods" });
-        Field(filters, "Source", source2, 150);
+        ComboBox contentSource = Strings("Content source", new object[] { "All content", "Stock", "Mods" });
+        Field(filters, "Source", contentSource, 150);
         ComboBox brand = Strings("Brand", new object[] { "All brands" }.Concat(rows.Select(row => S(row, "brand")).Where(value => value != "").Distinct().OrderBy(value => value)));
         if (cars) Field(filters, "Manufacturer", brand, 180);
         ComboBox tags = Strings("Tags", new object[] { "All tags" }.Concat(rows.SelectMany<Dictionary<string, object>, object>(row => Arr(row, "tags")).Select(tag => tag == null ? "" : tag.ToString()).Distinct().OrderBy(value => value)));
@@ -111,7 +111,7 @@ public partial class Garage : Window {
             string preview = row == null ? "" : S(row, "thumbnail", ""); if (preview.Length == 0 || !File.Exists(preview)) return;
             // OnLoad reads the whole file during EndInit, and Freeze makes the bitmap immutable. A
             // decode failure leaves the thumbnail collapsed.
-            try { BitmapImage source3 = new BitmapImage(); source3.BeginInit(); source3.CacheOption = BitmapCacheOption.OnLoad; source3.UriSource = new Uri(preview); source3.EndInit(); source3.Freeze(); ((Image)img).Source = source3; ((Image)img).Visibility = Visibility.Visible; } catch { }
+            try { BitmapImage bitmap = new BitmapImage(); bitmap.BeginInit(); bitmap.CacheOption = BitmapCacheOption.OnLoad; bitmap.UriSource = new Uri(preview); bitmap.EndInit(); bitmap.Freeze(); ((Image)img).Source = bitmap; ((Image)img).Visibility = Visibility.Visible; } catch { }
         }));
         visual.AppendChild(thumb);
         foreach (string field in new[] { "label", cars ? "variant" : "layout", "availability" }) {
@@ -199,8 +199,8 @@ public partial class Garage : Window {
             object manufacturer = brand.SelectedItem, tag = tags.SelectedItem;
             var matches = rows.Where(delegate(Dictionary<string, object> row) {
                 if ((bool)favouritesOnly.IsChecked && !B(row, "favourite")) return false;
-                if (source2.SelectedIndex == 1 && B(row, "mod")) return false;
-                if (source2.SelectedIndex == 2 && !B(row, "mod")) return false;
+                if (contentSource.SelectedIndex == 1 && B(row, "mod")) return false;
+                if (contentSource.SelectedIndex == 2 && !B(row, "mod")) return false;
                 if (cars && manufacturer != null && !Object.Equals(manufacturer, "All brands") && S(row, "brand") != manufacturer.ToString()) return false;
                 if (tag != null && !Object.Equals(tag, "All tags") && Arr(row, "tags").All(value => value == null || value.ToString() != tag.ToString())) return false;
                 if (availability.SelectedIndex == 1 && !B(row, "available")) return false;
@@ -228,7 +228,7 @@ public partial class Garage : Window {
             count.Text = matches.Count + " of " + rows.Count + " shown"; count.Visibility = Visibility.Visible; moreItems.IsEnabled = matches.Count > visibleLimit; updatingFilters = false;
         };
         search.TextChanged += delegate { filter(); };
-        source2.SelectionChanged += delegate { filter(); };
+        contentSource.SelectionChanged += delegate { filter(); };
         brand.SelectionChanged += delegate { filter(); };
         tags.SelectionChanged += delegate { filter(); };
         availability.SelectionChanged += delegate { filter(); };
