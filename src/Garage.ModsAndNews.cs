@@ -90,9 +90,9 @@ public partial class Garage : Window {
    // Only exact yyyy-MM-dd dates are reformatted to the user's culture as day, month name and
    // year. Any other value is shown as received.
    string date=DateTime.TryParseExact(S(p,"date",""),"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out var d)?d.ToString("d MMMM yyyy",CultureInfo.CurrentCulture):S(p,"date","");
-   var d0=Text((unread?"NEW · ":"")+date.ToUpperInvariant(),12,true);
-   d0.FontSize=11;d0.Foreground=Brush(unread?"Accent":"Dim");d0.Margin=new Thickness(0,0,0,6);
-   card.Children.Add(d0);
+   var dateLine=Text((unread?"NEW · ":"")+date.ToUpperInvariant(),12,true);
+   dateLine.FontSize=11;dateLine.Foreground=Brush(unread?"Accent":"Dim");dateLine.Margin=new Thickness(0,0,0,6);
+   card.Children.Add(dateLine);
    var title=Text(S(p,"title",""),24,true);title.TextWrapping=TextWrapping.Wrap;card.Children.Add(title);
    var body=Text(S(p,"body",""),14,false);body.TextWrapping=TextWrapping.Wrap;body.MaxWidth=860;
    body.HorizontalAlignment=HorizontalAlignment.Left;body.LineHeight=22;card.Children.Add(body);
