@@ -9,8 +9,8 @@ using System.Threading.Tasks;
 
 public partial class Garage:Window{
     private async Task RenderReplays(int mine) {
-        var replays = new ce();
-        replays.agg = this;
+        var replays = new ReplayView();
+        replays.owner = this;
         Dictionary<string, object> data = await Call("replays", null);
         // A newer navigation may have begun while waiting for the call; if so, this render stops
         // so stale content is not added to the page.
@@ -19,22 +19,22 @@ public partial class Garage:Window{
         }
         page.Children.Add(Text("Replay gallery", 24, true));
         WrapPanel tools = Bar(page);
-        tools.Children.Add(Btn("Refresh", oy, false));
-        tools.Children.Add(Btn("Open replay folder", oz, false));
+        tools.Children.Add(Btn("Refresh", RefreshReplays, false));
+        tools.Children.Add(Btn("Open replay folder", OpenReplayFolder, false));
         replays.search = Input("Search replays", "", false);
         page.Children.Add(replays.search);
         replays.rows = Rows(data, "replays");
         replays.table = Table(page, replays.rows, new string[]{
                 "car", "track", "filename", "recorded", "size"});
-        replays.search.TextChanged += replays.agh;
-        replays.selected = replays.agi;
+        replays.search.TextChanged += replays.Filter;
+        replays.selected = replays.Current;
         WrapPanel actions = Bar(page);
-        Button watch = Btn("Watch in EVO", replays.agj, false);
+        Button watch = Btn("Watch in EVO", replays.Watch, false);
         watch.IsEnabled = B(data, "playback_available");
         actions.Children.Add(watch);
         actions.Children.Add(MenuButton("Replay tools", new MenuItem[]{
-                MenuAction("Show file", replays.agk, null),
-                MenuAction("Keep autosave", replays.agl, null)}));
+                MenuAction("Show file", replays.ShowFile, null),
+                MenuAction("Keep autosave", replays.KeepAutosave, null)}));
         page.Children.Add(Text(
                 "Playback requires EVO running with its Replay Gallery open. "
                 + "Close EVO before keeping an autosave.", 12, false));
@@ -58,7 +58,7 @@ public partial class Garage:Window{
         var right = new StackPanel();
         page.Children.Add(Split(left, right, 350));
         StackPanel card = Card(left, "Save to library");
-        ComboBox source = Select("Existing car setup", Rows(data, "native").Select(pc), null);
+        ComboBox source = Select("Existing car setup", Rows(data, "native").Select(ToSetupChoice), null);
         card.Children.Add(source);
         TextBox title = Input("Setup name", "", false);
         Field(card, "Library setup name", title, 300);
