@@ -104,27 +104,27 @@ public partial class Garage : Window {
                     Margin = new Thickness(0.0, 0.0, 10.0, 0.0)
                 };
                 this.grid.Children.Add(panel);
-                StackPanel stackPanel = this.owner.Card(panel, Garage.S(mod, "name", ""));
+                StackPanel card = this.owner.Card(panel, Garage.S(mod, "name", ""));
                 // Any kind other than car or other is labelled Track.
-                stackPanel.Children.Add(this.owner.Text(((Garage.S(mod, "kind", "") == "car") ? "Car" : ((Garage.S(mod, "kind", "") == "other") ? "Other" : "Track")) + " · by " + Garage.S(mod, "author", "") + (Garage.B(mod, "installed") ? " · Installed" : ""), 12.0, true));
-                TextBlock textBlock = this.owner.Text(Garage.S(mod, "description", ""), 12.0, false);
-                textBlock.TextWrapping = TextWrapping.Wrap;
-                textBlock.MaxHeight = 56.0;
-                textBlock.TextTrimming = TextTrimming.CharacterEllipsis;
-                textBlock.ToolTip = Garage.S(mod, "description", "");
-                stackPanel.Children.Add(textBlock);
+                card.Children.Add(this.owner.Text(((Garage.S(mod, "kind", "") == "car") ? "Car" : ((Garage.S(mod, "kind", "") == "other") ? "Other" : "Track")) + " · by " + Garage.S(mod, "author", "") + (Garage.B(mod, "installed") ? " · Installed" : ""), 12.0, true));
+                TextBlock description = this.owner.Text(Garage.S(mod, "description", ""), 12.0, false);
+                description.TextWrapping = TextWrapping.Wrap;
+                description.MaxHeight = 56.0;
+                description.TextTrimming = TextTrimming.CharacterEllipsis;
+                description.ToolTip = Garage.S(mod, "description", "");
+                card.Children.Add(description);
                 // These locals are declared inside the loop, so each card's handlers capture their
                 // own mod's page and id.
                 string path = Garage.S(mod, "page", "");
                 string modId = Garage.S(mod, "id", "");
-                WrapPanel wrapPanel = this.owner.Bar(stackPanel);
-                wrapPanel.Orientation = Orientation.Horizontal;
-                Dictionary<string, object> dictionary = Garage.Obj(Garage.Val(mod, "download", null));
+                WrapPanel buttons = this.owner.Bar(card);
+                buttons.Orientation = Orientation.Horizontal;
+                Dictionary<string, object> download = Garage.Obj(Garage.Val(mod, "download", null));
                 // The download button appears only when the download entry has a non-empty key.
-                bool flag = Garage.S(dictionary, "key", "") != "";
-                if (flag) {
-                    wrapPanel.Children.Add(this.owner.Btn(string.Concat(new object[] {
-                        Garage.B(mod, "installed") ? "Reinstall" : "Download and install", " (", Math.Max(1.0, Math.Round(Garage.N(dictionary, "bytes", 0.0) / 1048576.0)), " MB)"
+                bool hasDownload = Garage.S(download, "key", "") != "";
+                if (hasDownload) {
+                    buttons.Children.Add(this.owner.Btn(string.Concat(new object[] {
+                        Garage.B(mod, "installed") ? "Reinstall" : "Download and install", " (", Math.Max(1.0, Math.Round(Garage.N(download, "bytes", 0.0) / 1048576.0)), " MB)"
                     }), async delegate {
                         Dictionary<string, object> result = await this.owner.Call("plugins", null);
                         // The game must not be running when the install starts. This is checked
@@ -147,30 +147,30 @@ public partial class Garage : Window {
                 // only when there is also no download button. With a download key and no https
                 // link, neither appears.
                 if (path.StartsWith("https://")) {
-                    wrapPanel.Children.Add(this.owner.Btn("Open author's page", delegate {
+                    buttons.Children.Add(this.owner.Btn("Open author's page", delegate {
                         this.owner.OpenPath(path);
                         return Task.FromResult<int>(0);
                     }, false));
-                } else if (!flag) {
-                    wrapPanel.Children.Add(this.owner.Text("Original download page not published yet.", 12.0, false));
+                } else if (!hasDownload) {
+                    buttons.Children.Add(this.owner.Text("Original download page not published yet.", 12.0, false));
                 }
                 StackPanel takedownForm = new StackPanel {
                     Visibility = Visibility.Collapsed
                 };
-                wrapPanel.Children.Add(this.owner.Btn("Request takedown", delegate {
+                buttons.Children.Add(this.owner.Btn("Request takedown", delegate {
                     takedownForm.Visibility = ((takedownForm.Visibility == Visibility.Visible) ? Visibility.Collapsed : Visibility.Visible);
                     return Task.FromResult<int>(0);
                 }, false));
-                stackPanel.Children.Add(takedownForm);
+                card.Children.Add(takedownForm);
                 takedownForm.Children.Add(this.owner.Text("For the mod's author or someone acting for them. The store operator reviews every request.", 12.0, false));
-                WrapPanel wrapPanel2 = new WrapPanel();
-                takedownForm.Children.Add(wrapPanel2);
+                WrapPanel takedownFields = new WrapPanel();
+                takedownForm.Children.Add(takedownFields);
                 TextBox tdName = this.owner.Input("Your name", "", false);
-                this.owner.Field(wrapPanel2, "Your name", tdName, 240.0);
+                this.owner.Field(takedownFields, "Your name", tdName, 240.0);
                 TextBox tdContact = this.owner.Input("Contact", "", false);
-                this.owner.Field(wrapPanel2, "Email or Discord", tdContact, 240.0);
+                this.owner.Field(takedownFields, "Email or Discord", tdContact, 240.0);
                 TextBox tdProof = this.owner.Input("Proof link", "", false);
-                this.owner.Field(wrapPanel2, "Link proving authorship (optional)", tdProof, 320.0);
+                this.owner.Field(takedownFields, "Link proving authorship (optional)", tdProof, 320.0);
                 TextBox tdReason = this.owner.Input("Reason", "", true);
                 this.owner.Field(takedownForm, "Reason", tdReason, 560.0);
                 CheckBox tdConfirm = this.owner.Check("I am this mod's author or authorised to act for them", false);
