@@ -91,7 +91,7 @@ public partial class Garage : Window {
 		StackPanel right = new StackPanel();
 		this.page.Children.Add(this.Split(left, right, 350d));
 		StackPanel card = this.Card(left, "Save to library");
-		ComboBox source = this.Select("Existing car setup", Enumerable.Select<Dictionary<string, object>, Choice>(Garage.Rows(data, "native"), new Func<Dictionary<string, object>, Choice>(Garage.ToSetupChoice)), null);
+		ComboBox source = this.Select("Existing car setup", Garage.Rows(data, "native").Select(Garage.ToSetupChoice), null);
 		card.Children.Add(source);
 		TextBox title = this.Input("Setup name", "", false);
 		this.Field(card, "Library setup name", title, 300d);
@@ -111,7 +111,7 @@ public partial class Garage : Window {
 		search.TextChanged += delegate (object s, TextChangedEventArgs e) {
 			// Matching runs on each row's serialized JSON, so keys and every field can match.
 			// Empty text matches all rows.
-			table.ItemsSource = (IEnumerable)library.Where(x => this.json.Serialize(x).IndexOf(search.Text, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+			table.ItemsSource = library.Where(x => this.json.Serialize(x).IndexOf(search.Text, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
 		};
 	}
 
