@@ -133,15 +133,15 @@ public partial class Garage : Window
 
             public async Task ChooseAsync()
             {
-                var bog = page.owner;
+                var garage = page.owner;
                 // The catalogue is fetched again so the entry is chosen only if it is still listed
                 // and available right now.
-                var info = await bog.Call("drive/browser", Garage.D("kind", page.kind)); if (page.mine != bog.generation) return; var draft = Garage.Rows(info, "items").FirstOrDefault(x => Garage.S(x, "key", "") == Garage.S(row, "key", "") && Garage.B(x, "available"));
-                if (draft == null) throw new InvalidOperationException("This content is unavailable. Refresh the browser.");
+                var info = await garage.Call("drive/browser", Garage.D("kind", page.kind)); if (page.mine != garage.generation) return; var selected = Garage.Rows(info, "items").FirstOrDefault(x => Garage.S(x, "key", "") == Garage.S(row, "key", "") && Garage.B(x, "available"));
+                if (selected == null) throw new InvalidOperationException("This content is unavailable. Refresh the browser.");
                 // The gearing draft is cleared when the model changes, so settings for one car are
                 // not carried over to another.
-                if (page.cars) { bog.pick["car"]=Garage.Val(draft,"id",null); if (Garage.S(bog.driveGearingDraft,"model","") != Garage.S(draft,"model","")) bog.driveGearingDraft.Clear(); } else { bog.pick["track_index"]=Garage.Val(draft,"index",null); bog.pick["custom_track"]=Garage.S(draft,"custom_track",""); }
-                await bog.Navigate("Drive");
+                if (page.cars) { garage.pick["car"]=Garage.Val(selected,"id",null); if (Garage.S(garage.driveGearingDraft,"model","") != Garage.S(selected,"model","")) garage.driveGearingDraft.Clear(); } else { garage.pick["track_index"]=Garage.Val(selected,"index",null); garage.pick["custom_track"]=Garage.S(selected,"custom_track",""); }
+                await garage.Navigate("Drive");
             }
         }
     }
