@@ -28,12 +28,12 @@ public partial class Garage : Window {
         queuePanel.Children.Add(this.Text("Add several mods; downloads and installs run one at a time while Garage is open.", 12, false));
         tab.queueList = new StackPanel();
         queuePanel.Children.Add(tab.queueList);
-        tab.refreshQueue = new Func<Task>(tab.RefreshQueue);
+        tab.refreshQueue = tab.RefreshQueue;
         WrapPanel toolbar = this.Bar(this.page);
         tab.search = this.Input("Search the store", "", false);
         this.Field(toolbar, "Search mods · name, author or description", tab.search, 460);
         tab.kindFilter = "";
-        this.ChipRow(this.page, "Show", new object[] { "All", "Tracks", "Cars", "Other" }, "All", new Func<object, Task>(tab.SetKindFilter));
+        this.ChipRow(this.page, "Show", new object[] { "All", "Tracks", "Cars", "Other" }, "All", tab.SetKindFilter);
         tab.grid = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
         ScrollViewer pane = this.Pane(tab.grid);
         this.page.Children.Add(pane);
@@ -41,7 +41,7 @@ public partial class Garage : Window {
         tab.empty = this.Text("No mods match.", 13, false);
         tab.empty.Foreground = this.Brush("Dim");
         tab.search.TextChanged += tab.OnSearchChanged;
-        tab.draw = new Action(tab.DrawMods);
+        tab.draw = tab.DrawMods;
         tab.draw();
         // The download queue is polled every second while the page is shown.
         this.Poll(tab.refreshQueue, 1);
@@ -49,7 +49,7 @@ public partial class Garage : Window {
         StackPanel reviewPanel = (StackPanel)reviewSection.Content;
         reviewPanel.Children.Add(this.Text("Takedown requests sent to the store. Only store operators can load this list.", 12, false));
         tab.reviewList = new StackPanel();
-        tab.loadRequests = new Func<Task>(tab.LoadRequests);
+        tab.loadRequests = tab.LoadRequests;
         // Requests load only on demand, since the list is for operators.
         this.Bar(reviewPanel).Children.Add(this.Btn("Load requests", tab.loadRequests, false));
         reviewPanel.Children.Add(tab.reviewList);
@@ -87,18 +87,16 @@ public partial class Garage : Window {
             // The grid is rebuilt from scratch on every draw. Without this clear, cards would pile
             // up on each keystroke.
             this.grid.Children.Clear();
-            List<Dictionary<string, object>> list = Enumerable.ToList<Dictionary<string, object>>(Enumerable.Where<Dictionary<string, object>>(Garage.Rows(this.store, "mods"), delegate(Dictionary<string, object> m) {
+            List<Dictionary<string, object>> list = Garage.Rows(this.store, "mods").Where(delegate(Dictionary<string, object> m) {
                 // An empty search box matches every mod, because IndexOf with an empty string
                 // returns 0.
                 return (this.kindFilter == "" || Garage.S(m, "kind", "") == this.kindFilter) && (Garage.S(m, "name", "") + " " + Garage.S(m, "author", "") + " " + Garage.S(m, "description", "")).IndexOf(this.search.Text, StringComparison.OrdinalIgnoreCase) >= 0;
-            }));
+            }).ToList();
             // The placeholder is the only child when nothing matches.
             if (list.Count == 0) {
                 this.grid.Children.Add(this.empty);
             }
-            List<Dictionary<string, object>>.Enumerator enumerator = list.GetEnumerator();
-            while (enumerator.MoveNext()) {
-                Dictionary<string, object> mod = enumerator.Current;
+            foreach (Dictionary<string, object> mod in list) {
                 StackPanel panel = new StackPanel {
                     Width = 300.0,
                     Margin = new Thickness(0.0, 0.0, 10.0, 0.0)
@@ -212,7 +210,7 @@ public partial class Garage : Window {
                 WrapPanel row = this.owner.Bar(this.queueList);
                 row.Children.Add(this.owner.Text((shown++) + ". " + S(q, "name", "") + " · Waiting", 12, false));
                 QueuedDownload waiting = new QueuedDownload { page = this, waitingId = S(q, "id", "") };
-                row.Children.Add(this.owner.Btn("Remove", new Func<Task>(waiting.CancelAsync), false));
+                row.Children.Add(this.owner.Btn("Remove", waiting.CancelAsync, false));
             }
             List<Dictionary<string, object>> finished = Rows(s, "finished");
             bool changed = false;
@@ -248,8 +246,8 @@ public partial class Garage : Window {
                 RequestActions actions = new RequestActions { page = this, link = S(request, "link", ""), requestId = S(request, "id", "") };
                 WrapPanel links = this.owner.Bar(card);
                 // Only https links get a button; only open requests can be closed.
-                if (actions.link.StartsWith("https://")) links.Children.Add(this.owner.Btn("Open link", new Func<Task>(actions.OpenLink), false));
-                if (S(request, "status", "") == "open") links.Children.Add(this.owner.Btn("Mark handled", new Func<Task>(actions.CloseAsync), false));
+                if (actions.link.StartsWith("https://")) links.Children.Add(this.owner.Btn("Open link", actions.OpenLink, false));
+                if (S(request, "status", "") == "open") links.Children.Add(this.owner.Btn("Mark handled", actions.CloseAsync, false));
             }
         }
 
