@@ -21,19 +21,19 @@ public partial class Garage : Window {
 		}
 		this.PageTitle("Replays", "Return to your favourite moments.");
 		WrapPanel bar = this.Bar(this.page);
-		bar.Children.Add(this.Btn("Refresh", new Func<Task>(this.RefreshReplays), false));
-		bar.Children.Add(this.Btn("Open replay folder", new Func<Task>(this.OpenReplayFolder), false));
+		bar.Children.Add(this.Btn("Refresh", this.RefreshReplays, false));
+		bar.Children.Add(this.Btn("Open replay folder", this.OpenReplayFolder, false));
 		view.search = this.Input("Search replays", "", false);
 		this.page.Children.Add(view.search);
 		view.rows = Garage.Rows(data, "replays");
 		view.table = this.Table(this.page, view.rows, new string[]{"car", "track", "filename", "recorded", "size"});
-		view.search.TextChanged += new TextChangedEventHandler(view.Filter);
-		view.selected = new Func<Dictionary<string, object>>(view.Current);
+		view.search.TextChanged += view.Filter;
+		view.selected = view.Current;
 		WrapPanel actions = this.Bar(this.page);
-		Button watch = this.Btn("Watch in EVO", new Func<Task>(view.Watch), false);
+		Button watch = this.Btn("Watch in EVO", view.Watch, false);
 		watch.IsEnabled = Garage.B(data, "playback_available");
 		actions.Children.Add(watch);
-		actions.Children.Add(this.MenuButton("Replay tools", new MenuItem[]{this.MenuAction("Show file", new Func<Task>(view.ShowFile), null), this.MenuAction("Keep autosave", new Func<Task>(view.KeepAutosave), null)}));
+		actions.Children.Add(this.MenuButton("Replay tools", new MenuItem[]{this.MenuAction("Show file", view.ShowFile, null), this.MenuAction("Keep autosave", view.KeepAutosave, null)}));
 		this.page.Children.Add(this.Text("Playback requires EVO running with its Replay Gallery open. Close EVO before keeping an autosave.", 12d, false));
 	}
 
@@ -81,12 +81,12 @@ public partial class Garage : Window {
 		this.PageTitle("Your setups", null);
 		this.page.Children.Add(this.Text("One collection per car, shared across all tracks. Look for Shared - setups in EVO’s pit menu.", 13d, false));
 		WrapPanel bar = this.Bar(this.page);
-		bar.Children.Add(this.Btn("Refresh", new Func<Task>(async delegate {
+		bar.Children.Add(this.Btn("Refresh", async delegate {
 			await this.Navigate(this.current);
-		}), false));
-		bar.Children.Add(this.Btn("Sync setups across all tracks", new Func<Task>(async delegate {
+		}, false));
+		bar.Children.Add(this.Btn("Sync setups across all tracks", async delegate {
 			await this.Act("setups/unify", null, "Setup library synchronized; live game writes wait until EVO closes", true);
-		}), true));
+		}, true));
 		StackPanel left = new StackPanel();
 		StackPanel right = new StackPanel();
 		this.page.Children.Add(this.Split(left, right, 350d));
@@ -101,9 +101,9 @@ public partial class Garage : Window {
 		source.SelectionChanged += delegate (object s, SelectionChangedEventArgs e) {
 			title.Text = Garage.S(Garage.Selected(source).Data, "name", "");
 		};
-		card.Children.Add(this.Btn("Save to library", new Func<Task>(async delegate {
+		card.Children.Add(this.Btn("Save to library", async delegate {
 			await this.Act("setups/save", Garage.D(new object[]{"id", Garage.Selected(source).Value, "title", title.Text, "notes", notes.Text}), "Setup saved", true);
-		}), true));
+		}, true));
 		List<Dictionary<string, object>> library = Garage.Rows(data, "library");
 		TextBox search = this.Input("Search setup library", "", false);
 		right.Children.Add(search);
