@@ -217,7 +217,7 @@ public partial class Garage : Window {
             table.ItemsSource = displayed;
             // The kept item stays selected only if it is among the displayed rows. Otherwise the
             // first displayed row is selected, or nothing when the list is empty.
-            table.SelectedItem = keep != null && ((System.Collections.IEnumerable)table.ItemsSource).Cast<object>().Contains(keep) ? keep : ((System.Collections.IEnumerable)table.ItemsSource).Cast<object>().FirstOrDefault();
+            table.SelectedItem = keep != null && table.ItemsSource.Cast<object>().Contains(keep) ? keep : table.ItemsSource.Cast<object>().FirstOrDefault();
             // With no selection, the detail pane spans both columns so the "No content" message
             // uses the full width.
             Grid.SetColumnSpan(right, table.SelectedItem == null ? 2 : 1);

@@ -116,7 +116,7 @@ public partial class Garage
         var path = new StreamGeometry();
         using (var context = path.Open()) foreach (object rawLine in Arr(geometry, "lines"))
             {
-                double[] values = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<object>((System.Collections.IEnumerable)rawLine), new Func<object, double>(System.Convert.ToDouble)));
+                double[] values = ((System.Collections.IEnumerable)rawLine).Cast<object>().Select(x => Convert.ToDouble(x)).ToArray();
                 // Entries without exactly four numbers are skipped instead of failing the whole
                 // guide.
                 if (values.Length != 4) continue;
