@@ -28,12 +28,12 @@ public partial class Garage : Window {
         queuePanel.Children.Add(this.Text("Add several mods; downloads and installs run one at a time while Garage is open.", 12, false));
         tab.queueList = new StackPanel();
         queuePanel.Children.Add(tab.queueList);
-        tab.refreshQueue = new Func<Task>(tab.RefreshQueue);
+        tab.refreshQueue = tab.RefreshQueue;
         WrapPanel toolbar = this.Bar(this.page);
         tab.search = this.Input("Search the store", "", false);
         this.Field(toolbar, "Search mods · name, author or description", tab.search, 460);
         tab.kindFilter = "";
-        this.ChipRow(this.page, "Show", new object[] { "All", "Tracks", "Cars", "Other" }, "All", new Func<object, Task>(tab.SetKindFilter));
+        this.ChipRow(this.page, "Show", new object[] { "All", "Tracks", "Cars", "Other" }, "All", tab.SetKindFilter);
         tab.grid = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
         ScrollViewer pane = this.Pane(tab.grid);
         this.page.Children.Add(pane);
@@ -41,7 +41,7 @@ public partial class Garage : Window {
         tab.empty = this.Text("No mods match.", 13, false);
         tab.empty.Foreground = this.Brush("Dim");
         tab.search.TextChanged += tab.OnSearchChanged;
-        tab.draw = new Action(tab.DrawMods);
+        tab.draw = tab.DrawMods;
         tab.draw();
         // The download queue is polled every second while the page is shown.
         this.Poll(tab.refreshQueue, 1);
@@ -49,7 +49,7 @@ public partial class Garage : Window {
         StackPanel reviewPanel = (StackPanel)reviewSection.Content;
         reviewPanel.Children.Add(this.Text("Takedown requests sent to the store. Only store operators can load this list.", 12, false));
         tab.reviewList = new StackPanel();
-        tab.loadRequests = new Func<Task>(tab.LoadRequests);
+        tab.loadRequests = tab.LoadRequests;
         // Requests load only on demand, since the list is for operators.
         this.Bar(reviewPanel).Children.Add(this.Btn("Load requests", tab.loadRequests, false));
         reviewPanel.Children.Add(tab.reviewList);
@@ -87,44 +87,42 @@ public partial class Garage : Window {
             // The grid is rebuilt from scratch on every draw. Without this clear, cards would pile
             // up on each keystroke.
             this.grid.Children.Clear();
-            List<Dictionary<string, object>> list = Enumerable.ToList<Dictionary<string, object>>(Enumerable.Where<Dictionary<string, object>>(Garage.Rows(this.store, "mods"), delegate(Dictionary<string, object> m) {
+            List<Dictionary<string, object>> list = Garage.Rows(this.store, "mods").Where(delegate(Dictionary<string, object> m) {
                 // An empty search box matches every mod, because IndexOf with an empty string
                 // returns 0.
                 return (this.kindFilter == "" || Garage.S(m, "kind", "") == this.kindFilter) && (Garage.S(m, "name", "") + " " + Garage.S(m, "author", "") + " " + Garage.S(m, "description", "")).IndexOf(this.search.Text, StringComparison.OrdinalIgnoreCase) >= 0;
-            }));
+            }).ToList();
             // The placeholder is the only child when nothing matches.
             if (list.Count == 0) {
                 this.grid.Children.Add(this.empty);
             }
-            List<Dictionary<string, object>>.Enumerator enumerator = list.GetEnumerator();
-            while (enumerator.MoveNext()) {
-                Dictionary<string, object> mod = enumerator.Current;
+            foreach (Dictionary<string, object> mod in list) {
                 StackPanel panel = new StackPanel {
                     Width = 300.0,
                     Margin = new Thickness(0.0, 0.0, 10.0, 0.0)
                 };
                 this.grid.Children.Add(panel);
-                StackPanel stackPanel = this.owner.Card(panel, Garage.S(mod, "name", ""));
+                StackPanel card = this.owner.Card(panel, Garage.S(mod, "name", ""));
                 // Any kind other than car or other is labelled Track.
-                stackPanel.Children.Add(this.owner.Text(((Garage.S(mod, "kind", "") == "car") ? "Car" : ((Garage.S(mod, "kind", "") == "other") ? "Other" : "Track")) + " · by " + Garage.S(mod, "author", "") + (Garage.B(mod, "installed") ? " · Installed" : ""), 12.0, true));
-                TextBlock textBlock = this.owner.Text(Garage.S(mod, "description", ""), 12.0, false);
-                textBlock.TextWrapping = TextWrapping.Wrap;
-                textBlock.MaxHeight = 56.0;
-                textBlock.TextTrimming = TextTrimming.CharacterEllipsis;
-                textBlock.ToolTip = Garage.S(mod, "description", "");
-                stackPanel.Children.Add(textBlock);
+                card.Children.Add(this.owner.Text(((Garage.S(mod, "kind", "") == "car") ? "Car" : ((Garage.S(mod, "kind", "") == "other") ? "Other" : "Track")) + " · by " + Garage.S(mod, "author", "") + (Garage.B(mod, "installed") ? " · Installed" : ""), 12.0, true));
+                TextBlock description = this.owner.Text(Garage.S(mod, "description", ""), 12.0, false);
+                description.TextWrapping = TextWrapping.Wrap;
+                description.MaxHeight = 56.0;
+                description.TextTrimming = TextTrimming.CharacterEllipsis;
+                description.ToolTip = Garage.S(mod, "description", "");
+                card.Children.Add(description);
                 // These locals are declared inside the loop, so each card's handlers capture their
                 // own mod's page and id.
                 string path = Garage.S(mod, "page", "");
                 string modId = Garage.S(mod, "id", "");
-                WrapPanel wrapPanel = this.owner.Bar(stackPanel);
-                wrapPanel.Orientation = Orientation.Horizontal;
-                Dictionary<string, object> dictionary = Garage.Obj(Garage.Val(mod, "download", null));
+                WrapPanel buttons = this.owner.Bar(card);
+                buttons.Orientation = Orientation.Horizontal;
+                Dictionary<string, object> download = Garage.Obj(Garage.Val(mod, "download", null));
                 // The download button appears only when the download entry has a non-empty key.
-                bool flag = Garage.S(dictionary, "key", "") != "";
-                if (flag) {
-                    wrapPanel.Children.Add(this.owner.Btn(string.Concat(new object[] {
-                        Garage.B(mod, "installed") ? "Reinstall" : "Download and install", " (", Math.Max(1.0, Math.Round(Garage.N(dictionary, "bytes", 0.0) / 1048576.0)), " MB)"
+                bool hasDownload = Garage.S(download, "key", "") != "";
+                if (hasDownload) {
+                    buttons.Children.Add(this.owner.Btn(string.Concat(new object[] {
+                        Garage.B(mod, "installed") ? "Reinstall" : "Download and install", " (", Math.Max(1.0, Math.Round(Garage.N(download, "bytes", 0.0) / 1048576.0)), " MB)"
                     }), async delegate {
                         Dictionary<string, object> result = await this.owner.Call("plugins", null);
                         // The game must not be running when the install starts. This is checked
@@ -147,30 +145,30 @@ public partial class Garage : Window {
                 // only when there is also no download button. With a download key and no https
                 // link, neither appears.
                 if (path.StartsWith("https://")) {
-                    wrapPanel.Children.Add(this.owner.Btn("Open author's page", delegate {
+                    buttons.Children.Add(this.owner.Btn("Open author's page", delegate {
                         this.owner.OpenPath(path);
                         return Task.FromResult<int>(0);
                     }, false));
-                } else if (!flag) {
-                    wrapPanel.Children.Add(this.owner.Text("Original download page not published yet.", 12.0, false));
+                } else if (!hasDownload) {
+                    buttons.Children.Add(this.owner.Text("Original download page not published yet.", 12.0, false));
                 }
                 StackPanel takedownForm = new StackPanel {
                     Visibility = Visibility.Collapsed
                 };
-                wrapPanel.Children.Add(this.owner.Btn("Request takedown", delegate {
+                buttons.Children.Add(this.owner.Btn("Request takedown", delegate {
                     takedownForm.Visibility = ((takedownForm.Visibility == Visibility.Visible) ? Visibility.Collapsed : Visibility.Visible);
                     return Task.FromResult<int>(0);
                 }, false));
-                stackPanel.Children.Add(takedownForm);
+                card.Children.Add(takedownForm);
                 takedownForm.Children.Add(this.owner.Text("For the mod's author or someone acting for them. The store operator reviews every request.", 12.0, false));
-                WrapPanel wrapPanel2 = new WrapPanel();
-                takedownForm.Children.Add(wrapPanel2);
+                WrapPanel takedownFields = new WrapPanel();
+                takedownForm.Children.Add(takedownFields);
                 TextBox tdName = this.owner.Input("Your name", "", false);
-                this.owner.Field(wrapPanel2, "Your name", tdName, 240.0);
+                this.owner.Field(takedownFields, "Your name", tdName, 240.0);
                 TextBox tdContact = this.owner.Input("Contact", "", false);
-                this.owner.Field(wrapPanel2, "Email or Discord", tdContact, 240.0);
+                this.owner.Field(takedownFields, "Email or Discord", tdContact, 240.0);
                 TextBox tdProof = this.owner.Input("Proof link", "", false);
-                this.owner.Field(wrapPanel2, "Link proving authorship (optional)", tdProof, 320.0);
+                this.owner.Field(takedownFields, "Link proving authorship (optional)", tdProof, 320.0);
                 TextBox tdReason = this.owner.Input("Reason", "", true);
                 this.owner.Field(takedownForm, "Reason", tdReason, 560.0);
                 CheckBox tdConfirm = this.owner.Check("I am this mod's author or authorised to act for them", false);
@@ -212,7 +210,7 @@ public partial class Garage : Window {
                 WrapPanel row = this.owner.Bar(this.queueList);
                 row.Children.Add(this.owner.Text((shown++) + ". " + S(q, "name", "") + " · Waiting", 12, false));
                 QueuedDownload waiting = new QueuedDownload { page = this, waitingId = S(q, "id", "") };
-                row.Children.Add(this.owner.Btn("Remove", new Func<Task>(waiting.CancelAsync), false));
+                row.Children.Add(this.owner.Btn("Remove", waiting.CancelAsync, false));
             }
             List<Dictionary<string, object>> finished = Rows(s, "finished");
             bool changed = false;
@@ -248,8 +246,8 @@ public partial class Garage : Window {
                 RequestActions actions = new RequestActions { page = this, link = S(request, "link", ""), requestId = S(request, "id", "") };
                 WrapPanel links = this.owner.Bar(card);
                 // Only https links get a button; only open requests can be closed.
-                if (actions.link.StartsWith("https://")) links.Children.Add(this.owner.Btn("Open link", new Func<Task>(actions.OpenLink), false));
-                if (S(request, "status", "") == "open") links.Children.Add(this.owner.Btn("Mark handled", new Func<Task>(actions.CloseAsync), false));
+                if (actions.link.StartsWith("https://")) links.Children.Add(this.owner.Btn("Open link", actions.OpenLink, false));
+                if (S(request, "status", "") == "open") links.Children.Add(this.owner.Btn("Mark handled", actions.CloseAsync, false));
             }
         }
 
