@@ -7,11 +7,11 @@ using System.Windows.Controls;
 
 public partial class Garage : Window
 {
-    private sealed partial class mm
+    private sealed partial class SettingsPresetsState
     {
-        internal sealed partial class mn
+        internal sealed partial class PresetDeletion
         {
-            public mm dae;
+            public SettingsPresetsState state;
             public Dictionary<string, object> row;
             public string id;
 
@@ -21,23 +21,23 @@ public partial class Garage : Window
             /// </summary>
             public async Task Delete()
             {
-                if (MessageBox.Show(this.dae.czw, "Delete the saved preset ‘" + Garage.S(this.row, "name", "") + "’? Current settings will stay as they are.", "Delete preset", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                if (MessageBox.Show(this.state.owner, "Delete the saved preset ‘" + Garage.S(this.row, "name", "") + "’? Current settings will stay as they are.", "Delete preset", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 {
                     return;
                 }
-                await this.dae.czw.Call("settings/presets/delete", Garage.D(new object[] { "id", this.id }));
+                await this.state.owner.Call("settings/presets/delete", Garage.D(new object[] { "id", this.id }));
                 // Clears the selection before reloading so the rebuilt page does not look for the
                 // deleted preset and shows no row selected.
-                this.dae.czw.selectedSettingsPreset = "";
-                await this.dae.czw.Navigate("Settings presets");
+                this.state.owner.selectedSettingsPreset = "";
+                await this.state.owner.Navigate("Settings presets");
             }
         }
     }
 
     private async Task SettingsPresetsPage(int mine)
     {
-        mm state = new mm();
-        state.czw = this;
+        SettingsPresetsState state = new SettingsPresetsState();
+        state.owner = this;
         state.data = await this.Call("settings/presets", null);
         // A newer navigation began while the presets were loading, so this page stops rather than
         // drawing over the newer one.
@@ -64,7 +64,7 @@ public partial class Garage : Window
         {
             await this.Navigate("Session presets");
         }), false));
-        bar.Children.Add(this.Btn("Open preset folder", new Func<Task>(state.czy), false));
+        bar.Children.Add(this.Btn("Open preset folder", state.OpenFolder, false));
         TextBlock drafts = this.Text(Garage.N(state.data, "draft_count", 0.0) + " game settings file(s) saved as Garage edits. Presets include these edits; applying to EVO requires the game closed.", 13.0, false);
         drafts.TextWrapping = TextWrapping.Wrap;
         this.page.Children.Add(drafts);
@@ -75,11 +75,11 @@ public partial class Garage : Window
         left.Children.Add(state.search);
         state.rows = Garage.Rows(state.data, "items");
         state.table = this.Table(left, state.rows, new string[] { "name", "categories", "kind" });
-        state.search.TextChanged += new TextChangedEventHandler(state.czz);
+        state.search.TextChanged += state.Filter;
         // The handlers and show must be set before a row is selected, because setting SelectedItem
         // raises SelectionChanged, which displays the row.
-        state.show = new Action<Dictionary<string, object>>(state.daa);
-        state.table.SelectionChanged += new SelectionChangedEventHandler(state.dab);
+        state.show = state.ShowPreset;
+        state.table.SelectionChanged += state.PresetSelected;
         Dictionary<string, object> selected = Enumerable.FirstOrDefault<Dictionary<string, object>>(state.rows, new Func<Dictionary<string, object>, bool>(this.ActivePreset));
         if (selected != null)
         {

@@ -11,7 +11,7 @@ using System.Windows.Threading;
 
 public partial class Garage : Window
 {
-    private sealed partial class mm
+    private sealed partial class SettingsPresetsState
     {
         public Dictionary<string, object> data = null;
 
@@ -25,27 +25,23 @@ public partial class Garage : Window
 
         public Action<Dictionary<string, object>> show = null;
 
-        public Garage czw = null;
-
-        public mm()
-        {
-        }
+        public Garage owner = null;
 
         /// <summary>
         /// Opens the folder named in the data; returns a completed task because the work is
         /// synchronous.
         /// </summary>
-        public Task czy()
+        public Task OpenFolder()
         {
-            czw.OpenPath(Garage.S(this.data, "folder", ""));
+            owner.OpenPath(Garage.S(this.data, "folder", ""));
             return Task.FromResult<int>(0);
         }
 
-        public void czz(object sender, TextChangedEventArgs e)
+        public void Filter(object sender, TextChangedEventArgs e)
         {
             // Matches against each row's whole JSON text, so keys and every value are searchable,
             // not only the visible columns.
-            this.table.ItemsSource = this.rows.Where(r => this.czw.json.Serialize(r).IndexOf(this.search.Text, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+            this.table.ItemsSource = this.rows.Where(r => this.owner.json.Serialize(r).IndexOf(this.search.Text, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
         }
     }
 }
