@@ -6,13 +6,13 @@ using System.Windows.Controls;
 
 public partial class Garage : Window
 {
-    private sealed partial class nh
+    private sealed partial class SignInForm
     {
         public async Task Authenticate(string action)
         {
-            kx request = new kx();
-            request.clq = this;
-            request.clr = den;
+            SignInRequest request = new SignInRequest();
+            request.form = this;
+            request.context = context;
             request.action = action;
             // The confirm box is compared only when registering; a login ignores it.
             if (request.action == "register" && password.Password != confirm.Password)
@@ -24,7 +24,7 @@ public partial class Garage : Window
             // attempt never leaves the typed password in the form.
             try
             {
-                await den.ddw.BackupOperation(request.cls);
+                await context.garage.BackupOperation(request.Send);
             }
             finally
             {
@@ -35,9 +35,9 @@ public partial class Garage : Window
             // Refreshing the button and navigating run only after success; on failure the
             // exception reaches the caller with the form still shown and the password boxes
             // already emptied.
-            await den.ddw.UpdateAccountButton();
-            await den.ddw.Navigate("Account");
-            den.ddw.status.Text = request.action == "register" ? "Account created" : "Signed in";
+            await context.garage.UpdateAccountButton();
+            await context.garage.Navigate("Account");
+            context.garage.status.Text = request.action == "register" ? "Account created" : "Signed in";
         }
 
         public async Task SignInClicked()
@@ -50,7 +50,7 @@ public partial class Garage : Window
             await signIn.Invoke("register");
         }
 
-        private sealed class kx { public nh clq; public nc clr; public string action; public Task cls() => clq.SendSignIn(action); }
+        private sealed class SignInRequest { public SignInForm form; public AccountContext context; public string action; public Task Send() => form.SendSignIn(action); }
     }
 
     private async Task CheckConnection()
@@ -101,9 +101,9 @@ public partial class Garage : Window
     /// </summary>
     private async Task AccountPage(int mine)
     {
-        nc context = new nc();
+        AccountContext context = new AccountContext();
         context.mine = mine;
-        context.ddw = this;
+        context.garage = this;
         Dictionary<string, object> account = await Call("account", null);
         // Call is awaited before anything is drawn, so a newer page build may have started
         // meanwhile; if generation moved on, this stale result must not add controls to the page.
@@ -208,8 +208,8 @@ public partial class Garage : Window
         }
         else
         {
-            nh form = new nh();
-            form.den = context;
+            SignInForm form = new SignInForm();
+            form.context = context;
             StackPanel stackPanel = Card(page, "Sign in or create an account");
             form.username = Input("Username", "", false);
             Field(stackPanel, "Username · 3–24 letters, numbers or underscores", form.username, 420.0);

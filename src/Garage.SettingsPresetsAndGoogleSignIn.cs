@@ -131,20 +131,20 @@ public partial class Garage : Window
         this.status.Text = "Google sign-in timed out. Try again.";
     }
 
-    private sealed partial class nc
+    private sealed partial class AccountContext
     {
         public TextBox url;
-        public Garage ddw;
+        public Garage garage;
         public int mine;
 
         public async Task LinkGoogle()
         {
-            await this.ddw.GoogleSignIn(this.mine, true);
+            await this.garage.GoogleSignIn(this.mine, true);
         }
 
         public async Task SignInWithGoogle()
         {
-            await this.ddw.GoogleSignIn(this.mine, false);
+            await this.garage.GoogleSignIn(this.mine, false);
         }
     }
 }
