@@ -248,7 +248,7 @@ public partial class Garage : Window
         Bar(server).Children.Add(Btn("Save server address", context.SaveServer, false));
     }
 
-    private sealed partial class lk
+    private sealed partial class RentalServerForm
     {
         public bool signedIn;
 
@@ -312,11 +312,11 @@ public partial class Garage : Window
 
         public string purchaseId;
 
-        public Garage cpa;
+        public Garage owner;
 
         public int mine;
 
-        public void cpb(object s, RoutedEventArgs e)
+        public void AllCarsClicked(object s, RoutedEventArgs e)
         {
             StackPanel stackPanel = this.carList;
             bool? isChecked = this.allCars.IsChecked;
