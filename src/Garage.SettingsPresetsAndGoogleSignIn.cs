@@ -80,7 +80,7 @@ public partial class Garage : Window
         // raises SelectionChanged, which displays the row.
         state.show = state.ShowPreset;
         state.table.SelectionChanged += state.PresetSelected;
-        Dictionary<string, object> selected = Enumerable.FirstOrDefault<Dictionary<string, object>>(state.rows, new Func<Dictionary<string, object>, bool>(this.ActivePreset));
+        Dictionary<string, object> selected = state.rows.FirstOrDefault(this.ActivePreset);
         if (selected != null)
         {
             state.table.SelectedItem = selected;
