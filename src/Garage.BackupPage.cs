@@ -28,7 +28,7 @@ public partial class Garage : Window {
         public Garage owner;
         public int mine;
 
-        public Task Back(){ owner.OpenPath(S(data, "folder", "")); return Task.FromResult(0); }
+        public Task OpenFolder(){ owner.OpenPath(S(data, "folder", "")); return Task.FromResult(0); }
         /// <summary>
         /// Disabled checkboxes stay unticked, so Select all never picks a category that cannot be
         /// backed up.

@@ -186,7 +186,7 @@ public partial class Garage : Window {
                 table.ItemsSource = changed;
                 table.SelectedIndex = 0;
                 restore.IsEnabled = true;
-                if (restoreChecks.Any(x => x.Value.IsChecked == true && simp.ContainsKey(x.Key))) status.Text = "Simpeg paths are derived after restore because they may contain your Windows path.";
+                if (restoreChecks.Any(x => x.Value.IsChecked == true && simpegCategories.ContainsKey(x.Key))) status.Text = "Simpeg paths are derived after restore because they may contain your Windows path.";
             }));
             restore = Btn("Restore selected categories", async delegate {
                 string[] selected = selectedGroups().Cast<string>().ToArray();

@@ -1,7 +1,7 @@
 using System; using System.Collections; using System.Collections.Generic; using System.IO; using System.Linq; using System.Threading; using System.Threading.Tasks; using System.Windows; using System.Windows.Automation; using System.Windows.Controls; using System.Windows.Media; using System.Windows.Shapes; using System.Windows.Threading; using System.Web.Script.Serialization; using System.Drawing;
 public partial class Garage : Window {
 async Task CameraPage(StackPanel parent){
- // Snapshot the page, request and settings counters before awaiting; line 11 compares them so a
+ // Snapshot the page, request and settings counters before awaiting; the check below compares them so a
  // slower earlier load cannot rebuild a page that a newer navigation or settings request has
  // replaced.
  int generation=this.generation,request=++cameraPageRequest,settingsGeneration=settingsRequest;
