@@ -50,20 +50,20 @@ public partial class Garage : Window
         intro.TextWrapping = TextWrapping.Wrap;
         this.page.Children.Add(intro);
         WrapPanel bar = this.Bar(this.page);
-        bar.Children.Add(this.Btn("New preset", new Func<Task>(async () =>
+        bar.Children.Add(this.Btn("New preset", async () =>
         {
             // With no preset selected, the reloaded page selects no row and shows the empty state.
             this.selectedSettingsPreset = "";
             await this.Navigate("Settings presets");
-        }), true));
-        bar.Children.Add(this.Btn("Edit game settings", new Func<Task>(async () =>
+        }, true));
+        bar.Children.Add(this.Btn("Edit game settings", async () =>
         {
             await this.Navigate("Game settings");
-        }), false));
-        bar.Children.Add(this.Btn("Session presets", new Func<Task>(async () =>
+        }, false));
+        bar.Children.Add(this.Btn("Session presets", async () =>
         {
             await this.Navigate("Session presets");
-        }), false));
+        }, false));
         bar.Children.Add(this.Btn("Open preset folder", state.OpenFolder, false));
         TextBlock drafts = this.Text(Garage.N(state.data, "draft_count", 0.0) + " game settings file(s) saved as Garage edits. Presets include these edits; applying to EVO requires the game closed.", 13.0, false);
         drafts.TextWrapping = TextWrapping.Wrap;
