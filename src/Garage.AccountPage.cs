@@ -210,33 +210,33 @@ public partial class Garage : Window
         {
             SignInForm form = new SignInForm();
             form.context = context;
-            StackPanel stackPanel = Card(page, "Sign in or create an account");
+            StackPanel signInCard = Card(page, "Sign in or create an account");
             form.username = Input("Username", "", false);
-            Field(stackPanel, "Username · 3–24 letters, numbers or underscores", form.username, 420.0);
+            Field(signInCard, "Username · 3–24 letters, numbers or underscores", form.username, 420.0);
             form.password = new PasswordBox();
-            Field(stackPanel, "Password · at least 12 characters", form.password, 420.0);
+            Field(signInCard, "Password · at least 12 characters", form.password, 420.0);
             form.confirm = new PasswordBox();
-            Field(stackPanel, "Confirm password · when creating an account", form.confirm, 420.0);
+            Field(signInCard, "Confirm password · when creating an account", form.confirm, 420.0);
             form.remember = Check("Remember me on this Windows account", false);
-            stackPanel.Children.Add(form.remember);
-            TextBlock textBlock = Text("Passwords are sent through HTTPS and are never saved by Garage. Remember me protects the session with Windows encryption.", 13.0, false);
-            textBlock.TextWrapping = TextWrapping.Wrap;
-            stackPanel.Children.Add(textBlock);
+            signInCard.Children.Add(form.remember);
+            TextBlock note = Text("Passwords are sent through HTTPS and are never saved by Garage. Remember me protects the session with Windows encryption.", 13.0, false);
+            note.TextWrapping = TextWrapping.Wrap;
+            signInCard.Children.Add(note);
             // Both buttons go through signIn, which is wired to Authenticate here, so they differ
             // only in the action string they pass.
             form.signIn = form.Authenticate;
-            WrapPanel wrapPanel = Bar(stackPanel);
-            Button button = Btn("Sign in", form.SignInClicked, true);
-            Button button2 = Btn("Create account", form.CreateAccountClicked, false);
+            WrapPanel buttons = Bar(signInCard);
+            Button signInButton = Btn("Sign in", form.SignInClicked, true);
+            Button createButton = Btn("Create account", form.CreateAccountClicked, false);
             // Both buttons stay disabled while no server address is known, because sign-in and
             // registration would have nowhere to go.
-            button.IsEnabled = button2.IsEnabled = S(account, "url", "") != "";
-            wrapPanel.Children.Add(button);
-            wrapPanel.Children.Add(button2);
-            wrapPanel.Children.Add(Btn("Continue with Google", context.SignInWithGoogle, false));
+            signInButton.IsEnabled = createButton.IsEnabled = S(account, "url", "") != "";
+            buttons.Children.Add(signInButton);
+            buttons.Children.Add(createButton);
+            buttons.Children.Add(Btn("Continue with Google", context.SignInWithGoogle, false));
             if (S(account, "url", "") == "")
             {
-                stackPanel.Children.Add(Text("The Oracle backend has not been connected yet. Set the server address below once it is deployed.", 13.0, false));
+                signInCard.Children.Add(Text("The Oracle backend has not been connected yet. Set the server address below once it is deployed.", 13.0, false));
             }
         }
 
@@ -318,11 +318,9 @@ public partial class Garage : Window
 
         public void AllCarsClicked(object s, RoutedEventArgs e)
         {
-            StackPanel stackPanel = this.carList;
-            bool? isChecked = this.allCars.IsChecked;
             // The car list is disabled only when all cars is definitely checked; an unchecked or
             // indeterminate state leaves it enabled.
-            stackPanel.IsEnabled = !(isChecked.GetValueOrDefault() & isChecked != null);
+            this.carList.IsEnabled = this.allCars.IsChecked != true;
         }
     }
 }
