@@ -14,7 +14,7 @@ using System.Windows.Media.Animation;
 using Microsoft.Win32;
 
 public partial class Garage:Window{
-async Task OpenSettings(){
+async Task OpenSettingsPresets(){
 await Navigate("Settings presets");
 }
 async Task ImportSettings(StackPanel parent){
@@ -45,9 +45,9 @@ if(current!="Settings"||mine!=generation||section!=settingsRequest)return;
 parent.Children.Clear();var c=Card(parent,null);
 var intro=Text("Edits stay in Garage until you apply them. Game files are backed up automatically.",14,false);intro.TextWrapping=TextWrapping.Wrap;c.Children.Add(intro);
 var files=Select("Settings file",Rows(d,"files").Where(IsSettingsFile).Select(SettingsFileChoice),"video.videosettings");c.Children.Add(files);
-var boardBar=Bar(c);
-boardBar.Children.Add(Btn("Save a preset",OpenSettings));
-boardBar.Children.Add(Btn("Refresh game status",async()=>{await GameSettings(parent);}));
+var fileActions=Bar(c);
+fileActions.Children.Add(Btn("Save a preset",OpenSettingsPresets));
+fileActions.Children.Add(Btn("Refresh game status",async()=>{await GameSettings(parent);}));
 var assist=(StackPanel)Section(parent,"Performance and HUD tools").Content;
 await WrongWayCard(assist);await MemorySaverCard(assist,parent);
 var body=new StackPanel();parent.Children.Add(body);int loading=0;Func<Task> load=Catalog;
