@@ -78,10 +78,10 @@ public partial class Garage : Window {
             foreach (CheckBox box in checks.Values) box.IsChecked = false;
             return Task.FromResult(0);
         }));
-        StackPanel right2 = Card(host, "Backups");
-        TextBox search = Field(right2, "Search backups…", "");
+        StackPanel listCard = Card(host, "Backups");
+        TextBox search = Field(listCard, "Search backups…", "");
         DataGrid list = Grid("Backup", "Created", "Files", "Size");
-        right2.Children.Add(list);
+        listCard.Children.Add(list);
         List<Dictionary<string, object>> rows = Objects(data, "backups").Select(delegate(Dictionary<string, object> x) {
             // This copies the row so the added "categories" summary is not written into the
             // dictionaries from data.
