@@ -78,10 +78,10 @@ public partial class Garage : Window {
             foreach (CheckBox box in checks.Values) box.IsChecked = false;
             return Task.FromResult(0);
         }));
-        StackPanel right2 = Card(host, "Backups");
-        TextBox search = Field(right2, "Search backups…", "");
+        StackPanel listCard = Card(host, "Backups");
+        TextBox search = Field(listCard, "Search backups…", "");
         DataGrid list = Grid("Backup", "Created", "Files", "Size");
-        right2.Children.Add(list);
+        listCard.Children.Add(list);
         List<Dictionary<string, object>> rows = Objects(data, "backups").Select(delegate(Dictionary<string, object> x) {
             // This copies the row so the added "categories" summary is not written into the
             // dictionaries from data.
@@ -186,7 +186,7 @@ public partial class Garage : Window {
                 table.ItemsSource = changed;
                 table.SelectedIndex = 0;
                 restore.IsEnabled = true;
-                if (restoreChecks.Any(x => x.Value.IsChecked == true && simp.ContainsKey(x.Key))) status.Text = "Simpeg paths are derived after restore because they may contain your Windows path.";
+                if (restoreChecks.Any(x => x.Value.IsChecked == true && simpegCategories.ContainsKey(x.Key))) status.Text = "Simpeg paths are derived after restore because they may contain your Windows path.";
             }));
             restore = Btn("Restore selected categories", async delegate {
                 string[] selected = selectedGroups().Cast<string>().ToArray();

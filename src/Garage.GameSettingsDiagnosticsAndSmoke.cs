@@ -14,7 +14,7 @@ using System.Windows.Media.Animation;
 using Microsoft.Win32;
 
 public partial class Garage:Window{
-async Task OpenSettings(){
+async Task OpenSettingsPresets(){
 await Navigate("Settings presets");
 }
 async Task ImportSettings(StackPanel parent){
@@ -45,9 +45,9 @@ if(current!="Settings"||mine!=generation||section!=settingsRequest)return;
 parent.Children.Clear();var c=Card(parent,null);
 var intro=Text("Edits stay in Garage until you apply them. Game files are backed up automatically.",14,false);intro.TextWrapping=TextWrapping.Wrap;c.Children.Add(intro);
 var files=Select("Settings file",Rows(d,"files").Where(IsSettingsFile).Select(SettingsFileChoice),"video.videosettings");c.Children.Add(files);
-var boardBar=Bar(c);
-boardBar.Children.Add(Btn("Save a preset",OpenSettings));
-boardBar.Children.Add(Btn("Refresh game status",async()=>{await GameSettings(parent);}));
+var fileActions=Bar(c);
+fileActions.Children.Add(Btn("Save a preset",OpenSettingsPresets));
+fileActions.Children.Add(Btn("Refresh game status",async()=>{await GameSettings(parent);}));
 var assist=(StackPanel)Section(parent,"Performance and HUD tools").Content;
 await WrongWayCard(assist);await MemorySaverCard(assist,parent);
 var body=new StackPanel();parent.Children.Add(body);int loading=0;Func<Task> load=Catalog;
@@ -74,12 +74,12 @@ var log=await Call("log",null);
 if(mine!=generation)return;
 var text=Input("Backend log",S(log,"text",""),true);text.IsReadOnly=true;text.Height=220;page.Children.Add(text);
 }
-    // Moved from Garage.16.cs: a repeat of SmokePage (MainWindow.xaml.cs) whose handler classes fx and fy are missing.
+    // A repeat of SmokePage (Garage.TyreSmoke.cs) whose handler classes TyreSmokeScope and SmokePresetButton are missing.
     private async Task TyreSmoke(StackPanel parent)
     {
-        fx scope = new fx();
+        TyreSmokeScope scope = new TyreSmokeScope();
         scope.parent = parent;
-        scope.bgl = this;
+        scope.owner = this;
         // The generation and request are captured before the await. A response that arrives after
         // the user leaves Settings, or after a newer refresh starts, is dropped so it cannot draw
         // over newer content.
@@ -104,27 +104,27 @@ var text=Input("Backend log",S(log,"text",""),true);text.IsReadOnly=true;text.He
         card.Children.Add(Text(B(d, "changed") ? "Applied amount unknown · game files changed" : "Applied: " + N(d, "percent", 100d).ToString("0") + "% · takes effect on next launch", 12d, false));
         scope.feedback = Text(B(d, "needs_update") ? "Your saved amount needs the updated smoke adjustment. Press Apply smoke amount." : B(d, "running") ? "Close EVO before applying; you can choose the amount now." : "Choose an amount, then press Apply smoke amount.", 12d, false);
         card.Children.Add(scope.feedback);
-        scope.amount = Slide(card, "Smoke amount (%)", N(d, "percent", 100d), 0d, 100d, 1d, scope.bgm);
+        scope.amount = Slide(card, "Smoke amount (%)", N(d, "percent", 100d), 0d, 100d, 1d, scope.AmountChanged);
         WrapPanel bar = Bar(card);
         foreach (int a in new int[] { 0, 25, 50, 100 })
         {
-            fy preset = new fy();
-            preset.bgr = scope;
+            SmokePresetButton preset = new SmokePresetButton();
+            preset.scope = scope;
             preset.value = a;
-            bar.Children.Add(Btn(a == 0 ? "Off" : a + "%", preset.bgs, false));
+            bar.Children.Add(Btn(a == 0 ? "Off" : a + "%", preset.Choose, false));
         }
-        Button apply = Btn("Apply smoke amount", scope.bgn, true);
+        Button apply = Btn("Apply smoke amount", scope.Apply, true);
         // Apply stays disabled until the changed game files are adopted as the new default.
         apply.IsEnabled = !B(d, "changed");
         bar.Children.Add(apply);
-        Button restore = Btn("Restore default", scope.bgo, false);
+        Button restore = Btn("Restore default", scope.RestoreDefault, false);
         restore.IsEnabled = B(d, "can_restore");
         bar.Children.Add(restore);
-        bar.Children.Add(Btn("Refresh status", scope.bgp, false));
+        bar.Children.Add(Btn("Refresh status", scope.Refresh, false));
         if (B(d, "changed"))
         {
             card.Children.Add(Text("Game files changed since the backup. Adopt the current files before adjusting smoke.", 14d, false));
-            bar.Children.Add(Btn("Use current files as default", scope.bgq, false));
+            bar.Children.Add(Btn("Use current files as default", scope.UseCurrentFiles, false));
         }
     }
 }

@@ -6,13 +6,13 @@ using System.Windows.Controls;
 
 public partial class Garage : Window
 {
-    private sealed partial class nh
+    private sealed partial class SignInForm
     {
         public async Task Authenticate(string action)
         {
-            kx request = new kx();
-            request.clq = this;
-            request.clr = den;
+            SignInRequest request = new SignInRequest();
+            request.form = this;
+            request.context = context;
             request.action = action;
             // The confirm box is compared only when registering; a login ignores it.
             if (request.action == "register" && password.Password != confirm.Password)
@@ -24,7 +24,7 @@ public partial class Garage : Window
             // attempt never leaves the typed password in the form.
             try
             {
-                await den.ddw.BackupOperation(request.cls);
+                await context.garage.BackupOperation(request.Send);
             }
             finally
             {
@@ -35,9 +35,9 @@ public partial class Garage : Window
             // Refreshing the button and navigating run only after success; on failure the
             // exception reaches the caller with the form still shown and the password boxes
             // already emptied.
-            await den.ddw.UpdateAccountButton();
-            await den.ddw.Navigate("Account");
-            den.ddw.status.Text = request.action == "register" ? "Account created" : "Signed in";
+            await context.garage.UpdateAccountButton();
+            await context.garage.Navigate("Account");
+            context.garage.status.Text = request.action == "register" ? "Account created" : "Signed in";
         }
 
         public async Task SignInClicked()
@@ -50,7 +50,7 @@ public partial class Garage : Window
             await signIn.Invoke("register");
         }
 
-        private sealed class kx { public nh clq; public nc clr; public string action; public Task cls() => clq.SendSignIn(action); }
+        private sealed class SignInRequest { public SignInForm form; public AccountContext context; public string action; public Task Send() => form.SendSignIn(action); }
     }
 
     private async Task CheckConnection()
@@ -101,9 +101,9 @@ public partial class Garage : Window
     /// </summary>
     private async Task AccountPage(int mine)
     {
-        nc context = new nc();
+        AccountContext context = new AccountContext();
         context.mine = mine;
-        context.ddw = this;
+        context.garage = this;
         Dictionary<string, object> account = await Call("account", null);
         // Call is awaited before anything is drawn, so a newer page build may have started
         // meanwhile; if generation moved on, this stale result must not add controls to the page.
@@ -208,35 +208,35 @@ public partial class Garage : Window
         }
         else
         {
-            nh form = new nh();
-            form.den = context;
-            StackPanel stackPanel = Card(page, "Sign in or create an account");
+            SignInForm form = new SignInForm();
+            form.context = context;
+            StackPanel signInCard = Card(page, "Sign in or create an account");
             form.username = Input("Username", "", false);
-            Field(stackPanel, "Username · 3–24 letters, numbers or underscores", form.username, 420.0);
+            Field(signInCard, "Username · 3–24 letters, numbers or underscores", form.username, 420.0);
             form.password = new PasswordBox();
-            Field(stackPanel, "Password · at least 12 characters", form.password, 420.0);
+            Field(signInCard, "Password · at least 12 characters", form.password, 420.0);
             form.confirm = new PasswordBox();
-            Field(stackPanel, "Confirm password · when creating an account", form.confirm, 420.0);
+            Field(signInCard, "Confirm password · when creating an account", form.confirm, 420.0);
             form.remember = Check("Remember me on this Windows account", false);
-            stackPanel.Children.Add(form.remember);
-            TextBlock textBlock = Text("Passwords are sent through HTTPS and are never saved by Garage. Remember me protects the session with Windows encryption.", 13.0, false);
-            textBlock.TextWrapping = TextWrapping.Wrap;
-            stackPanel.Children.Add(textBlock);
+            signInCard.Children.Add(form.remember);
+            TextBlock note = Text("Passwords are sent through HTTPS and are never saved by Garage. Remember me protects the session with Windows encryption.", 13.0, false);
+            note.TextWrapping = TextWrapping.Wrap;
+            signInCard.Children.Add(note);
             // Both buttons go through signIn, which is wired to Authenticate here, so they differ
             // only in the action string they pass.
             form.signIn = form.Authenticate;
-            WrapPanel wrapPanel = Bar(stackPanel);
-            Button button = Btn("Sign in", form.SignInClicked, true);
-            Button button2 = Btn("Create account", form.CreateAccountClicked, false);
+            WrapPanel buttons = Bar(signInCard);
+            Button signInButton = Btn("Sign in", form.SignInClicked, true);
+            Button createButton = Btn("Create account", form.CreateAccountClicked, false);
             // Both buttons stay disabled while no server address is known, because sign-in and
             // registration would have nowhere to go.
-            button.IsEnabled = button2.IsEnabled = S(account, "url", "") != "";
-            wrapPanel.Children.Add(button);
-            wrapPanel.Children.Add(button2);
-            wrapPanel.Children.Add(Btn("Continue with Google", context.SignInWithGoogle, false));
+            signInButton.IsEnabled = createButton.IsEnabled = S(account, "url", "") != "";
+            buttons.Children.Add(signInButton);
+            buttons.Children.Add(createButton);
+            buttons.Children.Add(Btn("Continue with Google", context.SignInWithGoogle, false));
             if (S(account, "url", "") == "")
             {
-                stackPanel.Children.Add(Text("The Oracle backend has not been connected yet. Set the server address below once it is deployed.", 13.0, false));
+                signInCard.Children.Add(Text("The Oracle backend has not been connected yet. Set the server address below once it is deployed.", 13.0, false));
             }
         }
 
@@ -248,7 +248,7 @@ public partial class Garage : Window
         Bar(server).Children.Add(Btn("Save server address", context.SaveServer, false));
     }
 
-    private sealed partial class lk
+    private sealed partial class RentalServerForm
     {
         public bool signedIn;
 
@@ -312,17 +312,15 @@ public partial class Garage : Window
 
         public string purchaseId;
 
-        public Garage cpa;
+        public Garage owner;
 
         public int mine;
 
-        public void cpb(object s, RoutedEventArgs e)
+        public void AllCarsClicked(object s, RoutedEventArgs e)
         {
-            StackPanel stackPanel = this.carList;
-            bool? isChecked = this.allCars.IsChecked;
             // The car list is disabled only when all cars is definitely checked; an unchecked or
             // indeterminate state leaves it enabled.
-            stackPanel.IsEnabled = !(isChecked.GetValueOrDefault() & isChecked != null);
+            this.carList.IsEnabled = this.allCars.IsChecked != true;
         }
     }
 }
