@@ -1,4 +1,0 @@
-using System.Windows;
-
-public partial class Garage : Window {
-}
