@@ -12,7 +12,7 @@ using System.Net.NetworkInformation;
 public partial class Garage : Window
 {
     /// <summary>
-    /// Account does the same as OpenAccount (Garage.19.cs) and ShowAccount (Garage.2.6.cs): navigate to "Account".
+    /// Account does the same as OpenAccount and ShowAccount: navigate to "Account".
     /// </summary>
     public async Task Account()
     {
