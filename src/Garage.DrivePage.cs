@@ -24,24 +24,24 @@ public partial class Garage : Window
         // in-memory selection, so the user's choices survive a refresh.
         if (this.driveData == null) this.pick = Obj(Val(o, "pick"));
         this.driveData = o;
-        // Any via other than "sp" counts as online here, while ev2 below is true only for exactly
+        // Any via other than "sp" counts as online here, while viaServer below is true only for exactly
         // "server".
-        var ev = S(this.pick, "via", "sp") != "sp";
+        var online = S(this.pick, "via", "sp") != "sp";
         UpdateModeSwitch("Drive");
-        PageTitle(ev ? "Online session" : "Single player",
-                  ev ? "Join your chosen server with the car below."
+        PageTitle(online ? "Online session" : "Single player",
+                  online ? "Join your chosen server with the car below."
                      : "Pick a car and track, set up the session and drive.");
         // --- car / track cards ---
         var cards = new StackPanel(); var options = new StackPanel();
         this.page.Children.Add(Split(cards, options, 300));
-        var rows = Rows(o, "cars"); var trows = Rows(o, "tracks");
+        var rows = Rows(o, "cars"); var trackRows = Rows(o, "tracks");
         // Falls back to the first car, then to an empty dictionary from D(), so car is never null
         // even with no rows.
         var car = rows.FirstOrDefault(r => S(r, "id") == S(pick, "car")) ?? rows.FirstOrDefault() ?? D();
         // A track matches only when both index and custom_track agree, because a custom track can
         // share an index with a stock one.
-        var track = trows.FirstOrDefault(r => (int)N(pick, "track_index", 0) == (int)N(r, "index", 0)
-                                              && S(r, "custom_track") == S(pick, "custom_track")) ?? trows.FirstOrDefault() ?? D();
+        var track = trackRows.FirstOrDefault(r => (int)N(pick, "track_index", 0) == (int)N(r, "index", 0)
+                                              && S(r, "custom_track") == S(pick, "custom_track")) ?? trackRows.FirstOrDefault() ?? D();
         // Drive acts on whatever is selected in the pickers — keep the selection in
         // step with the cards.
         pick["car"] = S(car, "id");
@@ -52,21 +52,21 @@ public partial class Garage : Window
         var info = new StackPanel(); cards.Children.Add(info);
         Func<string, Dictionary<string, object>, string, StackPanel> heroCard = HeroCard;
         // Online switches the track card to the chosen server's track and layout.
-        bool ev2 = S(pick, "via", "sp") == "server";
+        bool viaServer = S(pick, "via", "sp") == "server";
         // Online shows the server's track and layout joined by " · ", with no separator when the
         // layout is empty. With nothing chosen it shows "Choose a server".
-        var srv = ev2 ? D("label",
+        var shownTrack = viaServer ? D("label",
             S(pick, "server_track", "Choose a server")
             + (S(pick, "server_layout", "") == "" ? "" : " · " + S(pick, "server_layout", ""))) : track;
         var carText = heroCard("Car", car, "Cars");
-        var trackText = heroCard(ev2 ? "Server track"
-                                     : "Track", srv,
-            ev2 ? "Online lobbies" : "Tracks");
+        var trackText = heroCard(viaServer ? "Server track"
+                                     : "Track", shownTrack,
+            viaServer ? "Online lobbies" : "Tracks");
         info.Children.Add(carText);
         info.Children.Add(trackText);
         await LoadThumbnail(carText, D("preset", S(car, "id", "")), mine);
         // Server tracks have no local thumbnail to look up, so only the picked track loads one.
-        if (!ev2) await LoadThumbnail(trackText,
+        if (!viaServer) await LoadThumbnail(trackText,
             D("track", S(track, "track", "")), mine);
         if (mine != generation) return;
 
@@ -100,38 +100,38 @@ public partial class Garage : Window
             if (sec == "Assists") b.Checked += new AssistsLoader { drive = context, section = sec }.OnClick;
         }
         tuning.Children.Add(Text("Vehicle tuning", 20, true));
-        var book = Section(tuning, "Paint and livery");
-        var liveryCard = (StackPanel)book.Content; context.liveryCard = liveryCard;
+        var livery = Section(tuning, "Paint and livery");
+        var liveryCard = (StackPanel)livery.Content; context.liveryCard = liveryCard;
         liveryCard.Children.Add(Text("Load this car’s available paints when you want to change its livery.", 12, false));
         liveryCard.Children.Add(Btn("Load available paints", context.LoadLivery, false));
         // --- suspension protection ---
-        var rk = Section(tuning, "Suspension protection");
-        var rep = (StackPanel)rk.Content;
+        var suspensionSection = Section(tuning, "Suspension protection");
+        var suspensionCard = (StackPanel)suspensionSection.Content;
         try
         {
-            var su = await Call("suspension",
+            var suspension = await Call("suspension",
                 D("model", S(car, "model", "")));
             if (mine != generation) return;
-            var cb = Check("Unbreakable suspension", B(su, "enabled"));
+            var cb = Check("Unbreakable suspension", B(suspension, "enabled"));
             // Locked when the car is unsupported or while the game is running.
-            cb.IsEnabled = B(su, "supported") && !B(su, "running");
-            rep.Children.Add(cb);
-            rep.Children.Add(Text("Applies to " + S(car, "label", "")
+            cb.IsEnabled = B(suspension, "supported") && !B(suspension, "running");
+            suspensionCard.Children.Add(cb);
+            suspensionCard.Children.Add(Text("Applies to " + S(car, "label", "")
                              + " on next launch. Existing damage is not repaired.", 12, false));
             cb.Click += async delegate
             {
                 bool wanted = cb.IsChecked == true;
-                var resu = await Call("suspensionsub", D("enabled", wanted,
+                var reply = await Call("suspensionsub", D("enabled", wanted,
                     "model", S(car, "display_model", S(car, "model", "")),
                     "tyre_model", S(car, "tyre_model", ""),
                     "display_tyre_model", S(car, "display_tyre_model", "")));
                 // On failure the checkbox reverts, so it always reflects the last state the server
                 // accepted.
-                if (B(resu, "ok")) Note(D("ok", wanted));
+                if (B(reply, "ok")) Note(D("ok", wanted));
                 else cb.IsChecked = !wanted;
             };
         }
-        catch (Exception e) { rep.Children.Add(Text(e.Message, 12, false)); }
+        catch (Exception e) { suspensionCard.Children.Add(Text(e.Message, 12, false)); }
 
         // Single player has a dedicated final-drive control. Online shows its own
         // session controls instead.
@@ -141,14 +141,14 @@ public partial class Garage : Window
         }
         else
         {
-            var rt = (StackPanel)Section(tuning, "Final drive · single player").Content;
+            var driveCard = (StackPanel)Section(tuning, "Final drive · single player").Content;
             var drive = await Call("finaldrive", D("model", S(car, "model", "")));
             if (mine != generation) return;
-            var gear = Obj(Val(drive, "speeds"));
+            var speeds = Obj(Val(drive, "speeds"));
             if (B(drive, "supported"))
             {
                 double defaultRatio = N(drive, "original", 0);
-                rt.Children.Add(Text("Default final drive: "
+                driveCard.Children.Add(Text("Default final drive: "
                                      + defaultRatio.ToString("0.000", CultureInfo.InvariantCulture), 14, true));
                 // The draft survives re-renders and resets only when the car model changes, so
                 // unsaved slider moves are not lost.
@@ -156,18 +156,18 @@ public partial class Garage : Window
                     driveGearingDraft = D("model", S(car, "model", ""),
                         "enabled", B(drive, "enabled"), "ratio", N(drive, "ratio", 3.5));
                 var enabled = Check("Use custom final drive for this car", B(driveGearingDraft, "enabled"));
-                rt.Children.Add(enabled);
+                driveCard.Children.Add(enabled);
                 enabled.Click += delegate { driveGearingDraft["enabled"] = enabled.IsChecked == true; };
-                var ratio = Slide(rt, "Final-drive ratio", N(driveGearingDraft, "ratio", 3.5), 0.5, 8, 0.01,
+                var ratio = Slide(driveCard, "Final-drive ratio", N(driveGearingDraft, "ratio", 3.5), 0.5, 8, 0.01,
                     value => driveGearingDraft["ratio"] = value);
                 // Copies back the value the slider actually holds, which keeps the draft equal to
                 // what is shown.
                 driveGearingDraft["ratio"] = ratio.Value;
-                if (B(gear, "available"))
+                if (B(speeds, "available"))
                 {
-                    rt.Children.Add(Text("Theoretical top speed by gear", 14, true));
-                    var speedRows = Rows(gear, "gears");
-                    var table = Table(rt, new List<Dictionary<string, object>>(), "gear", "ratio", "default_speed", "selected_speed");
+                    driveCard.Children.Add(Text("Theoretical top speed by gear", 14, true));
+                    var speedRows = Rows(speeds, "gears");
+                    var table = Table(driveCard, new List<Dictionary<string, object>>(), "gear", "ratio", "default_speed", "selected_speed");
                     table.Columns[0].Header = "Gear"; table.Columns[0].Width = new DataGridLength(60);
                     table.Columns[1].Header = "Ratio"; table.Columns[1].Width = new DataGridLength(80);
                     table.Columns[2].Header = "Default (km/h)";
@@ -183,15 +183,15 @@ public partial class Garage : Window
                     };
                     ratio.ValueChanged += delegate { updateSpeeds(); };
                     updateSpeeds();
-                    rt.Children.Add(Text("At " + N(gear, "rpm", 0).ToString("N0", CultureInfo.InvariantCulture)
-                                  + " rpm using " + S(gear, "axle", "") + " " + S(gear, "tyre", "")
+                    driveCard.Children.Add(Text("At " + N(speeds, "rpm", 0).ToString("N0", CultureInfo.InvariantCulture)
+                                  + " rpm using " + S(speeds, "axle", "") + " " + S(speeds, "tyre", "")
                                   + " tyres. Selected speeds preview the slider value. Actual speeds depend on drag, wheel slip and setup changes."
-                                  + (B(gear, "awd") ? " AWD estimates use the rear tyre reference." : ""), 12, false));
+                                  + (B(speeds, "awd") ? " AWD estimates use the rear tyre reference." : ""), 12, false));
                 }
-                else rt.Children.Add(Text("Gear-speed estimates unavailable: " + S(gear, "reason", "Missing car data."), 12, false));
+                else driveCard.Children.Add(Text("Gear-speed estimates unavailable: " + S(speeds, "reason", "Missing car data."), 12, false));
                 // Gearing cannot change while the game is running.
                 enabled.IsEnabled = !B(drive, "running"); ratio.IsEnabled = !B(drive, "running");
-                rt.Children.Add(Text("Higher = shorter gearing and more acceleration; lower = longer gearing. Save, close EVO, then press Drive. Original files are restored after EVO closes. Online joins are blocked while active.", 12, false));
+                driveCard.Children.Add(Text("Higher = shorter gearing and more acceleration; lower = longer gearing. Save, close EVO, then press Drive. Original files are restored after EVO closes. Online joins are blocked while active.", 12, false));
                 var save = Btn("Save final drive", async delegate
                 {
                     var result = await Call("savefinaldrive", D("enabled", enabled.IsChecked == true,
@@ -200,21 +200,21 @@ public partial class Garage : Window
                     // server.
                     if (B(result, "ok")) { driveGearingDraft.Clear(); Note(result); }
                 }, true);
-                save.IsEnabled = !B(drive, "running"); rt.Children.Add(save);
-                if (B(drive, "running")) rt.Children.Add(Text("Close EVO before changing gearing.", 12, false));
+                save.IsEnabled = !B(drive, "running"); driveCard.Children.Add(save);
+                if (B(drive, "running")) driveCard.Children.Add(Text("Close EVO before changing gearing.", 12, false));
             }
-            else rt.Children.Add(Text(S(drive, "reason", "This car does not support final-drive adjustment."), 12, false));
+            else driveCard.Children.Add(Text(S(drive, "reason", "This car does not support final-drive adjustment."), 12, false));
 
             // --- session ------------------------------------------------------
             session.Children.Add(Text("Session", 20, true));
 
-            var gbar = Bar(session);
+            var sessionBar = Bar(session);
             var modes = Arr(o, "game_modes");
-            var gmode = BindChoice(gbar, "Session type", "game_mode", modes, "PRACTICE");
-            gmode.SelectionChanged += ModeChanged;
+            var sessionType = BindChoice(sessionBar, "Session type", "game_mode", modes, "PRACTICE");
+            sessionType.SelectionChanged += ModeChanged;
             bool practice = S(pick, "game_mode", "PRACTICE") == "PRACTICE";
-            var dur = BindNumber(gbar, "Duration (minutes)", "duration_min", 90, 1, 600);
-            var durationField = (FrameworkElement)dur.Parent;
+            var duration = BindNumber(sessionBar, "Duration (minutes)", "duration_min", 90, 1, 600);
+            var durationField = (FrameworkElement)duration.Parent;
             var extended = Check("Long practice · 10 hours", B(pick, "no_time_limit"));
             extended.Visibility = practice ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
             session.Children.Add(extended);
@@ -230,12 +230,12 @@ public partial class Garage : Window
             showDuration();
             extended.Click += delegate { pick["no_time_limit"] = extended.IsChecked == true; showDuration(); };
 
-            var env = Text("Conditions", 17, true); env.Margin = new Thickness(0, 16, 0, 4); session.Children.Add(env);
-            var sarr = Bar(session); sarr.MaxWidth = 800;
-            BindChoice(sarr, "Weather", "weather", Arr(o, "weather"), "CLEAR");
-            BindChoice(sarr, "Track grip", "grip", new object[] { "OPTIMUM", "FAST", "GREEN" }, "OPTIMUM");
-            BindChoice(sarr, "Time of day (hour)", "tod_hour", Enumerable.Range(0, 24).Cast<object>(), 13);
-            BindChoice(sarr, "Time speed", "time_mult", new object[] { 1, 2, 4, 6, 12, 24, 48 }, 1);
+            var conditionsTitle = Text("Conditions", 17, true); conditionsTitle.Margin = new Thickness(0, 16, 0, 4); session.Children.Add(conditionsTitle);
+            var conditions = Bar(session); conditions.MaxWidth = 800;
+            BindChoice(conditions, "Weather", "weather", Arr(o, "weather"), "CLEAR");
+            BindChoice(conditions, "Track grip", "grip", new object[] { "OPTIMUM", "FAST", "GREEN" }, "OPTIMUM");
+            BindChoice(conditions, "Time of day (hour)", "tod_hour", Enumerable.Range(0, 24).Cast<object>(), 13);
+            BindChoice(conditions, "Time speed", "time_mult", new object[] { 1, 2, 4, 6, 12, 24, 48 }, 1);
 
             var ai = Bar(session);
             // Race and AI controls exist only for non-practice modes, and this is decided when the
@@ -280,16 +280,16 @@ public partial class Garage : Window
         act.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         form.Children.Add(new Border { Height = 1, Background = Brush("Line"), Margin = new Thickness(0, 18, 0, 0) });
         form.Children.Add(act);
-        var rp = new WrapPanel {
+        var launchButtons = new WrapPanel {
             HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = System.Windows.VerticalAlignment.Center };
-        Grid.SetColumn(rp, 1); act.Children.Add(rp);
+        Grid.SetColumn(launchButtons, 1); act.Children.Add(launchButtons);
         var cancel = Btn("Cancel launch", Cancel, false);
         cancel.Visibility = System.Windows.Visibility.Collapsed;
-        rp.Children.Add(cancel);
+        launchButtons.Children.Add(cancel);
         // The same button launches single player or joins online, depending on via.
         var go = Btn(S(pick, "via", "sp") == "sp" ? "Drive" : "Join session", BeginDrive, true);
         go.MinWidth = 145; go.FontSize = 16; go.Margin = new Thickness(8, 0, 0, 0);
-        rp.Children.Add(go);
+        launchButtons.Children.Add(go);
         var state = Text("Ready when you are.", 13, false);
         state.Foreground = Brush("Dim"); state.Margin = new Thickness(0, 0, 18, 0);
         state.VerticalAlignment = System.Windows.VerticalAlignment.Center;
