@@ -63,12 +63,12 @@ public partial class Garage : Window
     }
     // Slider starts from the draft, then the server value, then 0; the range is kept to 0–100 in
     // steps of 1.
-    var sc=Slide(parent,"Stability control (%)",N(values,"stability_control",N(d,"stability_control",0)),0,100,1,v=>values["stability_control"]=(int)v);
-    var dmg=Slide(parent,"Damage (%)",N(values,"damage_pct",N(d,"damage_pct",0)),0,100,1,v=>values["damage_pct"]=(int)v);
+    var stability=Slide(parent,"Stability control (%)",N(values,"stability_control",N(d,"stability_control",0)),0,100,1,v=>values["stability_control"]=(int)v);
+    var damage=Slide(parent,"Damage (%)",N(values,"damage_pct",N(d,"damage_pct",0)),0,100,1,v=>values["damage_pct"]=(int)v);
     parent.Children.Add(Text("Save your assists before starting. Your car, track and session choices stay in place.",12,false));
     // Slider values are re-read at save time, and a copy of the draft is sent so later edits
     // cannot change what was posted.
-    parent.Children.Add(Btn("Save assists",async delegate(){values["stability_control"]=(int)sc.Value;values["damage_pct"]=(int)dmg.Value;await Act("assists/save",new Dictionary<string,object>(values),"Assists saved",false);},true));
+    parent.Children.Add(Btn("Save assists",async delegate(){values["stability_control"]=(int)stability.Value;values["damage_pct"]=(int)damage.Value;await Act("assists/save",new Dictionary<string,object>(values),"Assists saved",false);},true));
     return true;
   }
 }
