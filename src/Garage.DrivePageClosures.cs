@@ -52,8 +52,8 @@ using Vector = System.Windows.Vector;
 using IWin32Window = System.Windows.Forms.IWin32Window;
 
 public partial class Garage : Window {
- private sealed partial class bj {
-  internal sealed partial class bp {
+ private sealed partial class DrivePageState {
+  internal sealed partial class SpeedTableScope {
    public void RefreshSpeeds(){
     table.ItemsSource=speedRows.Select(g=>{
      // Speeds are factor divided by final drive, e.g. factor 1050 gives 300.0 km/h at ratio 3.5
@@ -62,8 +62,8 @@ public partial class Garage : Window {
      return D(new object[]{
       "gear",S(g,"name",""),
       "ratio",N(g,"ratio",0d).ToString("0.000",CultureInfo.InvariantCulture),
-      "default_speed",factor>0d?(factor/agh.defaultRatio).ToString("0.0",CultureInfo.InvariantCulture):"—",
-      "selected_speed",factor>0d?(factor/agh.ratio.Value).ToString("0.0",CultureInfo.InvariantCulture):"—"});
+      "default_speed",factor>0d?(factor/gearing.defaultRatio).ToString("0.0",CultureInfo.InvariantCulture):"—",
+      "selected_speed",factor>0d?(factor/gearing.ratio.Value).ToString("0.0",CultureInfo.InvariantCulture):"—"});
     }).ToList();
    }
    public void OnRatioChanged(object s,RoutedPropertyChangedEventArgs<double> e){
@@ -76,69 +76,69 @@ public partial class Garage : Window {
   /// caught here and reach the caller.
   /// </summary>
   public async Task LoadTuning(){
-   var tuningScope=new bk();
-   tuningScope.afq=this;
+   var tuningScope=new TuningScope();
+   tuningScope.page=this;
    tuning.Children.Clear();
-   tuning.Children.Add(afh.Text("Vehicle tuning",20d,true));
-   var livery=afh.Section(tuning,"Paint and livery");
+   tuning.Children.Add(garage.Text("Vehicle tuning",20d,true));
+   var livery=garage.Section(tuning,"Paint and livery");
    tuningScope.liveryCard=(StackPanel)livery.Content;
-   tuningScope.liveryCard.Children.Add(afh.Text("Load this car’s available paints when you want to change its livery.",12d,false));
-   tuningScope.liveryCard.Children.Add(afh.Btn("Load available paints",tuningScope.afr,false));
-   var suspensionCard=(StackPanel)afh.Section(tuning,"Suspension protection").Content;
+   tuningScope.liveryCard.Children.Add(garage.Text("Load this car’s available paints when you want to change its livery.",12d,false));
+   tuningScope.liveryCard.Children.Add(garage.Btn("Load available paints",tuningScope.LoadLivery,false));
+   var suspensionCard=(StackPanel)garage.Section(tuning,"Suspension protection").Content;
    // A suspension failure is shown inside its own card and does not stop the rest of the page from
    // loading.
    try{
-    var suspensionScope=new bn();
-    suspensionScope.aga=tuningScope;
-    suspensionScope.agb=this;
-    var suspension=await afh.Call("suspension",D(new object[]{"model",S(car,"model","")}));
+    var suspensionScope=new SuspensionScope();
+    suspensionScope.tuningScope=tuningScope;
+    suspensionScope.page=this;
+    var suspension=await garage.Call("suspension",D(new object[]{"model",S(car,"model","")}));
     // A newer page load may have begun while the request was pending; stop here so stale results
     // are not added to the current cards.
-    if(mine!=afh.generation) return;
-    suspensionScope.cb=afh.Check("Unbreakable suspension",B(suspension,"enabled"));
+    if(mine!=garage.generation) return;
+    suspensionScope.cb=garage.Check("Unbreakable suspension",B(suspension,"enabled"));
     // Usable only when the car supports it and the game is not running.
     suspensionScope.cb.IsEnabled=B(suspension,"supported")&&!B(suspension,"running");
     suspensionCard.Children.Add(suspensionScope.cb);
-    suspensionCard.Children.Add(afh.Text("Applies to "+S(car,"label","")+" on next launch. Existing damage is not repaired.",12d,false));
-    suspensionScope.cb.Click+=suspensionScope.agc;
+    suspensionCard.Children.Add(garage.Text("Applies to "+S(car,"label","")+" on next launch. Existing damage is not repaired.",12d,false));
+    suspensionScope.cb.Click+=suspensionScope.OnSuspensionClick;
    }catch(Exception ex){
-    suspensionCard.Children.Add(afh.Text(ex.Message,12d,false));
+    suspensionCard.Children.Add(garage.Text(ex.Message,12d,false));
    }
    // Final-drive tuning is only offered for single player, and a missing "via" counts as single
    // player.
-   if(S(afh.pick,"via","sp")!="sp") return;
-   var driveCard=(StackPanel)afh.Section(tuning,"Final drive · single player").Content;
-   var drive=await afh.Call("finaldrive",D(new object[]{"model",S(car,"model","")}));
-   if(mine!=afh.generation) return;
+   if(S(garage.pick,"via","sp")!="sp") return;
+   var driveCard=(StackPanel)garage.Section(tuning,"Final drive · single player").Content;
+   var drive=await garage.Call("finaldrive",D(new object[]{"model",S(car,"model","")}));
+   if(mine!=garage.generation) return;
    if(!B(drive,"supported")){
-    driveCard.Children.Add(afh.Text(S(drive,"reason","This car does not support final-drive adjustment."),12d,false));
+    driveCard.Children.Add(garage.Text(S(drive,"reason","This car does not support final-drive adjustment."),12d,false));
     return;
    }
-   var gearing=new bo();
-   gearing.agd=tuningScope;
-   gearing.age=this;
+   var gearing=new GearingScope();
+   gearing.tuningScope=tuningScope;
+   gearing.page=this;
    gearing.defaultRatio=N(drive,"original",0d);
-   driveCard.Children.Add(afh.Text("Default final drive: "+gearing.defaultRatio.ToString("0.000",CultureInfo.InvariantCulture),14d,true));
+   driveCard.Children.Add(garage.Text("Default final drive: "+gearing.defaultRatio.ToString("0.000",CultureInfo.InvariantCulture),14d,true));
    // The draft is reseeded only when the car changes, so unsaved edits for the same car survive a
    // reload of this page.
-   if(S(afh.driveGearingDraft,"model","")!=S(car,"model","")){
-    afh.driveGearingDraft=D(new object[]{"model",S(car,"model",""),"enabled",B(drive,"enabled"),"ratio",N(drive,"ratio",3.5)});
+   if(S(garage.driveGearingDraft,"model","")!=S(car,"model","")){
+    garage.driveGearingDraft=D(new object[]{"model",S(car,"model",""),"enabled",B(drive,"enabled"),"ratio",N(drive,"ratio",3.5)});
    }
-   gearing.customDrive=afh.Check("Use custom final drive for this car",B(afh.driveGearingDraft,"enabled"));
+   gearing.customDrive=garage.Check("Use custom final drive for this car",B(garage.driveGearingDraft,"enabled"));
    driveCard.Children.Add(gearing.customDrive);
-   gearing.customDrive.Click+=gearing.agf;
-   gearing.ratio=afh.Slide(driveCard,"Final-drive ratio",N(afh.driveGearingDraft,"ratio",3.5),0.5,8d,0.01,afo);
+   gearing.customDrive.Click+=gearing.OnCustomDriveClick;
+   gearing.ratio=garage.Slide(driveCard,"Final-drive ratio",N(garage.driveGearingDraft,"ratio",3.5),0.5,8d,0.01,StoreDraftRatio);
    // Store the value the slider actually holds, so the draft always matches what is shown.
-   afh.driveGearingDraft["ratio"]=gearing.ratio.Value;
+   garage.driveGearingDraft["ratio"]=gearing.ratio.Value;
    var speeds=Obj(Val(drive,"speeds",null));
    if(B(speeds,"available")){
-    var speedScope=new bp();
-    speedScope.agh=gearing;
-    speedScope.agi=tuningScope;
-    speedScope.agj=this;
-    driveCard.Children.Add(afh.Text("Theoretical top speed by gear",14d,true));
+    var speedScope=new SpeedTableScope();
+    speedScope.gearing=gearing;
+    speedScope.tuningScope=tuningScope;
+    speedScope.page=this;
+    driveCard.Children.Add(garage.Text("Theoretical top speed by gear",14d,true));
     speedScope.speedRows=Rows(speeds,"gears");
-    speedScope.table=afh.Table(driveCard,new List<Dictionary<string,object>>(),new string[]{"gear","ratio","default_speed","selected_speed"});
+    speedScope.table=garage.Table(driveCard,new List<Dictionary<string,object>>(),new string[]{"gear","ratio","default_speed","selected_speed"});
     speedScope.table.Columns[0].Header="Gear";
     speedScope.table.Columns[0].Width=new DataGridLength(60d);
     speedScope.table.Columns[1].Header="Ratio";
@@ -149,26 +149,26 @@ public partial class Garage : Window {
     gearing.ratio.ValueChanged+=speedScope.OnRatioChanged;
     // Fill the table once now; after this, only slider changes refresh it.
     speedScope.updateSpeeds();
-    driveCard.Children.Add(afh.Text("At "+N(speeds,"rpm",0d).ToString("N0",CultureInfo.InvariantCulture)+" rpm using "+S(speeds,"axle","")+" "+S(speeds,"tyre","")+" tyres. Selected speeds preview the slider value. Actual speeds depend on drag, wheel slip and setup changes."+(B(speeds,"awd")?" AWD estimates use the rear tyre reference.":""),12d,false));
+    driveCard.Children.Add(garage.Text("At "+N(speeds,"rpm",0d).ToString("N0",CultureInfo.InvariantCulture)+" rpm using "+S(speeds,"axle","")+" "+S(speeds,"tyre","")+" tyres. Selected speeds preview the slider value. Actual speeds depend on drag, wheel slip and setup changes."+(B(speeds,"awd")?" AWD estimates use the rear tyre reference.":""),12d,false));
    }else{
-    driveCard.Children.Add(afh.Text("Gear-speed estimates unavailable: "+S(speeds,"reason","Missing car data."),12d,false));
+    driveCard.Children.Add(garage.Text("Gear-speed estimates unavailable: "+S(speeds,"reason","Missing car data."),12d,false));
    }
    // While the game is running, gearing cannot be edited or saved.
    gearing.customDrive.IsEnabled=!B(drive,"running");
    gearing.ratio.IsEnabled=!B(drive,"running");
-   driveCard.Children.Add(afh.Text("Higher = shorter gearing and more acceleration; lower = longer gearing. Save, close EVO, then press Drive. Original files are restored after EVO closes. Online joins are blocked while active.",12d,false));
-   var save=afh.Btn("Save final drive",gearing.agg,true);
+   driveCard.Children.Add(garage.Text("Higher = shorter gearing and more acceleration; lower = longer gearing. Save, close EVO, then press Drive. Original files are restored after EVO closes. Online joins are blocked while active.",12d,false));
+   var save=garage.Btn("Save final drive",gearing.SaveFinalDrive,true);
    save.IsEnabled=!B(drive,"running");
    driveCard.Children.Add(save);
    if(B(drive,"running")){
-    driveCard.Children.Add(afh.Text("Close EVO before changing gearing.",12d,false));
+    driveCard.Children.Add(garage.Text("Close EVO before changing gearing.",12d,false));
    }
   }
 
   public async Task CancelDrive(){
    // Read the status back after cancelling instead of assuming the session stopped.
-   await afh.Call("drive/cancel",null);
-   showLaunch(await afh.Call("drive/status",null));
+   await garage.Call("drive/cancel",null);
+   showLaunch(await garage.Call("drive/status",null));
   }
 
   public async Task StartDrive(){
@@ -177,37 +177,37 @@ public partial class Garage : Window {
    Keyboard.ClearFocus();
    state.Text="Starting…";
    progress.Visibility=Visibility.Visible;
-   afh.status.Text="Starting EVO session…";
+   garage.status.Text="Starting EVO session…";
    try{
     // Send a copy of the selection, so later changes to the selection do not alter this request.
-    await afh.Call("drive/start",new Dictionary<string,object>(afh.pick));
+    await garage.Call("drive/start",new Dictionary<string,object>(garage.pick));
    }catch{
     progress.Visibility=Visibility.Collapsed;
     state.Text="Ready when you are.";
     throw;
    }
-   showLaunch(await afh.Call("drive/status",null));
+   showLaunch(await garage.Call("drive/status",null));
   }
 
   public async Task RefreshDrive(){
    // Pending setting drafts are flushed before the status is read.
-   await afh.FlushSettingsDrafts();
-   var status=await afh.Call("drive/status",null);
-   if(mine!=afh.generation) return;
+   await garage.FlushSettingsDrafts();
+   var status=await garage.Call("drive/status",null);
+   if(mine!=garage.generation) return;
    showLaunch(status);
   }
  }
 
- private sealed partial class bq {
-  public bj page;
+ private sealed partial class DriveSectionTab {
+  public DrivePageState page;
   public string section;
 
   private async Task ShowDrive(){
-   await page.afh.Navigate("Drive");
+   await page.garage.Navigate("Drive");
   }
 
   public async Task LoadAssists(){
-   page.assistsLoaded=await page.afh.AssistsPage(page.assists,page.mine);
+   page.assistsLoaded=await page.garage.AssistsPage(page.assists,page.mine);
   }
  }
 }

@@ -7,55 +7,55 @@ using System.Web.Script.Serialization;
 
 public partial class Garage : System.Windows.Window
 {
-    private sealed partial class bq
+    private sealed partial class DriveSectionTab
     {
         public async void Pick()
         {
-            // A pick from a closure whose mine no longer matches afh.generation is stale and is
+            // A pick from a closure whose mine no longer matches page.garage.generation is stale and is
             // ignored.
-            if (agn.mine != agn.afh.generation) {
+            if (page.mine != page.garage.generation) {
                 return;
             }
-            agn.afh.driveSection = section;
-            agn.session.Visibility = (section == "Session") ? Visibility.Visible : Visibility.Collapsed;
-            agn.tuning.Visibility = (section == "Tuning") ? Visibility.Visible : Visibility.Collapsed;
-            agn.assists.Visibility = (section == "Assists") ? Visibility.Visible : Visibility.Collapsed;
+            page.garage.driveSection = section;
+            page.session.Visibility = (section == "Session") ? Visibility.Visible : Visibility.Collapsed;
+            page.tuning.Visibility = (section == "Tuning") ? Visibility.Visible : Visibility.Collapsed;
+            page.assists.Visibility = (section == "Assists") ? Visibility.Visible : Visibility.Collapsed;
             // The loading flag stops a second pick from starting another load while the first is
             // still awaited.
-            if (section == "Tuning" && !agn.tuningLoaded && !agn.tuningLoading) {
-                agn.tuningLoading = true;
-                agn.tuning.Children.Add(agn.afh.Text("Loading tuning…", 13, false));
+            if (section == "Tuning" && !page.tuningLoaded && !page.tuningLoading) {
+                page.tuningLoading = true;
+                page.tuning.Children.Add(page.garage.Text("Loading tuning…", 13, false));
                 try {
-                    await agn.loadTuning();
+                    await page.loadTuning();
                     // Set only after success, so a failed load leaves the page eligible for retry.
-                    agn.tuningLoaded = true;
+                    page.tuningLoaded = true;
                 } catch (Exception e) {
                     // Rechecked after the await, since the generation may have moved on while
                     // loading.
-                    if (agn.mine == agn.afh.generation) {
-                        agn.tuning.Children.Clear();
-                        agn.tuning.Children.Add(agn.afh.Text(e.Message, 14, false));
-                        agn.tuning.Children.Add(agn.afh.Btn("Retry tuning", agp, false));
+                    if (page.mine == page.garage.generation) {
+                        page.tuning.Children.Clear();
+                        page.tuning.Children.Add(page.garage.Text(e.Message, 14, false));
+                        page.tuning.Children.Add(page.garage.Btn("Retry tuning", RetryTuning, false));
                     }
                 } finally {
                     // Cleared in finally, so a failure doesn't block the retry button.
-                    agn.tuningLoading = false;
+                    page.tuningLoading = false;
                 }
             }
-            if (section == "Assists" && !agn.assistsLoaded && !agn.assistsLoading) {
-                agn.assistsLoading = true;
+            if (section == "Assists" && !page.assistsLoaded && !page.assistsLoading) {
+                page.assistsLoading = true;
                 try {
                     // A false result leaves the page unloaded, so the next pick loads again.
-                    agn.assistsLoaded = await agn.afh.AssistsPage(agn.assists, agn.mine);
+                    page.assistsLoaded = await page.garage.AssistsPage(page.assists, page.mine);
                 } catch (Exception ex) {
-                    if (agn.mine == agn.afh.generation) {
-                        agn.assists.Children.Clear();
-                        agn.assists.Children.Add(agn.afh.Text(ex.Message, 14, false));
-                        agn.assists.Children.Add(agn.afh.Btn("Retry loading assists", agq, false));
-                        agn.afh.Error(ex);
+                    if (page.mine == page.garage.generation) {
+                        page.assists.Children.Clear();
+                        page.assists.Children.Add(page.garage.Text(ex.Message, 14, false));
+                        page.assists.Children.Add(page.garage.Btn("Retry loading assists", RetryAssists, false));
+                        page.garage.Error(ex);
                     }
                 } finally {
-                    agn.assistsLoading = false;
+                    page.assistsLoading = false;
                 }
             }
         }
