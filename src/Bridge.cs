@@ -113,12 +113,12 @@ public sealed class Bridge : IDisposable
             if (first != reply) { Dispose(); throw new IOException("Garage's backend did not reply. Reopen Garage to reconnect."); }
             string line = await reply;
             if (line == null) throw new IOException("Garage backend stopped. See Diagnostics log.");
-            var reply2 = json.Deserialize<Dictionary<string, object>>(line);
+            var message = json.Deserialize<Dictionary<string, object>>(line);
             // Ids rise by one per call under the gate, so a stale or out-of-order line shows up
             // here as a mismatch rather than as the wrong result.
-            if (Convert.ToInt32(reply2["id"]) != id)
+            if (Convert.ToInt32(message["id"]) != id)
                 throw new IOException("Backend reply did not match the request.");
-            var result = reply2["result"];
+            var result = message["result"];
             var dict = result as Dictionary<string, object>;
             // A list or scalar result becomes {"items": result}, so callers can always look up
             // members by name.
