@@ -22,20 +22,20 @@ public partial class Garage
     {
         while (settingsDrafts.Count > 0)
         {
-            var f = settingsDrafts.First();
-            await Call("settings/draft/save", D("file", f.Key, "values", json.Deserialize<Dictionary<string, object>>(f.Value)));
+            var draft = settingsDrafts.First();
+            await Call("settings/draft/save", D("file", draft.Key, "values", json.Deserialize<Dictionary<string, object>>(draft.Value)));
             string saved;
             // Remove the draft only if it still holds the text just sent; an edit made during the
             // await stays queued, and the loop saves it again.
-            if (settingsDrafts.TryGetValue(f.Key, out saved) && saved == f.Value) settingsDrafts.Remove(f.Key);
+            if (settingsDrafts.TryGetValue(draft.Key, out saved) && saved == draft.Value) settingsDrafts.Remove(draft.Key);
         }
         if (DrivePreferencesDirty())
         {
-            string h = json.Serialize(pick);
-            await Call("drive/preferences", D("pick", json.Deserialize<Dictionary<string, object>>(h)));
+            string pickJson = json.Serialize(pick);
+            await Call("drive/preferences", D("pick", json.Deserialize<Dictionary<string, object>>(pickJson)));
             // Recorded only after the call returns, so a failed save leaves preferences dirty for
             // the next save.
-            savedDrivePreferences = h;
+            savedDrivePreferences = pickJson;
         }
         if (settingsDraftSaved != null) settingsDraftSaved();
     }
