@@ -23,10 +23,10 @@ public partial class Garage : Window {
         settingsSection = name == "Garage preferences" ? "Garage" : name; name = "Settings";
       }
       if (name == "Content") name = "Mods"; current = name;
-      // Bumping generation marks any earlier page load as stale; page methods get c and the status
-      // and error writes below check c == generation so a slower old load never overwrites the new
+      // Bumping generation marks any earlier page load as stale; page methods get mine and the status
+      // and error writes below check mine == generation so a slower old load never overwrites the new
       // page. Cleanups run before the page is cleared.
-      navigationError = null; var c = ++generation; foreach (var cleanup in cleanups) cleanup(); cleanups.Clear(); page.Children.Clear();
+      navigationError = null; var mine = ++generation; foreach (var cleanup in cleanups) cleanup(); cleanups.Clear(); page.Children.Clear();
       // selectedSubpage reverses that mapping so the context menu checks the item the user picked,
       // e.g. settingsSection "Garage" checks "Garage preferences".
       var group = NavigationGroup(name); var selectedSubpage = name == "Settings" ? settingsSection == "Garage" ? "Garage preferences" : settingsSection : name;
@@ -40,9 +40,9 @@ public partial class Garage : Window {
       if (IsLocked(name)) { LockedPage(selectedSubpage); status.Text = selectedSubpage + " is locked"; return; }
       status.Text = "Loading " + selectedSubpage + "…";
       // Any name not matched here falls through to the diagnostics page.
-      try { if (name == "Drive") await DrivePage(c); else if (name == "Cars" || name == "Tracks") await ContentBrowser(c, name == "Cars"); else if (name == "Session presets") await SessionLibrary(c); else if (name == "Settings") await SettingsPage(c); else if (name == "Backup & Restore") await BackupsPage(c); else if (name == "Settings presets") await SettingsPresetsPage(c); else if (name == "Account") await AccountPage(c); else if (name == "Session History") await HistoryPage(c); else if(name=="Replays") await ReplaysPage(c); else if(name=="Setups") await SetupsPage(c); else if(name=="Mods") await ModsPage(c); else if(name=="Content") await ContentPage(c, null); else if(name=="Host") await HostingPage(c); else if(name=="Online lobbies") await LobbiesPage(c); else if(name=="Time Attack Challenges") await ChallengesPage(c); else if(name=="Liveries") await LiveriesPage(c); else if(name=="Store") await StorePage(c); else if(name=="News") await NewsPage(c); else await DiagnosticsPage(c);
-        if (c == generation) status.Text = "Ready";
-      } catch (Exception ex) { if (c == generation) { navigationError = ex; page.Children.Add(Text(ex.Message, 14, false)); status.Text = "Could not load " + name + ". " + ex.Message; } }
+      try { if (name == "Drive") await DrivePage(mine); else if (name == "Cars" || name == "Tracks") await ContentBrowser(mine, name == "Cars"); else if (name == "Session presets") await SessionLibrary(mine); else if (name == "Settings") await SettingsPage(mine); else if (name == "Backup & Restore") await BackupsPage(mine); else if (name == "Settings presets") await SettingsPresetsPage(mine); else if (name == "Account") await AccountPage(mine); else if (name == "Session History") await HistoryPage(mine); else if(name=="Replays") await ReplaysPage(mine); else if(name=="Setups") await SetupsPage(mine); else if(name=="Mods") await ModsPage(mine); else if(name=="Content") await ContentPage(mine, null); else if(name=="Host") await HostingPage(mine); else if(name=="Online lobbies") await LobbiesPage(mine); else if(name=="Time Attack Challenges") await ChallengesPage(mine); else if(name=="Liveries") await LiveriesPage(mine); else if(name=="Store") await StorePage(mine); else if(name=="News") await NewsPage(mine); else await DiagnosticsPage(mine);
+        if (mine == generation) status.Text = "Ready";
+      } catch (Exception ex) { if (mine == generation) { navigationError = ex; page.Children.Add(Text(ex.Message, 14, false)); status.Text = "Could not load " + name + ". " + ex.Message; } }
   }
   sealed class Poller {
     public DispatcherTimer timer; public bool busy; public Garage owner; public Func<Task> work;
