@@ -28,7 +28,7 @@ public partial class Garage : Window
         var rows = Rows(response, "items");
 
         WrapPanel back = Bar(page);
-        back.Children.Add((UIElement)Btn("Back to Drive", delegate { return Drive(); }, false));
+        back.Children.Add(Btn("Back to Drive", delegate { return Drive(); }, false));
 
         LibraryText(page, "Session presets", 26, true);
         LibraryText(page,
@@ -42,7 +42,7 @@ public partial class Garage : Window
         TextBlock hint = LibraryText(save,
             "Includes your current Drive controls, assist changes and final-drive slider. "
             + "Apply any camera changes in Settings first; the saved camera values are captured here.", 12, false);
-        buttons.Children.Add((UIElement)Btn("Save current session", async delegate
+        buttons.Children.Add(Btn("Save current session", async delegate
         {
             Keyboard.ClearFocus();
             string title = name.Text.Trim();
@@ -85,7 +85,7 @@ public partial class Garage : Window
         page.Children.Add(Split(panels, right, 390));
 
         TextBox search = Input("Search saved sessions", "", false);
-        panels.Children.Add((UIElement)search);
+        panels.Children.Add(search);
         DataGrid table = Table(panels, rows, "name", "car_label");
         table.Columns[0].Header = "Session";
         table.Columns[1].Header = "Car";
@@ -134,7 +134,7 @@ public partial class Garage : Window
             foreach (object note in Arr(row, "notes"))
                 LibraryText(card, Convert.ToString(note), 12, false);
             WrapPanel buttonsToUse = Bar(card);
-            buttonsToUse.Children.Add((UIElement)Btn("Load session", async delegate
+            buttonsToUse.Children.Add(Btn("Load session", async delegate
             {
                 Dictionary<string, object> p = await Call("drive/presets/load", D("id", S(row, "id", "")));
                 if (mine != generation)
@@ -150,7 +150,7 @@ public partial class Garage : Window
                 await Navigate("Drive");
                 status.Text = "Loaded ‘" + S(p, "name", "") + "’. Press Drive when ready." + Notes(p);
             }, true));
-            buttonsToUse.Children.Add((UIElement)Btn("Delete", async delegate
+            buttonsToUse.Children.Add(Btn("Delete", async delegate
             {
                 if (MessageBox.Show(this, "Delete ‘" + S(row, "name", "") + "’?", "Delete session",
                     MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
@@ -161,7 +161,7 @@ public partial class Garage : Window
             }, false));
             TextBox rename = Input("Rename session", S(row, "name", ""), false);
             Field(card, "Rename", rename, 330);
-            card.Children.Add((UIElement)Btn("Rename session", async delegate
+            card.Children.Add(Btn("Rename session", async delegate
             {
                 await Call("drive/presets/edit", D("id", S(row, "id", ""), "name", rename.Text));
                 if (mine == generation)
