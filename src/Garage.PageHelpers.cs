@@ -21,7 +21,7 @@ public partial class Garage:Window{
  /// The left column is capped at 46% of the grid width. For example, a 600-wide grid gives min(340,
  /// 276) = 276.
  /// </summary>
- FrameworkElement Split(UIElement left,UIElement right,double leftWidth=340){var g=new Grid();g.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(leftWidth)});g.SizeChanged+=(s,e)=>g.ColumnDefinitions[0].Width=new GridLength(Math.Min(leftWidth,g.ActualWidth*0.46));g.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});g.Children.Add(Pane(left));var right2=Pane(right);Grid.SetColumn(right2,1);right2.Margin=new Thickness(12,0,0,0);g.Children.Add(right2);FitWorkspace(g,8);return g;}
+ FrameworkElement Split(UIElement left,UIElement right,double leftWidth=340){var g=new Grid();g.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(leftWidth)});g.SizeChanged+=(s,e)=>g.ColumnDefinitions[0].Width=new GridLength(Math.Min(leftWidth,g.ActualWidth*0.46));g.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});g.Children.Add(Pane(left));var rightPane=Pane(right);Grid.SetColumn(rightPane,1);rightPane.Margin=new Thickness(12,0,0,0);g.Children.Add(rightPane);FitWorkspace(g,8);return g;}
  /// <summary>
  /// Callers add children to the StackPanel held in the returned expander's Content.
  /// </summary>
@@ -54,7 +54,7 @@ public partial class Garage:Window{
  /// <summary>
  /// Returns null when the dialog is cancelled.
  /// </summary>
- string OpenFile(string filter="All files|*.*",bool save=false){if(save){var d=new Microsoft.Win32.SaveFileDialog{Filter=filter};return d.ShowDialog(this)==true?d.FileName:null;}var d2=new Microsoft.Win32.OpenFileDialog{Filter=filter};return d2.ShowDialog(this)==true?d2.FileName:null;}
+ string OpenFile(string filter="All files|*.*",bool save=false){if(save){var saveDialog=new Microsoft.Win32.SaveFileDialog{Filter=filter};return saveDialog.ShowDialog(this)==true?saveDialog.FileName:null;}var openDialog=new Microsoft.Win32.OpenFileDialog{Filter=filter};return openDialog.ShowDialog(this)==true?openDialog.FileName:null;}
  async Task VerifyUI(){
    var keyboard=new System.Collections.Generic.List<object[]>(){new object[]{"Left",new Action(()=>Keys.MoveForward(-1))},new object[]{"Right",new Action(()=>Keys.MoveForward(1))},new object[]{"Up",new Action(()=>Keys.MoveUp(-1))},new object[]{"Down",new Action(()=>Keys.MoveUp(1))},new object[]{"Tab",new Action(()=>Keys.MoveBack(1))}};
    foreach (var entry in keyboard) {
