@@ -42,7 +42,7 @@ public partial class Garage : Window {
     /// it would reach the dispatcher instead of a caller.
     /// </summary>
     async void BottomDrop(object sender, DragEventArgs e) { try { if (e.Data.GetDataPresent(DataFormats.FileDrop)) await InstallFiles((string[])e.Data.GetData(DataFormats.FileDrop)); } catch (Exception ex) { Error(ex); } }
-    async Task SettingsPresetHow() { await Navigate("Settings presets"); }
+    async Task ShowSettingsPresets() { await Navigate("Settings presets"); }
     async Task AccountOpen() { await Navigate("Account"); }
     Task OpenDiscord() { OpenPath(DiscordUrl); return Task.FromResult(0); }
     Task OpenWebsiteDashboard() { OpenPath("https://garage-portal.example/v1/account"); return Task.FromResult(0); }
@@ -66,6 +66,6 @@ public partial class Garage : Window {
     /// <summary>
     /// Returns true for entries not marked modded.
     /// </summary>
-    static bool ModdedChoice(Dictionary<string, object> x) => !B(x,"modded");
+    static bool IsNotModded(Dictionary<string, object> x) => !B(x,"modded");
     static string RelaySkin(Dictionary<string, object> x) => S(x,"id","");
 }
