@@ -19,7 +19,7 @@ public partial class Garage : Window {
   Panel DrivePage() {
     // Captured once so every handler below can tell whether this page is still current.
     int mine = generation;
-    var car = sel();
+    var car = SelectedCar();
     var p = Stack(); p.Margin = new Thickness(28, 24, 28, 28);
     var root = new Grid(); p.Children.Add(root);
     if (car == null) { root.Children.Add(Status("Select a car from the garage.", "Drive")); return p; }
