@@ -34,10 +34,10 @@ public partial class Garage : Window
         // --- car / track cards ---
         var cards = new StackPanel(); var options = new StackPanel();
         this.page.Children.Add(Split(cards, options, 300));
-        var rows = Rows(o, "cars"); var trackRows = Rows(o, "tracks");
+        var carRows = Rows(o, "cars"); var trackRows = Rows(o, "tracks");
         // Falls back to the first car, then to an empty dictionary from D(), so car is never null
         // even with no rows.
-        var car = rows.FirstOrDefault(r => S(r, "id") == S(pick, "car")) ?? rows.FirstOrDefault() ?? D();
+        var car = carRows.FirstOrDefault(r => S(r, "id") == S(pick, "car")) ?? carRows.FirstOrDefault() ?? D();
         // A track matches only when both index and custom_track agree, because a custom track can
         // share an index with a stock one.
         var track = trackRows.FirstOrDefault(r => (int)N(pick, "track_index", 0) == (int)N(r, "index", 0)
