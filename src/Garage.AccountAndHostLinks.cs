@@ -18,7 +18,7 @@ public partial class Garage : Window
     {
         await Navigate("Account");
     }
-    public async Task Login()
+    public async Task ShowLocalHosting()
     {
         // Sets hostOnThisPC before navigating, so the Host view already sees the new value when it
         // loads.

@@ -28,11 +28,11 @@ public partial class Garage : Window
 
     async Task HostingPage(int mine)
     {
-        // The tabs go through Login / ShowVpsHosting, which set hostOnThisPC and open Host again;
+        // The tabs go through ShowLocalHosting / ShowVpsHosting, which set hostOnThisPC and open Host again;
         // the VPS half is built instead of this one while hostOnThisPC is false.
         WrapPanel tabs = this.Bar(this.page);
         tabs.Children.Add(this.Btn("On VPS", this.ShowVpsHosting, !this.hostOnThisPC));
-        tabs.Children.Add(this.Btn("On this PC", this.Login, this.hostOnThisPC));
+        tabs.Children.Add(this.Btn("On this PC", this.ShowLocalHosting, this.hostOnThisPC));
         if (!this.hostOnThisPC) { await this.CloudServerPage(mine); return; }
         HostingScope scope = new HostingScope();
         scope.owner = this;
