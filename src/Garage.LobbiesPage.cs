@@ -45,7 +45,7 @@ public partial class Garage
         driveData = data;
         list.cars = Rows(data, "cars");
         // Cars sharing a key collapse to the first one, so duplicate keys never throw here.
-        list.carById = list.cars.GroupBy(PresetId).ToDictionary(PresetTitle, FirstPresetCategory);
+        list.carById = list.cars.GroupBy(CarId).ToDictionary(GroupKey, FirstInGroup);
         list.rows = new List<Dictionary<string, object>>();
         PageTitle("Online servers", "Live list of EVO servers. Pick one to see its cars and join.");
         var top = Bar(page);
@@ -79,7 +79,7 @@ public partial class Garage
         Field(moreBar, "Track / layout", list.track, 330);
         // The car filter starts at the saved value; the track box holds only "Any track" until
         // lobby data fills it.
-        list.car = Select("Allowed car", new[] { new Choice("", "Any car", null) }.Concat(list.cars.OrderBy(PresetCategory).Select(PresetChoice)), lobbyCarFilter);
+        list.car = Select("Allowed car", new[] { new Choice("", "Any car", null) }.Concat(list.cars.OrderBy(CarLabel).Select(CarChoice)), lobbyCarFilter);
         Field(moreBar, "Allowed car", list.car, 330);
         list.sort = Select("Sort lobbies", new[] { new Choice("players", "Most players", null), new Choice("name", "Lobby name", null), new Choice("ping", "Lowest known ping", null) }, lobbySort);
         Field(moreBar, "Sort by", list.sort, 220);

@@ -47,14 +47,14 @@ public partial class Garage : Window {
     Task OpenDiscord() { OpenPath(DiscordUrl); return Task.FromResult(0); }
     Task OpenWebsiteDashboard() { OpenPath("https://garage-portal.example/v1/account"); return Task.FromResult(0); }
 
-    static string PresetId(Dictionary<string, object> x) => S(x, "id", "");
-    static string PresetTitle(System.Linq.IGrouping<string, System.Collections.Generic.Dictionary<string, object>> x) => x.Key;
+    static string CarId(Dictionary<string, object> x) => S(x, "id", "");
+    static string GroupKey(System.Linq.IGrouping<string, System.Collections.Generic.Dictionary<string, object>> x) => x.Key;
     /// <summary>
     /// Groups are never empty, so First does not throw.
     /// </summary>
-    static Dictionary<string, object> FirstPresetCategory(System.Linq.IGrouping<string, System.Collections.Generic.Dictionary<string, object>> x) => x.First();
-    static string PresetCategory(Dictionary<string, object> x) => S(x, "label", "");
-    static Choice PresetChoice(Dictionary<string, object> x) => new Choice(S(x, "id", ""), S(x, "label", ""), x);
+    static Dictionary<string, object> FirstInGroup(System.Linq.IGrouping<string, System.Collections.Generic.Dictionary<string, object>> x) => x.First();
+    static string CarLabel(Dictionary<string, object> x) => S(x, "label", "");
+    static Choice CarChoice(Dictionary<string, object> x) => new Choice(S(x, "id", ""), S(x, "label", ""), x);
     /// <summary>
     /// The markup goes inside the Grid unchanged, so it must be XAML valid in the default
     /// presentation namespace.

@@ -34,7 +34,7 @@ public partial class Garage : Window
         view.cars = Rows(data, "cars");
         // Cars are grouped before building the lookup so duplicate entries cannot make
         // ToDictionary throw on a repeated key.
-        view.carById = view.cars.GroupBy(PresetId).ToDictionary(PresetTitle, FirstPresetCategory);
+        view.carById = view.cars.GroupBy(CarId).ToDictionary(GroupKey, FirstInGroup);
         view.rows = new List<Dictionary<string, object>>();
         PageTitle("Online servers", "Live list of EVO servers. Pick one to see its cars and join.");
         WrapPanel top = Bar(page);
@@ -59,7 +59,7 @@ public partial class Garage : Window
         // later.
         view.track = Select("Lobby track", new Choice[] { new Choice("", "Any track", null) }, null);
         Field(selects, "Track / layout", view.track, 330);
-        view.car = Select("Allowed car", new Choice[] { new Choice("", "Any car", null) }.Concat(view.cars.OrderBy(PresetCategory).Select(PresetChoice)), lobbyCarFilter);
+        view.car = Select("Allowed car", new Choice[] { new Choice("", "Any car", null) }.Concat(view.cars.OrderBy(CarLabel).Select(CarChoice)), lobbyCarFilter);
         Field(selects, "Allowed car", view.car, 330);
         view.sort = Select("Sort lobbies", new Choice[] { new Choice("players", "Most players", null), new Choice("name", "Lobby name", null), new Choice("ping", "Lowest known ping", null) }, lobbySort);
         Field(selects, "Sort by", view.sort, 220);
