@@ -45,7 +45,7 @@ public partial class Garage
         driveData = data;
         list.cars = Rows(data, "cars");
         // Cars sharing a key collapse to the first one, so duplicate keys never throw here.
-        list.carById = list.cars.GroupBy(CarId).ToDictionary(GroupKey, FirstInGroup);
+        list.carById = list.cars.GroupBy(CarId).ToDictionary(CarGroupId, FirstInGroup);
         list.rows = new List<Dictionary<string, object>>();
         PageTitle("Online servers", "Live list of EVO servers. Pick one to see its cars and join.");
         var top = Bar(page);

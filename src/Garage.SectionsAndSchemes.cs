@@ -48,7 +48,7 @@ public partial class Garage : Window {
     Task OpenWebsiteDashboard() { OpenPath("https://garage-portal.example/v1/account"); return Task.FromResult(0); }
 
     static string CarId(Dictionary<string, object> x) => S(x, "id", "");
-    static string GroupKey(System.Linq.IGrouping<string, System.Collections.Generic.Dictionary<string, object>> x) => x.Key;
+    static string CarGroupId(System.Linq.IGrouping<string, System.Collections.Generic.Dictionary<string, object>> x) => x.Key;
     /// <summary>
     /// Groups are never empty, so First does not throw.
     /// </summary>

@@ -34,7 +34,7 @@ public partial class Garage : Window
         view.cars = Rows(data, "cars");
         // Cars are grouped before building the lookup so duplicate entries cannot make
         // ToDictionary throw on a repeated key.
-        view.carById = view.cars.GroupBy(CarId).ToDictionary(GroupKey, FirstInGroup);
+        view.carById = view.cars.GroupBy(CarId).ToDictionary(CarGroupId, FirstInGroup);
         view.rows = new List<Dictionary<string, object>>();
         PageTitle("Online servers", "Live list of EVO servers. Pick one to see its cars and join.");
         WrapPanel top = Bar(page);
