@@ -100,8 +100,8 @@ public partial class Garage : Window
             if (sec == "Assists") b.Checked += new AssistsLoader { drive = context, section = sec }.OnClick;
         }
         tuning.Children.Add(Text("Vehicle tuning", 20, true));
-        var livery = Section(tuning, "Paint and livery");
-        var liveryCard = (StackPanel)livery.Content; context.liveryCard = liveryCard;
+        var liverySection = Section(tuning, "Paint and livery");
+        var liveryCard = (StackPanel)liverySection.Content; context.liveryCard = liveryCard;
         liveryCard.Children.Add(Text("Load this car’s available paints when you want to change its livery.", 12, false));
         liveryCard.Children.Add(Btn("Load available paints", context.LoadLivery, false));
         // --- suspension protection ---
