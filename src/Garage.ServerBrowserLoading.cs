@@ -132,10 +132,6 @@ public partial class Garage : Window {
 
     private async Task OpenMods() { await garage.Navigate("Mods"); }
 
-    private static string CarLabel(Dictionary<string,object> x) { return S(x,"label",""); }
-
-    private static Choice CarChoice(Dictionary<string,object> x) { return new Choice(S(x,"id",""),S(x,"label",""),x); }
-
     internal sealed class JoinDialog {
       public ServerBrowser owner;
       public Dictionary<string,object> row;
